@@ -192,7 +192,7 @@ namespace CloudDriveModern.Pages
         /// <summary>
         /// The sort order used for _cachedSortedFiles; when sortBy differs, the cache is stale.
         /// </summary>
-        private SortBy _lastSortBy = SortBy.FileNameAsc;
+        private SortBy _lastSortBy = SortBy.Name;
         private int _lastDisplayedFilesCount = 0;
         #endregion
 

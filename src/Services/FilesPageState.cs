@@ -1,4 +1,4 @@
-using CloudDriveModern.Pages.Files;
+using static CloudDriveModern.Pages.Files;
 using System.Collections.Generic;
 
 namespace CloudDriveModern.Services;

@@ -47,7 +47,7 @@ namespace CloudDriveModern.Services
         /// <summary>
         /// These four statuses are the end states. Every other status counts as still in progress.
         /// </summary>
-        public bool IsTerminal => Status is UploadItemStatus.Finished or UploadItemStatus.Error or UploadItemStatus.Canceled or UploadItemStatus.DestConflict;
+        public bool IsTerminal => Status is UploadItemStatus.Finished or UploadItemStatus.Error or UploadItemStatus.Cancelled or UploadItemStatus.DestConflict;
 
         /// <summary>
         /// A non-empty FullPathOverride wins. Otherwise the parts are joined with exactly one
