@@ -13,7 +13,6 @@ namespace CloudDriveModern;
 /// This is an empty placeholder type. The useful content of the file is the global using directives
 /// above it, which apply across the whole project.
 /// </summary>
-public class _Imports
+public partial class _Imports
 {
-    protected void Execute() { }
 }

@@ -143,7 +143,7 @@ public partial class UploadManager : ComponentBase, IDisposable
             // Each file is enqueued separately so one failure does not stop the rest.
             try
             {
-                await Uploads.EnqueueAsync(f, TargetPath, fallbackInputId: _inputId, fallbackFileIndex: i);
+                await Uploads.EnqueueAsync(f, TargetPath, sourceInputId: _inputId, sourceFileIndex: i);
             }
             catch (Exception ex)
             {

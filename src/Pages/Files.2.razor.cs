@@ -1,7 +1,5 @@
 using CloudDriveModern.Components;
 using CloudDriveModern.Services;
-using CloudDriveMobile.Protos;
-using GrpcGatewaySecure.Protos;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;

@@ -289,11 +289,9 @@ public partial class Files : IDisposable
             var count = await RemoteUploadService.EnqueueSelectionsAsync(
                 selectionList,
                 normalizedPath,
-                existingKeys: null,
-                delayMs: null,
-                cancellationToken: default,
-                progressCallback: progressCallback,
-                onSelectionError: async (selection, ex) =>
+                ct: default,
+                onProgress: progressCallback,
+                onError: async (selection, ex) =>
                 {
                     var fileName = selection?.FileName ?? "Unknown file";
                     Console.WriteLine($"[UPLOAD] Remote enqueue failed for {fileName}: {ex.Message}");

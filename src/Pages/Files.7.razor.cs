@@ -467,7 +467,7 @@ namespace CloudDriveModern.Pages
                 }
                 
                 // Generate download URL for the video
-                var downloadUrl = GetDownloadUrl(videoFile, isPreview: false);
+                var downloadUrl = GetDownloadUrl(videoFile, from_xunlei: false);
                 if (string.IsNullOrEmpty(downloadUrl))
                 {
                     return null;
@@ -501,7 +501,7 @@ namespace CloudDriveModern.Pages
                 if (videoFile == null)
                     return false;
                     
-                var downloadUrl = GetDownloadUrl(videoFile, isPreview: false);
+                var downloadUrl = GetDownloadUrl(videoFile, from_xunlei: false);
                 if (string.IsNullOrEmpty(downloadUrl))
                     return false;
                 

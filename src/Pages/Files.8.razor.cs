@@ -1,5 +1,4 @@
 using System.Threading.Channels;
-using CloudDriveModern.Components.ContextMenu;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.Collections;
 using Google.Protobuf.WellKnownTypes;
@@ -13,9 +12,7 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
 using TinyPinyin.Core;
-using static CloudDriveModern.Services.ClientFactory;
 using static CloudDriveSrv.Protos.CloudDriveFileSrv;
-using DialogService = CloudDriveModern.Services.DialogService;
 using FileItem = CloudDriveModern.Services.FileItem;
 namespace CloudDriveModern.Pages
 {

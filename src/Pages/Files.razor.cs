@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Routing;
 using System.IO.Compression;
-using CloudDriveModern.Utilities;
 using CloudDriveModern.Services;
 using CloudDriveModern.Components;
 using Google.Protobuf;

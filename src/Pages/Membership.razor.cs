@@ -1,7 +1,6 @@
 using Grpc.Core;
 using CloudDriveSrv.Protos;
 using CloudDriveModern.Services;
-using CloudDriveModern.Helpers;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;

@@ -1,9 +1,9 @@
-using CloudDriveService;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Microsoft.JSInterop;
 using Process = CloudDriveSrv.Protos.Process;
 using StringList = CloudDriveSrv.Protos.StringList;
+using LogLevel = CloudDriveSrv.Protos.LogLevel;
 
 namespace CloudDriveModern.Pages
 {

@@ -1,4 +1,3 @@
-using CloudDriveService;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.Collections;
 using Microsoft.AspNetCore.Components;

@@ -4096,7 +4096,7 @@ public class CloudDriveService : IDisposable
                     var conflictPolicyProperty = typeof(FileProtos.CopyFileRequest).GetProperty("ConflictPolicy");
                     if (conflictPolicyProperty != null && conflictPolicyProperty.CanWrite)
                     {
-                        var enumValue = Enum.ToObject(conflictPolicyProperty.PropertyType, (int)conflictPolicy.Value);
+                        var enumValue = System.Enum.ToObject(conflictPolicyProperty.PropertyType, (int)conflictPolicy.Value);
                         conflictPolicyProperty.SetValue(request, enumValue);
                     }
                 }

@@ -73,7 +73,7 @@ namespace CloudDriveModern.Services
                 {
                     // When the path-based URL is empty or throws, the code falls through to
                     // building a /static URL from FullPath.
-                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, isPreview: false, baseAddress);
+                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, preview: false, baseAddress);
                     if (!string.IsNullOrEmpty(newUrl))
                     {
                         return newUrl;
@@ -139,7 +139,7 @@ namespace CloudDriveModern.Services
             {
                 try
                 {
-                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, isPreview: true, baseAddress);
+                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, preview: true, baseAddress);
                     if (!string.IsNullOrEmpty(newUrl))
                     {
                         return newUrl;
@@ -198,7 +198,7 @@ namespace CloudDriveModern.Services
             {
                 try
                 {
-                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, isPreview: false, baseAddress);
+                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, preview: false, baseAddress);
                     if (!string.IsNullOrEmpty(newUrl))
                     {
                         return newUrl;
@@ -226,7 +226,7 @@ namespace CloudDriveModern.Services
             {
                 try
                 {
-                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, isPreview: true, baseAddress);
+                    var newUrl = _cloudDriveService.AssembleUrlFromPath(DownloadUrlPath, preview: true, baseAddress);
                     if (!string.IsNullOrEmpty(newUrl))
                     {
                         return newUrl;

@@ -10,7 +10,8 @@ public enum GlobalErrorType
     General,
     NetworkConnection,
     PermissionDenied,
-    PaymentRequired
+    PaymentRequired,
+    Technical
 }
 
 public class GlobalErrorService

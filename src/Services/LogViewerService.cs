@@ -334,7 +334,7 @@ namespace CloudDriveModern.Services
                         var logMessage = new LogMessage
                         {
                             Message = logEntry.Message ?? "",
-                            Level = Enum.TryParse<LogMessage.Types.LogLevel>(logEntry.Level, out var level) 
+                            Level = System.Enum.TryParse<LogMessage.Types.LogLevel>(logEntry.Level, out var level) 
                                 ? level 
                                 : LogMessage.Types.LogLevel.Info,
                             Timestamp = Timestamp.FromDateTime(logEntry.Timestamp)

@@ -1277,7 +1277,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             try 
             { 
                 await PushMessageService.RestartServiceAsync(); 
-                await AccountStatusService.RestartServiceAsync(refresh: true);
+                await AccountStatusService.RestartServiceAsync(fetchImmediately: true);
             } 
             catch (Exception ex) 
             { 
@@ -1611,7 +1611,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             try
             {
                 await PushMessageService.RestartServiceAsync();
-                await AccountStatusService.RestartServiceAsync(refresh: true);
+                await AccountStatusService.RestartServiceAsync(fetchImmediately: true);
             }
             catch (Exception ex)
             {
@@ -2074,10 +2074,10 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
             // Validate server first
             var validation = await ServerManager.ValidateServerAsync(serverAddress);
-            if (!validation.IsValid)
+            if (!validation.success)
             {
                 // Show warning but allow adding anyway (server might be temporarily down)
-                Console.WriteLine($"[WARNING] Server validation failed: {validation.ErrorMessage}");
+                Console.WriteLine($"[WARNING] Server validation failed: {validation.error}");
             }
 
             // Add the server
