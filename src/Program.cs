@@ -123,6 +123,12 @@ internal class Program
         // Performance data service for modern UX scaling
         builder.Services.AddScoped<PerformanceDataService>();
 
+        // used by the Tasks view
+        builder.Services.AddScoped<RefreshCoordinatorService>();
+        builder.Services.AddScoped<CopyTaskService>();
+        builder.Services.AddScoped<UploadTaskService>();
+        builder.Services.AddScoped<DownloadTaskService>();
+
 
         var app = builder.Build();
 

@@ -684,33 +684,6 @@ namespace CloudDriveModern.Pages
         }
     }
 
-    private async Task RefreshExpandedStatuses()
-    {
-        if (expandedStatusPanels.Count == 0)
-            return;
-            
-        // Runs one status request per expanded panel concurrently; a failed request leaves that
-        // panel's previous entry in expandedBackupStatuses, so a transient error never blanks a
-        // panel that already showed data.
-        var tasks = expandedStatusPanels.Select(async sourcePath =>
-        {
-            try
-            {
-                var liveStatus = await CloudDriveService.BackupGetStatusAsync(new StringValue { Value = sourcePath });
-                expandedBackupStatuses[sourcePath] = liveStatus;
-            }
-            catch
-            {
-                // Keep using cached status if live status fails
-            }
-        });
-        
-        // StateHasChanged is called once after every request has settled rather than per panel, so
-        // the page re-renders a single time per refresh.
-        await Task.WhenAll(tasks);
-        StateHasChanged();
-    }
-
     /// <summary>
     /// Every status not listed, including WatcherIdle and unknown values, gets the pause icon.
     /// </summary>
@@ -797,16 +770,6 @@ namespace CloudDriveModern.Pages
     [Inject]
     private CloudDriveService CloudDriveService { get; set; } = null!;
 
-
-    // Wizard model
-    public class WizardDestination
-    {
-        /// <summary>
-        /// A new wizard destination starts with an empty path and auto-create turned on.
-        /// </summary>
-        public string Path { get; set; } = "";
-        public bool AutoCreateFolder { get; set; } = true;
-    }
 
     // Wizard state
     private int wizardCurrentStep = 1;

@@ -16,16 +16,8 @@ namespace CloudDriveModern.Pages
         // === 轻量化优化：UI状态计算辅助属性 ===
         // 选中状态缓存
         private List<FileItem> _selectedFiles = new();
-        private FileItem? _firstSelectedFile;
-        private int _selectedCount = 0;
-        private bool _hasSelectedFiles = false;
-        private bool _selectionCacheValid = false;
         
         // 防抖/节流机制
-        private Timer? _stateUpdateTimer;
-        private volatile bool _pendingStateUpdate = false;
-        private Timer? _headerUpdateTimer;
-        private volatile bool _pendingHeaderUpdate = false;
         private readonly object _updateLock = new object();
 
         // 获取选中项集合（使用缓存）

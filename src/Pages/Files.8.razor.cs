@@ -29,14 +29,12 @@ namespace CloudDriveModern.Pages
         List<FileItem> files = new List<FileItem>();
         readonly object _filesStatePersistLock = new();
         private List<FileItem> displayedFiles = new List<FileItem>();
-        private HashSet<FileItem> _selectedFiles = new();
         private int currentPage = 1;
         private int pageSize = 100;
         private string pageInputDesktop = string.Empty;
         private string pageInputMobile = string.Empty;
         private string pageInputDesktopText = "1";
         private string pageInputMobileText = "1";
-        private readonly object _updateLock = new object();
         private DateTime _touchStartAtUtc = DateTime.MinValue;
         private DateTime _suppressMobileClickUntil = DateTime.MinValue;
         private double _touchStartScrollTop = -1;

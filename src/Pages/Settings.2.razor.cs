@@ -3,7 +3,7 @@ using Google.Protobuf.WellKnownTypes;
 using Microsoft.JSInterop;
 using Process = CloudDriveSrv.Protos.Process;
 using StringList = CloudDriveSrv.Protos.StringList;
-using LogLevel = CloudDriveSrv.Protos.LogLevel;
+using LogLevel = CloudDriveSrv.Protos.LogMessage.Types.LogLevel;
 
 namespace CloudDriveModern.Pages
 {
@@ -701,33 +701,6 @@ namespace CloudDriveModern.Pages
             StateHasChanged();
         }
 
-        private async System.Threading.Tasks.Task LoadLogFiles()
-        {
-            try
-            {
-                var response = await CloudDriveService.GetLogFilesAsync();
-                // A null list is treated as empty, so the total below is 0.
-                logFiles = response.LogFiles?.ToList() ?? new List<DateTimeFileInfo>();
-                
-                // Calculate total size
-                ulong totalSizeBytes = 0;
-                foreach (var file in logFiles)
-                {
-                    totalSizeBytes += file.FileSizeBytes;
-                }
-                logDirTotalSize = FormatFileSize(totalSizeBytes);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"Error loading log files: {ex.Message}");
-                ToastService.ShowError(Localizer["FailedToLoadLogFiles"], 5000);
-                logFiles = new List<DateTimeFileInfo>();
-                // On failure the list is emptied and the size is shown as zero, so stale entries
-                // are not displayed.
-                logDirTotalSize = "0 B";
-            }
-        }
-        
         private string FormatFileSize(ulong bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
@@ -760,20 +733,6 @@ namespace CloudDriveModern.Pages
             catch
             {
                 return "Unknown";
-            }
-        }
-
-        private async System.Threading.Tasks.Task LoadWebhooks()
-        {
-            try
-            {
-                webhooks = await CloudDriveService.GetWebhookConfigListAsync();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"Error loading webhooks: {ex.Message}");
-                ToastService.ShowError(Localizer["FailedToLoadWebhooks"], 5000);
-                webhooks = new List<WebhookInfo>();
             }
         }
 

@@ -17,6 +17,11 @@ namespace CloudDriveModern.Pages
         /// </summary>
         private CancellationTokenSource refreshCts= new CancellationTokenSource();
         private Task? refreshLoopTask;
+
+        public void Dispose()
+        {
+            refreshCts.Cancel();
+        }
         /// <summary>
         /// Holds 0 or 1 as a busy flag, an int rather than a bool so it can be switched with
         /// Interlocked; a refresh that finds it already set is skipped instead of overlapping the
@@ -30,21 +35,18 @@ namespace CloudDriveModern.Pages
         private bool isRefreshPaused = false;  // 暂停刷新标志
 
         #region 复制相关初始化
-        private List<CopyTask> copyTasks = new();
         private int copyTasksCount = 0; // 显示 “复制” 任务页当前所有任务总数（未过滤）
         private int completedCopyTasksCount = 0; // 已完成任务数
 
         #endregion
 
         #region 下载相关初始化
-        private List<DownloadFileInfo> downloadTasks = new();
         private int downloadTasksCount = 0; // 下载任务页内所有任务总数(未过滤)
 
         private double downloadGlobalSpeed = 0.0; // 下载速度
         #endregion
 
         #region 上传相关初始化
-        private List<UploadFileInfo> uploadTasks = new();
         /// <summary>
         /// Counts tasks before the close and upload-status dropdown filters, unlike
         /// uploadTotalCount, which is after filtering.

@@ -1,0 +1,166 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using CloudDriveSrv.Protos;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+
+namespace CloudDriveFileSrv;
+
+/// <summary>
+/// The stand-in's gRPC service. RPCs not overridden in one of its parts answer Unimplemented.
+/// This part: sign-in, account reset, system and runtime information, the push stream.
+/// </summary>
+public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogger<FileSrv> log)
+    : CloudDriveFileSrv.CloudDriveFileSrvBase
+{
+    private static readonly DateTime Started = DateTime.UtcNow;
+
+    private static RpcException Invalid(string message) => new(new Status(StatusCode.InvalidArgument, message));
+
+    private JWTToken Token(string user, ServerCallContext context)
+    {
+        var (token, expires) = sessions.Issue(user, context);
+        return new JWTToken { Success = true, Token = token, Expiration = Timestamp.FromDateTime(expires) };
+    }
+
+    public override Task<JWTToken> GetToken(GetTokenRequest request, ServerCallContext context) =>
+        Task.FromResult(store.Check(request.UserName, request.Password) is { } account
+            ? Token(account.UserName, context)
+            : new JWTToken { Success = false, ErrorMessage = "Invalid username or password" });
+
+    public override Task<FileOperationResult> Login(UserLoginRequest request, ServerCallContext context) =>
+        Task.FromResult(store.Check(request.UserName, request.Password) != null
+            ? new FileOperationResult { Success = true }
+            : new FileOperationResult { Success = false, ErrorMessage = "Invalid username or password" });
+
+    public override Task<JWTToken> LoginWith2FA(LoginWith2FARequest request, ServerCallContext context) =>
+        GetToken(new GetTokenRequest { UserName = request.UserName, Password = request.Password, TotpCode = request.TotpCode }, context);
+
+    public override Task<FileOperationResult> Register(UserRegisterRequest request, ServerCallContext context)
+    {
+        if (string.IsNullOrWhiteSpace(request.UserName) || string.IsNullOrEmpty(request.Password))
+            return Task.FromResult(new FileOperationResult { ErrorMessage = "User name and password are required" });
+        var added = store.Accounts.TryAdd(request.UserName, new Store.Account { UserName = request.UserName, Password = request.Password });
+        return Task.FromResult(added
+            ? new FileOperationResult { Success = true }
+            : new FileOperationResult { ErrorMessage = "User already exists" });
+    }
+
+    /// <summary>The e-mail is a stand-in: the reset code goes to the server's log.</summary>
+    public override Task<Empty> SendResetAccountEmail(SendResetAccountEmailRequest request, ServerCallContext context)
+    {
+        if (!store.Accounts.TryGetValue(request.Email, out var account)) throw Invalid("No account with this e-mail");
+        account.ResetCode = Random.Shared.Next(100000, 1000000).ToString();
+        log.LogInformation("Reset code for {User}: {Code}", account.UserName, account.ResetCode);
+        return Task.FromResult(new Empty());
+    }
+
+    public override Task<Empty> ResetAccount(ResetAccountRequest request, ServerCallContext context)
+    {
+        var account = store.Accounts.Values.FirstOrDefault(a => a.ResetCode != null && a.ResetCode == request.ResetCode)
+            ?? throw Invalid("Invalid reset code");
+        if (string.IsNullOrEmpty(request.NewPassword)) throw Invalid("A new password is required");
+        account.Password = request.NewPassword;
+        account.ResetCode = null;
+        return Task.FromResult(new Empty());
+    }
+
+    public override Task<FileOperationResult> Logout(UserLogoutRequest request, ServerCallContext context)
+    {
+        sessions.End(sessions.Require(context).Id);
+        return Task.FromResult(new FileOperationResult { Success = true });
+    }
+
+    public override Task<CloudDriveSystemInfo> GetSystemInfo(Empty request, ServerCallContext context)
+    {
+        var session = sessions.Find(context);
+        return Task.FromResult(new CloudDriveSystemInfo { IsLogin = session != null, UserName = session?.User ?? "" });
+    }
+
+    public override Task<RuntimeInfo> GetRuntimeInfo(Empty request, ServerCallContext context) =>
+        Task.FromResult(new RuntimeInfo
+        {
+            ProductName = "CloudDriveFileSrv (stand-in)",
+            ProductVersion = typeof(FileSrv).Assembly.GetName().Version?.ToString() ?? "",
+            OsInfo = RuntimeInformation.OSDescription,
+        });
+
+    public override Task<RunInfo> GetRunningInfo(Empty request, ServerCallContext context)
+    {
+        sessions.Require(context);
+        var process = Process.GetCurrentProcess();
+        var uptime = DateTime.UtcNow - Started;
+        return Task.FromResult(new RunInfo
+        {
+            CpuUsage = 100 * process.TotalProcessorTime.TotalSeconds / Environment.ProcessorCount / Math.Max(1, uptime.TotalSeconds),
+            MemUsageKB = (ulong)process.WorkingSet64 / 1024,
+            TotalMemoryKB = (ulong)GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024,
+            Uptime = (ulong)uptime.TotalSeconds,
+        });
+    }
+
+    public override Task<GetAllTasksCountResult> GetAllTasksCount(Empty request, ServerCallContext context)
+    {
+        sessions.Require(context);
+        return Task.FromResult(TasksCount());
+    }
+
+    private GetAllTasksCountResult TasksCount() => new();
+
+    public override Task<AccountStatusResult> GetAccountStatus(Empty request, ServerCallContext context) =>
+        Task.FromResult(new AccountStatusResult { UserName = sessions.Require(context).User });
+
+    public override Task<OnlineDevices> GetOnlineDevices(Empty request, ServerCallContext context)
+    {
+        var user = sessions.Require(context).User;
+        var result = new OnlineDevices();
+        result.Devices.AddRange(sessions.All.Where(s => s.User == user).Select(s => new Device
+        {
+            DeviceId = s.Id, DeviceName = s.Device, IpAddress = s.Address,
+            LastUpdateTime = Timestamp.FromDateTime(s.LastSeen),
+        }));
+        return Task.FromResult(result);
+    }
+
+    public override Task<GetMountPointsResult> GetMountPoints(Empty request, ServerCallContext context) =>
+        Signed(context, new GetMountPointsResult());
+
+    public override Task<CloudAPIList> GetAllCloudApis(Empty request, ServerCallContext context) =>
+        Signed(context, new CloudAPIList());
+
+    public override Task<BackupList> BackupGetAll(Empty request, ServerCallContext context) =>
+        Signed(context, new BackupList());
+
+    public override Task<DavServerConfig> GetDavServerConfig(Empty request, ServerCallContext context) =>
+        Signed(context, new DavServerConfig());
+
+    public override Task<ListTokensResult> ListTokens(Empty request, ServerCallContext context) =>
+        Signed(context, new ListTokensResult());
+
+    private Task<T> Signed<T>(ServerCallContext context, T result)
+    {
+        sessions.Require(context);
+        return Task.FromResult(result);
+    }
+
+    /// <summary>Sends the task counts at once, then every message the hub fans out, until the call ends.</summary>
+    public override async Task PushMessage(Empty request, IServerStreamWriter<CloudDrivePushMessage> responseStream, ServerCallContext context)
+    {
+        sessions.Require(context);
+        var channel = push.Open();
+        try
+        {
+            await responseStream.WriteAsync(new CloudDrivePushMessage
+            {
+                MessageType = CloudDrivePushMessage.Types.MessageType.CopyTaskCount, TransferTaskStatus = TasksCount(),
+            });
+            await foreach (var message in channel.Reader.ReadAllAsync(context.CancellationToken))
+                await responseStream.WriteAsync(message);
+        }
+        catch (OperationCanceledException) { }
+        finally
+        {
+            push.Close(channel);
+        }
+    }
+}

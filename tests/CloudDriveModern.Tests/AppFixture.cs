@@ -1,0 +1,111 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Playwright;
+
+namespace CloudDriveModern.Tests;
+
+/// <summary>
+/// Starts the stand-in server on a free loopback port with a temporary DataRoot, and a headless
+/// Chromium; the job tests share both.
+/// </summary>
+public sealed class AppFixture : IAsyncLifetime
+{
+    public const string User = "admin@example.com";
+    public const string Password = "admin123";
+
+    private Process? _server;
+    private IPlaywright? _playwright;
+    public IBrowser Browser { get; private set; } = null!;
+    public string BaseUrl { get; private set; } = "";
+    public string DataRoot { get; } = Directory.CreateTempSubdirectory("clouddrive-data-").FullName;
+
+    public async Task InitializeAsync()
+    {
+        var port = FreePort();
+        BaseUrl = $"http://127.0.0.1:{port}";
+        var serverDll = AppContext.BaseDirectory.Replace(
+            Path.Combine("tests", "CloudDriveModern.Tests"), Path.Combine("stubs", "CloudDriveFileSrv")) + "CloudDriveFileSrv.dll";
+        var start = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = Path.GetDirectoryName(serverDll)!,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var arg in new[] { serverDll, "--urls", BaseUrl, "--DataRoot", DataRoot })
+            start.ArgumentList.Add(arg);
+        _server = Process.Start(start)!;
+        _server.OutputDataReceived += (_, e) => ServerLog.Add(e.Data ?? "");
+        _server.ErrorDataReceived += (_, e) => ServerLog.Add(e.Data ?? "");
+        _server.BeginOutputReadLine();
+        _server.BeginErrorReadLine();
+
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                if ((await http.GetAsync(BaseUrl + "/")).IsSuccessStatusCode) break;
+            }
+            catch (HttpRequestException) when (i < 300) { }
+            await Task.Delay(100);
+        }
+
+        _playwright = await Playwright.CreateAsync();
+        Browser = await _playwright.Chromium.LaunchAsync(new()
+        {
+            ExecutablePath = "/usr/bin/chromium",
+            Headless = true,
+            Args = ["--no-sandbox", "--disable-gpu", "--disable-background-networking",
+                    "--disable-component-update", "--disable-sync", "--no-first-run"],
+        });
+    }
+
+    public List<string> ServerLog { get; } = new();
+
+    /// <summary>A new browser context (its own storage) on the app's start page.</summary>
+    public async Task<IPage> OpenAsync()
+    {
+        var context = await Browser.NewContextAsync(new() { BaseURL = BaseUrl });
+        var page = await context.NewPageAsync();
+        await page.GotoAsync("/");
+        return page;
+    }
+
+    /// <summary>Signs in through the login form and waits for the signed-in shell.</summary>
+    public async Task<IPage> SignInAsync(string user = User, string password = Password)
+    {
+        var page = await OpenAsync();
+        await page.FillAsync("#username", user);
+        await page.FillAsync("#password", password);
+        await page.ClickAsync("form button[type=submit]");
+        await page.Locator(".sidebar, nav").First.WaitForAsync();
+        return page;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (Browser != null) await Browser.CloseAsync();
+        _playwright?.Dispose();
+        if (_server is { HasExited: false })
+        {
+            _server.Kill(true);
+            await _server.WaitForExitAsync();
+        }
+        try { Directory.Delete(DataRoot, true); } catch (IOException) { }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
+
+[CollectionDefinition("app")]
+public sealed class AppCollection : ICollectionFixture<AppFixture>
+{
+}
