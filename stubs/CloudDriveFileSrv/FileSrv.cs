@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
@@ -11,7 +10,7 @@ namespace CloudDriveFileSrv;
 /// This part: sign-in, account reset, system and runtime information, the push stream.
 /// </summary>
 public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogger<FileSrv> log)
-    : CloudDriveFileSrv.CloudDriveFileSrvBase
+    : CloudDriveSrv.Protos.CloudDriveFileSrv.CloudDriveFileSrvBase
 {
     private static readonly DateTime Started = DateTime.UtcNow;
 
@@ -88,7 +87,7 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
     public override Task<RunInfo> GetRunningInfo(Empty request, ServerCallContext context)
     {
         sessions.Require(context);
-        var process = Process.GetCurrentProcess();
+        var process = System.Diagnostics.Process.GetCurrentProcess();
         var uptime = DateTime.UtcNow - Started;
         return Task.FromResult(new RunInfo
         {
