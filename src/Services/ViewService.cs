@@ -40,7 +40,7 @@ public class ViewService
     }
 
     /// <summary>
-    /// The login view is not kept in the back history, and the history before it is dropped.
+    /// The login view is never kept in the back history, and the history before it is dropped.
     /// </summary>
     public void NavigateToLogin()
     {
@@ -161,7 +161,7 @@ public class ViewService
     /// </summary>
     private void Navigate(string view, string url, bool addToHistory = true)
     {
-        if (addToHistory && _currentUrl != null && _currentUrl != url)
+        if (addToHistory && _currentUrl != null && _currentUrl != url && CurrentView != "login")
         {
             var couldGoBack = CanGoBack;
             _history.Push((CurrentView, _currentUrl));
