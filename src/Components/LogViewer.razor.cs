@@ -432,7 +432,7 @@ namespace CloudDriveModern.Components
             try
             {
                 // Values that do not parse to a LogLevel are silently not saved and show no toast.
-                if (Enum.TryParse<LogMessage.Types.LogLevel>(selectedLogLevel, out var logLevel))
+                if (Enum.TryParse<LogLevel>(selectedLogLevel, out var logLevel))
                 {
                     var systemSettings = new SystemSettings
                     {

@@ -3,7 +3,6 @@ using Google.Protobuf.WellKnownTypes;
 using Microsoft.JSInterop;
 using Process = CloudDriveSrv.Protos.Process;
 using StringList = CloudDriveSrv.Protos.StringList;
-using LogLevel = CloudDriveSrv.Protos.LogMessage.Types.LogLevel;
 
 namespace CloudDriveModern.Pages
 {

@@ -1,0 +1,44 @@
+using CloudDriveModern.Services;
+using Grpc.Core;
+
+namespace CloudDriveModern.Tests;
+
+/// <summary>Rules of the app's own logic, called directly.</summary>
+public class RuleTests
+{
+    [Fact]
+    public void Names_sort_digits_then_latin_then_chinese_by_pinyin_with_whole_numbers()
+    {
+        var sorted = new StringComparisonService().SortStrings(["中文", "file10", "b", "安装", "file2", "A", "10", "9"]);
+        Assert.Equal(["9", "10", "A", "b", "file2", "file10", "安装", "中文"], sorted);
+    }
+
+    [Fact]
+    public void Descending_order_reverses_and_null_goes_last()
+    {
+        var service = new StringComparisonService();
+        Assert.True(service.CompareStrings("a", "b", ascending: false) > 0);
+        Assert.True(service.CompareStrings(null, "a", ascending: false) > 0);
+        Assert.True(service.CompareStrings(null, "a") < 0);
+    }
+
+    [Theory]
+    [InlineData("TypeError: Failed to fetch", true)]
+    [InlineData("net::ERR_CONNECTION_REFUSED", true)]
+    [InlineData("Connection refused (127.0.0.1:1)", true)]
+    [InlineData("Value cannot be null", false)]
+    public void Connection_errors_are_told_by_their_message(string message, bool expected) =>
+        Assert.Equal(expected, Program.IsConnectionError(new InvalidOperationException(message)));
+
+    [Theory]
+    [InlineData(StatusCode.Unavailable, true)]
+    [InlineData(StatusCode.DeadlineExceeded, true)]
+    [InlineData(StatusCode.Cancelled, true)]
+    [InlineData(StatusCode.PermissionDenied, false)]
+    public void Grpc_connection_errors_are_told_by_their_status(StatusCode code, bool expected) =>
+        Assert.Equal(expected, Program.IsConnectionError(new RpcException(new Status(code, "x"))));
+
+    [Fact]
+    public void Http_request_failures_count_as_connection_errors_whatever_the_message() =>
+        Assert.True(Program.IsConnectionError(new HttpRequestException("anything")));
+}
