@@ -218,6 +218,54 @@ namespace CloudDriveModern.Services
         }
         
         /// <summary>
+        /// Reads the push stream until cancelled. Without a token it waits for sign-in (the token is
+        /// read again before every connect); after an error or a closed stream it reconnects after
+        /// a delay that grows with the retries, up to 30 s.
+        /// </summary>
+        private async Task HandlePushMessagesAsync(CancellationToken cancellationToken)
+        {
+            while (!cancellationToken.IsCancellationRequested && !_disposed)
+            {
+                try
+                {
+                    if (_cloudDriveService == null || !await SetAuthenticationTokenAsync())
+                    {
+                        await Task.Delay(1000, cancellationToken);
+                        continue;
+                    }
+
+                    using var call = _cloudDriveService.GetPushMessageStream(cancellationToken);
+                    await foreach (var message in call.ResponseStream.ReadAllAsync(cancellationToken))
+                    {
+                        _connectionRetryCount = 0;
+                        UpdateServerHealth(true, "Connected");
+                        await HandlePushMessage(message);
+                    }
+                    UpdateServerHealth(false, "Reconnecting...");
+                }
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    _connectionRetryCount++;
+                    Console.WriteLine($"[ERROR] PushMessageService: Push stream failed (attempt {_connectionRetryCount}): {ex.Message}");
+                    UpdateServerHealth(false, _connectionRetryCount >= MAX_RETRIES_BEFORE_STATUS_UPDATE ? GetFriendlyErrorMessage(ex) : "Reconnecting...");
+                }
+
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 1 << Math.Min(_connectionRetryCount, 5))), cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
         /// Handle individual push messages
         /// </summary>
         private async Task HandlePushMessage(CloudDrivePushMessage message)
