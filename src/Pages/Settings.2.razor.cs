@@ -254,6 +254,39 @@ namespace CloudDriveModern.Pages
             await SaveSingleSetting(settings, "DeviceName");
         }
 
+        private async System.Threading.Tasks.Task SaveTempFileLocation()
+        {
+            var settings = new SystemSettings 
+            { 
+                TempFileLocation = tempFileLocation ?? ""
+            };
+            await SaveSingleSetting(settings, "TempFileLocation");
+        }
+
+        private async System.Threading.Tasks.Task SaveFileBufferDiskCacheLocation()
+        {
+            var settings = new SystemSettings 
+            { 
+                FileBufferDiskCacheLocation = fileBufferDiskCacheLocation ?? ""
+            };
+            await SaveSingleSetting(settings, "FileBufferDiskCacheLocation");
+        }
+
+        /// <summary>
+        /// Saves displayDiskCacheMaxSize (MB) as bytes. A size above 0 turns the disk cache on.
+        /// </summary>
+        private async System.Threading.Tasks.Task SaveFileBufferDiskCacheMaxSize()
+        {
+            fileBufferDiskCacheMaxBytes = (ulong)(Math.Max(0, displayDiskCacheMaxSize) * 1024 * 1024);
+            fileBufferDiskCacheEnabled = fileBufferDiskCacheMaxBytes > 0;
+            var settings = new SystemSettings 
+            { 
+                FileBufferDiskCacheMaxBytes = fileBufferDiskCacheMaxBytes
+            };
+            await SaveSingleSetting(settings, "FileBufferDiskCacheMaxBytes");
+            await LoadFileBufferDiskCacheStats();
+        }
+
         private async System.Threading.Tasks.Task SaveUpdateChannel()
         {
             var settings = new SystemSettings 

@@ -128,6 +128,85 @@ public partial class Settings
         "RemoteUpload"
     };
 
+    protected override async Task OnInitializedAsync()
+    {
+        await LoadSystemSettings();
+        await LoadStartupPage();
+        await LoadSubtitleEncoding();
+        await LoadFileBufferDiskCacheStats();
+        await LoadWebServerConfig();
+        await LoadWebhooks();
+        await LoadLogFiles();
+    }
+
+    /// <summary>
+    /// Copies the service's settings into the editable fields. Fields the service leaves unset
+    /// keep their defaults.
+    /// </summary>
+    private async Task LoadSystemSettings()
+    {
+        isLoading = true;
+        try
+        {
+            systemSettings = await CloudDriveService.GetSystemSettingsAsync();
+            if (systemSettings != null)
+            {
+                var s = systemSettings;
+                if (s.HasDirCacheTimeToLiveSecs) dirCacheTimeToLiveSecs = s.DirCacheTimeToLiveSecs;
+                if (s.HasMaxPreProcessTasks) maxPreProcessTasks = s.MaxPreProcessTasks;
+                if (s.HasMaxProcessTasks) maxProcessTasks = s.MaxProcessTasks;
+                tempFileLocation = s.TempFileLocation ?? "";
+                fileBufferDiskCacheLocation = s.FileBufferDiskCacheLocation ?? "";
+                if (s.HasFileBufferDiskCacheMaxBytes) fileBufferDiskCacheMaxBytes = s.FileBufferDiskCacheMaxBytes;
+                fileBufferDiskCacheEnabled = fileBufferDiskCacheMaxBytes > 0;
+                displayDiskCacheMaxSize = fileBufferDiskCacheMaxBytes / 1024.0 / 1024.0;
+                if (s.HasUploadDelaySecs) uploadDelaySecs = s.UploadDelaySecs;
+                if (s.HasStartDelaySecs) startDelaySecs = s.StartDelaySecs;
+                if (s.HasUpdateChannel) updateChannel = (int)s.UpdateChannel;
+                if (s.HasMaxDownloadSpeedKBytesPerSecond) maxDownloadSpeedKBytesPerSecond = s.MaxDownloadSpeedKBytesPerSecond;
+                if (s.HasMaxUploadSpeedKBytesPerSecond) maxUploadSpeedKBytesPerSecond = s.MaxUploadSpeedKBytesPerSecond;
+                deviceName = s.DeviceName ?? "";
+                if (s.HasDirCachePersistence) dirCachePersistence = s.DirCachePersistence;
+                if (s.HasFileLogLevel) fileLogLevel = (int)s.FileLogLevel;
+                if (s.HasTerminalLogLevel) terminalLogLevel = (int)s.TerminalLogLevel;
+                if (s.HasBackupLogLevel) backupLogLevel = (int)s.BackupLogLevel;
+                if (s.UploadIgnoredExtensions != null)
+                    uploadIgnoredExtensionsText = string.Join(", ", s.UploadIgnoredExtensions.Values);
+                if (s.ProcessBlackList != null)
+                    processBlacklistText = string.Join(", ", s.ProcessBlackList.Values);
+                if (s.OperatorPriorityOrder != null && s.OperatorPriorityOrder.Values.Count > 0)
+                    operatorPriorityOrderList = s.OperatorPriorityOrder.Values.ToList();
+                if (s.UpdateProxy != null)
+                {
+                    updateProxyType = s.UpdateProxy.ProxyType;
+                    updateProxyHost = s.UpdateProxy.Host;
+                    if (s.UpdateProxy.Port > 0) updateProxyPort = s.UpdateProxy.Port;
+                    updateProxyUsername = s.UpdateProxy.Username;
+                    updateProxyPassword = s.UpdateProxy.Password;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Error loading settings: {ex.Message}");
+            ToastService.ShowError(Localizer["ErrorLoadingConfiguration"], 5000);
+        }
+        finally
+        {
+            isLoading = false;
+        }
+    }
+
+    private void SetActiveTab(string tab)
+    {
+        activeTab = tab;
+    }
+
+    private void CloseSpeedTest()
+    {
+        _showSpeedTest = false;
+    }
+
     private async Task LoadWebServerConfig()
     {
         // Set before the first await so the loading state renders while the call is pending.
@@ -287,6 +366,12 @@ public partial class Settings
             // block leaves, so a failure and an empty reply look alike except for the console
             // message.
             logFiles = logFileResult?.LogFiles?.ToList();
+            ulong totalSizeBytes = 0;
+            foreach (var file in logFiles ?? new List<LogFileRecord>())
+            {
+                totalSizeBytes += file.FileSizeBytes;
+            }
+            logDirTotalSize = FormatFileSize(totalSizeBytes);
         }
         catch (Exception ex)
         {

@@ -86,6 +86,10 @@ namespace CloudDriveModern.Pages
         /// Null means not yet loaded; an empty list means loaded with no log files.
         /// </summary>
         private List<LogFileRecord>? logFiles = null;
+        /// <summary>
+        /// Total size of the loaded log files, formatted for display.
+        /// </summary>
+        private string logDirTotalSize = "0 B";
 
         // Webhooks
         private bool isLoadingWebhooks = false;
@@ -101,5 +105,8 @@ namespace CloudDriveModern.Pages
         
         // 文件系统顺序拖拽
         private int? operatorDragFromIndex;
+
+        // 网速测试
+        private bool _showSpeedTest = false;
     }
 }

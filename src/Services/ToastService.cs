@@ -14,6 +14,11 @@ public class ToastService
     /// Raised only through RaiseAction. Buttons are identified by their ActionKey.
     /// </summary>
     public event Action<string, string>? OnToastAction; // toastId, actionKey
+
+    /// <summary>
+    /// The toasts shown and not yet hidden, oldest first, for pages that draw their own overlay.
+    /// </summary>
+    public List<ToastMessage> Toasts { get; } = new();
     
     public void ShowSuccess(string message, int autoHideDelayMs = 5000)
     {
@@ -46,6 +51,7 @@ public class ToastService
             ShowProgress = false
         };
         
+        Toasts.Add(toastMessage);
         OnToastShow?.Invoke(toastMessage);
         
         // 自动隐藏
@@ -53,7 +59,7 @@ public class ToastService
         {
             _ = Task.Delay(autoHideDelayMs).ContinueWith(_ => 
             {
-                OnToastHide?.Invoke(toastMessage.Id);
+                HideToast(toastMessage.Id);
             });
         }
     }
@@ -71,6 +77,7 @@ public class ToastService
             Actions = actions?.ToList()
         };
 
+        Toasts.Add(toastMessage);
         OnToastShow?.Invoke(toastMessage);
         return toastMessage.Id;
     }
@@ -90,6 +97,7 @@ public class ToastService
             Actions = actions?.ToList()
         };
 
+        Toasts.Add(toastMessage);
         OnToastShow?.Invoke(toastMessage);
         return toastMessage.Id;
     }
@@ -109,7 +117,14 @@ public class ToastService
     // 隐藏指定的toast
     public void HideToast(string toastId)
     {
+        Toasts.RemoveAll(t => t.Id == toastId);
         OnToastHide?.Invoke(toastId);
+    }
+
+    // 隐藏指定的toast（按消息）
+    public void RemoveToast(ToastMessage toast)
+    {
+        HideToast(toast.Id);
     }
 
     // 触发Toast内按钮
@@ -122,6 +137,7 @@ public class ToastService
     public void HideToast()
     {
         // Passes an empty id. What that hides is decided by the listeners.
+        Toasts.Clear();
         OnToastHide?.Invoke(string.Empty);
     }
     
@@ -147,6 +163,7 @@ public class ToastMessage
     public string Id { get; set; } = string.Empty;
     public string Type { get; set; } = string.Empty; // success, error, warning, info
     public string Message { get; set; } = string.Empty;
+    public string Position { get; set; } = "top-right";
     /// <summary>
     /// 0 disables auto-hide.
     /// </summary>
