@@ -568,7 +568,7 @@ namespace CloudDriveModern.Pages
             {
                 // Update existing destination
                 var updatedDestinations = new Dictionary<string, bool> { [sourcePath] = isEnabled };
-                await CloudDriveService.BackupUpdateDestinationEnabledAsync(updatedDestinations);
+                await ToggleDestinationStatus(sourcePath, destination, isEnabled);
             }
             else
             {
@@ -619,7 +619,7 @@ namespace CloudDriveModern.Pages
             // Expand all panels and load live status
             expandedStatusPanels.Clear();
             expandedBackupStatuses.Clear();
-            foreach (var backup in backups)
+            foreach (var backup in backupList.Backups)
             {
                 if (backup.Backup?.SourcePath != null)
                 {

@@ -6,7 +6,6 @@ using System.Text.Json;
 
 namespace CloudDriveModern.Pages;
 
-[Route("/backups")]
 public partial class Backups : ComponentBase, System.IDisposable
 {
     /// <summary>
@@ -23,8 +22,8 @@ public partial class Backups : ComponentBase, System.IDisposable
     /// The wizard keeps its own copy of each rule and interval so that abandoning the add-backup
     /// wizard leaves the settings-dialog values below untouched.
     /// </summary>
-    private CloudDriveSrv.Protos.FileReplaceRule wizardFileReplaceRule = CloudDriveSrv.Protos.FileReplaceRule.FileReplaceRuleNever;
-    private CloudDriveSrv.Protos.FileCompletionRule wizardFileCompletionRule = CloudDriveSrv.Protos.FileCompletionRule.FileCompletionRuleIncompleteOnly;
+    private CloudDriveSrv.Protos.FileReplaceRule wizardFileReplaceRule = CloudDriveSrv.Protos.FileReplaceRule.Skip;
+    private CloudDriveSrv.Protos.FileCompletionRule wizardFileCompletionRule = CloudDriveSrv.Protos.FileCompletionRule.None;
     private bool wizardForceWalkingThroughOnStart = false;
     private long wizardWalkingThroughIntervalSecs = 0;
     private bool wizardIsTimeSchedulesEnabled = false;
@@ -36,8 +35,8 @@ public partial class Backups : ComponentBase, System.IDisposable
     /// These fields back the settings dialog for an existing backup, separate from the wizard
     /// copies above.
     /// </summary>
-    private CloudDriveSrv.Protos.FileReplaceRule fileReplaceRule = CloudDriveSrv.Protos.FileReplaceRule.FileReplaceRuleNever;
-    private CloudDriveSrv.Protos.FileCompletionRule fileCompletionRule = CloudDriveSrv.Protos.FileCompletionRule.FileCompletionRuleIncompleteOnly;
+    private CloudDriveSrv.Protos.FileReplaceRule fileReplaceRule = CloudDriveSrv.Protos.FileReplaceRule.Skip;
+    private CloudDriveSrv.Protos.FileCompletionRule fileCompletionRule = CloudDriveSrv.Protos.FileCompletionRule.None;
     private bool forceWalkingThroughOnStart = false;
     private long walkingThroughIntervalSecs = 0;
     private bool isTimeSchedulesEnabled = false;

@@ -227,7 +227,7 @@ namespace CloudDriveModern.Pages
             
             try
             {
-                var spaceInfo = await CloudDriveService.GetSpaceInfoAsync(cloudApi.Path ?? "/");
+                var spaceInfo = await CloudDriveService.GetSpaceInfoAsync(cloudApi.Path ?? "/", false);
                 spaceInfos[key] = spaceInfo;
                 
                 // Remove from loading set
@@ -318,7 +318,7 @@ namespace CloudDriveModern.Pages
 
             try
             {
-                var result = await CloudDriveService.RemoveCloudAPIAsync(cloudApi.Name, cloudApi.UserName, deleteData: true);
+                var result = await CloudDriveService.RemoveCloudAPIAsync(cloudApi.Name, cloudApi.UserName, permanentRemove: true);
                 
                 if (result.Success)
                 {

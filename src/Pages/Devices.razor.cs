@@ -212,7 +212,7 @@ public partial class Devices : ComponentBase
 
             // Any exception from the call is caught below and reported in an alert; the list is
             // reloaded only after a successful sign-out.
-            var response = await CloudDriveService.KickoutDeviceAsync(request);
+            await CloudDriveService.KickoutDeviceAsync(request);
 
             // Show success message
             await JSRuntime.InvokeVoidAsync("alert", Localizer["DeviceKickedOutSuccessfully"].ToString());
