@@ -39,7 +39,7 @@ using CloudDriveModern.Resources;
 #line default
 #line hidden
 #nullable disable
-    public partial class QRCodeLogin : ComponentBase
+    public partial class QRCodeLogin : ComponentBase, IDisposable
     {
         #pragma warning disable 1998
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
