@@ -40,7 +40,7 @@ public partial class AddCloudStorageModal : ComponentBase
     private string s3Bucket = "";
     private string s3Endpoint = "";
     private bool s3PathStyle = false;
-    private uint s3SignatureVersion = 4;
+    private int s3SignatureVersion = 4;
 
     private string webdavUrl = "";
     private string webdavUserName = "";
@@ -58,7 +58,7 @@ public partial class AddCloudStorageModal : ComponentBase
 
     private string xunleiRefreshToken = "";
     private string xunleiAccessToken = "";
-    private ulong xunleiExpiresIn = 0;
+    private long xunleiExpiresIn = 0;
 
     protected override void OnInitialized()
     {
@@ -144,12 +144,12 @@ public partial class AddCloudStorageModal : ComponentBase
             APILoginResult result = selectedKind.Key switch
             {
                 "s3" => await CloudDriveService.AddS3StorageAsync(s3AccessKeyId.Trim(), s3SecretAccessKey.Trim(), s3Region.Trim(), s3Bucket.Trim(),
-                    string.IsNullOrWhiteSpace(s3Endpoint) ? null : s3Endpoint.Trim(), s3PathStyle, !syncDataToCloud, s3SignatureVersion),
+                    string.IsNullOrWhiteSpace(s3Endpoint) ? null : s3Endpoint.Trim(), s3PathStyle, !syncDataToCloud, (uint)s3SignatureVersion),
                 "webdav" => await CloudDriveService.AddCloudStorageCredentialsAsync("webdav", webdavUrl.Trim(), webdavUserName.Trim(), webdavPassword, !syncDataToCloud),
                 "localfolder" => await CloudDriveService.AddLocalFolderAsync(localFolderPath.Trim()),
                 "clouddrive" => await CloudDriveService.AddCloudDriveAsync(cloudDriveGrpcUrl.Trim(), cloudDriveToken.Trim(), cloudDriveInsecureTls, !syncDataToCloud),
                 "googledrive-token" => await CloudDriveService.AddCloudStorageRefreshTokenAsync("googledrive", googleRefreshToken.Trim(), false, googleClientId.Trim(), googleClientSecret.Trim()),
-                "xunleiopen" => await CloudDriveService.AddCloudStorageOAuthAsync("xunleiopen", xunleiRefreshToken.Trim(), xunleiAccessToken.Trim(), xunleiExpiresIn),
+                "xunleiopen" => await CloudDriveService.AddCloudStorageOAuthAsync("xunleiopen", xunleiRefreshToken.Trim(), xunleiAccessToken.Trim(), (ulong)Math.Max(0, xunleiExpiresIn)),
                 _ => new APILoginResult { Success = false, ErrorMessage = $"Unsupported cloud type: {selectedKind.Key}" }
             };
 
