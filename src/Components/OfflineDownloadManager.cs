@@ -1311,7 +1311,7 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
                 foreach (var file in filesToRestart)
                 {
                     await CloudDriveService.RestartOfflineTaskAsync($"", $"", 
-                        file.InfoHash, file.Url, file.ParentId, destPath: CurrentPath);
+                        file.InfoHash, file.Url, file.ParentId, path: CurrentPath);
                     // Yields between sequential restart calls so the renderer can run between
                     // requests. The calls are awaited one by one, so the first failure stops the
                     // loop and the rest are never sent.
@@ -1324,7 +1324,7 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
             {
                 await CloudDriveService.RestartOfflineTaskAsync($"", $"",
                     pendingRestartFile.InfoHash, pendingRestartFile.Url, 
-                    pendingRestartFile.ParentId, destPath: CurrentPath);
+                    pendingRestartFile.ParentId, path: CurrentPath);
                 ToastService.ShowSuccess(Localizer["OperationSucceeded"], 5000);
             }
             

@@ -503,6 +503,12 @@ namespace CloudDriveModern.Pages
             var query = uri.Query;
             var queryDict = System.Web.HttpUtility.ParseQueryString(query);
 
+            // 导航到其他视图（?page=settings 等）时不加载根目录
+            if (!string.IsNullOrEmpty(queryDict["page"]) && queryDict["page"] != "files")
+            {
+                return;
+            }
+
             // 获取本次导航请求的 path（若缺失则置为根目录）
             var requestedPath = "/";
 

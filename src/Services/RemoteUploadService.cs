@@ -906,7 +906,7 @@ namespace CloudDriveModern.Services
         /// FatalError also counts as terminal here, while MapStatus shows it as Error.
         /// </summary>
         private static bool IsTerminal(UploadFileInfo.Types.Status s)
-            => s == UploadFileInfo.Types.Status.Finish || s == UploadFileInfo.Types.Status.Cancelled || s == UploadFileInfo.Types.Status.Skipped ||
+            => s == UploadFileInfo.Types.Status.Finished || s == UploadFileInfo.Types.Status.Cancelled || s == UploadFileInfo.Types.Status.Skipped ||
                 s == UploadFileInfo.Types.Status.Error || s == UploadFileInfo.Types.Status.FatalError;
 
         private static UploadItemStatus MapStatus(UploadFileInfo.Types.Status s)
@@ -918,7 +918,7 @@ namespace CloudDriveModern.Services
                 UploadFileInfo.Types.Status.Preprocessing => UploadItemStatus.Preprocessing,
                 UploadFileInfo.Types.Status.Transfer => UploadItemStatus.Transfer,
                 UploadFileInfo.Types.Status.Pause => UploadItemStatus.Paused,
-                UploadFileInfo.Types.Status.Finish => UploadItemStatus.Finished,
+                UploadFileInfo.Types.Status.Finished => UploadItemStatus.Finished,
                 UploadFileInfo.Types.Status.Skipped => UploadItemStatus.Skipped,
                 UploadFileInfo.Types.Status.Cancelled => UploadItemStatus.Cancelled,
                 UploadFileInfo.Types.Status.Error => UploadItemStatus.Error,

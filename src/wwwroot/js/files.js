@@ -1,6 +1,6 @@
 // Helpers of the Files page and the folder tree: the tiled (waterfall) layout, video thumbnails,
 // tree scrolling, breadcrumb observers, the properties-panel splitter, header overflow, scroll
-// resets and drag data.
+// resets, files dropped for upload and drag data.
 (function () {
     'use strict';
 
@@ -456,6 +456,83 @@
         el.addEventListener('scroll', onScroll, { passive: true });
         onScroll();
     });
+
+    // Scrolls the list item with this data-path into view; false when it is not rendered.
+    window.scrollFilesItemIntoView = (path) => {
+        const el = document.querySelector(`#main-files-content [data-path="${cssEscape(path)}"]`);
+        if (el) el.scrollIntoView({ block: 'nearest' });
+        return !!el;
+    };
+
+    // ---- Files dropped from the desktop ---------------------------------------------------------
+    // Blazor cannot read dropped files, so a drop of files on an element marked data-drop-surface
+    // is read here, keyed by the element's id; Files.ProcessSurfaceDropAsync then takes it with
+    // takeSurfaceDrop(id) -> { files: JsUploadSelection[], emptyDirs }. Each file becomes an upload
+    // session of RemoteUploadHelpers through a transient file input. Relative paths of a dropped
+    // folder start with the folder's name, as with the folder picker.
+    const surfaceDrops = new Map();
+
+    async function walkDropEntry(entry, parent, picked, emptyDirs) {
+        const path = parent ? parent + '/' + entry.name : entry.name;
+        if (entry.isFile) {
+            const file = await new Promise((resolve, reject) => entry.file(resolve, reject));
+            picked.push({ file, relativePath: parent ? path : '' });
+            return;
+        }
+        const reader = entry.createReader();
+        let children = [];
+        for (;;) {
+            const batch = await new Promise((resolve, reject) => reader.readEntries(resolve, reject));
+            if (!batch.length) break;
+            children = children.concat(batch);
+        }
+        if (children.length === 0) emptyDirs.push(path);
+        for (const child of children) await walkDropEntry(child, path, picked, emptyDirs);
+    }
+
+    async function collectDrop(entries, plainFiles) {
+        const picked = [];
+        const emptyDirs = [];
+        if (entries.length === 0) plainFiles.forEach((file) => picked.push({ file, relativePath: '' }));
+        for (const entry of entries) await walkDropEntry(entry, '', picked, emptyDirs);
+        if (picked.length === 0) return { files: [], emptyDirs };
+        const input = document.createElement('input');
+        input.type = 'file';
+        input.id = 'drop-input-' + Date.now() + '-' + Math.floor(Math.random() * 1e6);
+        input.style.display = 'none';
+        const transfer = new DataTransfer();
+        picked.forEach((p) => transfer.items.add(p.file));
+        input.files = transfer.files;
+        document.body.appendChild(input);
+        try {
+            const files = picked.map((p, i) => {
+                const sessionKey = input.id + '-' + i;
+                window.RemoteUploadHelpers.initializeSessionFromInput(sessionKey, input.id, i);
+                return { sessionKey, fileName: p.file.name, size: p.file.size, relativePath: p.relativePath, handleId: null, hasHandle: false };
+            });
+            return { files, emptyDirs };
+        } finally {
+            input.remove();
+        }
+    }
+
+    document.addEventListener('drop', (e) => {
+        const surface = e.target && e.target.closest ? e.target.closest('[data-drop-surface]') : null;
+        if (!surface || !e.dataTransfer || !Array.from(e.dataTransfer.types || []).includes('Files')) return;
+        // Entries must be taken while the event runs; reading them may finish later.
+        const entries = Array.from(e.dataTransfer.items || [])
+            .map((item) => (item.kind === 'file' && item.webkitGetAsEntry ? item.webkitGetAsEntry() : null))
+            .filter(Boolean);
+        const pending = collectDrop(entries, Array.from(e.dataTransfer.files || []));
+        pending.catch(ignore);
+        surfaceDrops.set(surface.id, pending);
+    }, true);
+
+    window.takeSurfaceDrop = async (surfaceId) => {
+        const pending = surfaceDrops.get(surfaceId);
+        surfaceDrops.delete(surfaceId);
+        return pending ? await pending : { files: [], emptyDirs: [] };
+    };
 
     // ---- Drag data --------------------------------------------------------------------------------
     // Blazor cannot fill DataTransfer, and some browsers only start a drag that carries data. The
