@@ -9,6 +9,8 @@ builder.Services.AddGrpc();
 builder.Services.AddSingleton<Sessions>();
 builder.Services.AddSingleton<PushHub>();
 builder.Services.AddSingleton<Store>();
+builder.Services.AddSingleton<ServerConfig>();
+builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));

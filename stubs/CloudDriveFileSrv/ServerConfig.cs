@@ -1,0 +1,89 @@
+using CloudDriveSrv.Protos;
+using LogLevel = CloudDriveSrv.Protos.LogLevel;
+
+namespace CloudDriveFileSrv;
+
+/// <summary>
+/// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache and
+/// dir-cache settings. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
+/// next to DataRoot (setting `StateDir`, default `&lt;DataRoot&gt;.state`).
+/// </summary>
+public sealed class ServerConfig
+{
+    public object Lock { get; } = new();
+    public string StateDir { get; }
+    public SystemSettings Settings { get; }
+    public WebServerConfig WebServer { get; set; }
+    public EvictionStrategy EvictionStrategy { get; set; } = EvictionStrategy.Lru;
+    /// <summary>Dir-cache times set for single folders (app path → seconds).</summary>
+    public Dictionary<string, ulong> DirCacheTimes { get; } = new();
+
+    public ServerConfig(IConfiguration config)
+    {
+        StateDir = StateDirOf(config);
+        Settings = new SystemSettings
+        {
+            DirCacheTimeToLiveSecs = 60, MaxPreProcessTasks = 4, MaxProcessTasks = 4,
+            TempFileLocation = Path.Combine(StateDir, "temp"),
+            FileBufferDiskCacheLocation = Path.Combine(StateDir, "cache"),
+            FileBufferDiskCacheMaxBytes = 1UL << 30, UploadDelaySecs = 5, StartDelaySecs = 0,
+            UpdateChannel = UpdateChannel.Release,
+            MaxDownloadSpeedKBytesPerSecond = 0, MaxUploadSpeedKBytesPerSecond = 0,
+            DeviceName = Environment.MachineName, DirCachePersistence = true,
+            FileLogLevel = LogLevel.Info, TerminalLogLevel = LogLevel.Info,
+            BackupLogLevel = LogLevel.Info, RealtimeLogLevel = LogLevel.Info,
+            UploadIgnoredExtensions = new StringList(), ProcessBlackList = new StringList(),
+            OperatorPriorityOrder = new StringList { Values = { "Natural" } },
+            UpdateProxy = new ProxyInfo { ProxyType = ProxyType.System },
+        };
+        var url = (config["urls"] ?? "").Split(';').FirstOrDefault() ?? "";
+        WebServer = new WebServerConfig
+        {
+            HttpPort = Uri.TryCreate(url.Replace("*", "localhost").Replace("+", "localhost"), UriKind.Absolute, out var uri) ? (uint)uri.Port : 5000,
+            HttpsPort = 443,
+        };
+    }
+
+    public static string StateDirOf(IConfiguration config) =>
+        Path.GetFullPath(config["StateDir"] ?? Store.DataRootOf(config) + ".state");
+
+    public string LogDir => Path.Combine(StateDir, "logs");
+    public string WebhookDir => Path.Combine(StateDir, "webhooks");
+
+    /// <summary>The disk-cache folder: the system setting, or the default under StateDir when it is blank.</summary>
+    public string DiskCacheDir
+    {
+        get
+        {
+            var location = Settings.FileBufferDiskCacheLocation;
+            return string.IsNullOrWhiteSpace(location) ? Path.Combine(StateDir, "cache") : InState(location);
+        }
+    }
+
+    /// <summary>A path as the settings give it: absolute, or relative to StateDir.</summary>
+    public string InState(string path) => Path.GetFullPath(Path.Combine(StateDir, path));
+
+    /// <summary>Applies the fields that are set; lists, the proxy and the text fields are replaced as a whole.</summary>
+    public void Apply(SystemSettings request)
+    {
+        var rest = request.Clone();
+        lock (Lock)
+        {
+            if (rest.UploadIgnoredExtensions != null) Settings.UploadIgnoredExtensions = rest.UploadIgnoredExtensions;
+            if (rest.ProcessBlackList != null) Settings.ProcessBlackList = rest.ProcessBlackList;
+            if (rest.OperatorPriorityOrder != null) Settings.OperatorPriorityOrder = rest.OperatorPriorityOrder;
+            if (rest.UpdateProxy != null) Settings.UpdateProxy = rest.UpdateProxy;
+            if (rest.TempFileLocation != null) Settings.TempFileLocation = rest.TempFileLocation;
+            if (rest.FileBufferDiskCacheLocation != null) Settings.FileBufferDiskCacheLocation = rest.FileBufferDiskCacheLocation;
+            if (rest.DeviceName != null) Settings.DeviceName = rest.DeviceName;
+            rest.UploadIgnoredExtensions = null;
+            rest.ProcessBlackList = null;
+            rest.OperatorPriorityOrder = null;
+            rest.UpdateProxy = null;
+            rest.TempFileLocation = null;
+            rest.FileBufferDiskCacheLocation = null;
+            rest.DeviceName = null;
+            Settings.MergeFrom(rest);
+        }
+    }
+}
