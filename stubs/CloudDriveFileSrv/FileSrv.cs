@@ -124,9 +124,6 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
     public override Task<GetMountPointsResult> GetMountPoints(Empty request, ServerCallContext context) =>
         Signed(context, new GetMountPointsResult());
 
-    public override Task<CloudAPIList> GetAllCloudApis(Empty request, ServerCallContext context) =>
-        Signed(context, new CloudAPIList());
-
     public override Task<BackupList> BackupGetAll(Empty request, ServerCallContext context) =>
         Signed(context, new BackupList());
 

@@ -11,6 +11,7 @@ builder.Services.AddSingleton<PushHub>();
 builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<ServerConfig>();
 builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
+builder.Services.AddSingleton<CloudApis>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
