@@ -12,6 +12,7 @@ builder.Services.AddSingleton<Store>();
 builder.Services.AddSingleton<ServerConfig>();
 builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
 builder.Services.AddSingleton<CloudApis>();
+builder.Services.AddSingleton<MountPoints>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
