@@ -121,9 +121,6 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(result);
     }
 
-    public override Task<BackupList> BackupGetAll(Empty request, ServerCallContext context) =>
-        Signed(context, new BackupList());
-
     public override Task<DavServerConfig> GetDavServerConfig(Empty request, ServerCallContext context) =>
         Signed(context, new DavServerConfig());
 

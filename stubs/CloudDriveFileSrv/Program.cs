@@ -13,6 +13,7 @@ builder.Services.AddSingleton<ServerConfig>();
 builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
 builder.Services.AddSingleton<CloudApis>();
 builder.Services.AddSingleton<MountPoints>();
+builder.Services.AddSingleton<BackupTasks>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
