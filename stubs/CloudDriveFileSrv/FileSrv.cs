@@ -121,12 +121,6 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(result);
     }
 
-    public override Task<DavServerConfig> GetDavServerConfig(Empty request, ServerCallContext context) =>
-        Signed(context, new DavServerConfig());
-
-    public override Task<ListTokensResult> ListTokens(Empty request, ServerCallContext context) =>
-        Signed(context, new ListTokensResult());
-
     private Task<T> Signed<T>(ServerCallContext context, T result)
     {
         sessions.Require(context);

@@ -5,7 +5,7 @@ namespace CloudDriveFileSrv;
 
 /// <summary>
 /// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache and
-/// dir-cache settings. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
+/// dir-cache settings, the WebDAV server config and users, the API tokens. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
 /// next to DataRoot (setting `StateDir`, default `&lt;DataRoot&gt;.state`).
 /// </summary>
 public sealed class ServerConfig
@@ -17,6 +17,13 @@ public sealed class ServerConfig
     public EvictionStrategy EvictionStrategy { get; set; } = EvictionStrategy.Lru;
     /// <summary>Dir-cache times set for single folders (app path → seconds).</summary>
     public Dictionary<string, ulong> DirCacheTimes { get; } = new();
+    /// <summary>The WebDAV server config; its user list is the stored WebDAV users.</summary>
+    public DavServerConfig Dav { get; } = new()
+    {
+        DavServerPath = "/dav", EnableClouddriveAccount = true, ClouddriveAccountRootPath = "/",
+        AnonymousRootPath = "/", AnonymousReadOnly = true,
+    };
+    public List<TokenInfo> Tokens { get; } = new();
 
     public ServerConfig(IConfiguration config)
     {
