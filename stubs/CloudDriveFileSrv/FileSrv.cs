@@ -22,15 +22,21 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return new JWTToken { Success = true, Token = token, Expiration = Timestamp.FromDateTime(expires) };
     }
 
-    public override Task<JWTToken> GetToken(GetTokenRequest request, ServerCallContext context) =>
-        Task.FromResult(store.Check(request.UserName, request.Password) is { } account
+    public override Task<JWTToken> GetToken(GetTokenRequest request, ServerCallContext context)
+    {
+        var (account, error) = SignIn(request.UserName, request.Password, request.TotpCode);
+        return Task.FromResult(account != null
             ? Token(account.UserName, context)
-            : new JWTToken { Success = false, ErrorMessage = "Invalid username or password" });
+            : new JWTToken { Success = false, ErrorMessage = error });
+    }
 
-    public override Task<FileOperationResult> Login(UserLoginRequest request, ServerCallContext context) =>
-        Task.FromResult(store.Check(request.UserName, request.Password) != null
+    public override Task<FileOperationResult> Login(UserLoginRequest request, ServerCallContext context)
+    {
+        var (account, error) = SignIn(request.UserName, request.Password, null);
+        return Task.FromResult(account != null
             ? new FileOperationResult { Success = true }
-            : new FileOperationResult { Success = false, ErrorMessage = "Invalid username or password" });
+            : new FileOperationResult { Success = false, ErrorMessage = error });
+    }
 
     public override Task<JWTToken> LoginWith2FA(LoginWith2FARequest request, ServerCallContext context) =>
         GetToken(new GetTokenRequest { UserName = request.UserName, Password = request.Password, TotpCode = request.TotpCode }, context);

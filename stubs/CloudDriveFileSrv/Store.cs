@@ -10,6 +10,17 @@ public sealed class Store
         public string UserName { get; set; } = "";
         public string Password { get; set; } = "";
         public string? ResetCode { get; set; }
+        /// <summary>Blank: the user name is the e-mail.</summary>
+        public string Email { get; set; } = "";
+        public bool EmailConfirmed { get; set; }
+        public string? PendingEmail { get; set; }
+        public string? EmailCode { get; set; }
+        public string? ConfirmCode { get; set; }
+        /// <summary>The TOTP secret while 2FA is on; the pending one between Setup2FA and Enable2FA.</summary>
+        public string? TotpSecret { get; set; }
+        public string? PendingTotpSecret { get; set; }
+        /// <summary>Unused recovery codes; each works once.</summary>
+        public List<string> RecoveryCodes { get; set; } = new();
     }
 
     public string DataRoot { get; }
