@@ -22,4 +22,10 @@ public sealed class PushHub
     {
         foreach (var channel in _streams.Keys) channel.Writer.TryWrite(message);
     }
+
+    /// <summary>Ends every open stream (a service restart); the clients open new ones.</summary>
+    public void CompleteAll()
+    {
+        foreach (var channel in _streams.Keys) channel.Writer.TryComplete();
+    }
 }

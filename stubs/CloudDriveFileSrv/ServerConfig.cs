@@ -24,6 +24,9 @@ public sealed class ServerConfig
         AnonymousRootPath = "/", AnonymousReadOnly = true,
     };
     public List<TokenInfo> Tokens { get; } = new();
+    /// <summary>The version an UpdateSystem installed (the stand-in's own one until then), and whether one runs.</summary>
+    public string? InstalledVersion { get; set; }
+    public bool Updating { get; set; }
 
     public ServerConfig(IConfiguration config)
     {
