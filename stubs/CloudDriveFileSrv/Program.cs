@@ -9,6 +9,11 @@ builder.Services.AddGrpc();
 builder.Services.AddSingleton<Sessions>();
 builder.Services.AddSingleton<PushHub>();
 builder.Services.AddSingleton<Store>();
+builder.Services.AddSingleton<ServerConfig>();
+builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
+builder.Services.AddSingleton<CloudApis>();
+builder.Services.AddSingleton<MountPoints>();
+builder.Services.AddSingleton<BackupTasks>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
