@@ -18,7 +18,8 @@ public sealed class AppFixture : IAsyncLifetime
     private IPlaywright? _playwright;
     public IBrowser Browser { get; private set; } = null!;
     public string BaseUrl { get; private set; } = "";
-    public string DataRoot { get; } = Directory.CreateTempSubdirectory("clouddrive-data-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("clouddrive-test-").FullName;
+    public string DataRoot => Path.Combine(_root, "data");
 
     public async Task InitializeAsync()
     {
@@ -32,7 +33,7 @@ public sealed class AppFixture : IAsyncLifetime
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var arg in new[] { serverDll, "--urls", BaseUrl, "--DataRoot", DataRoot })
+        foreach (var arg in new[] { serverDll, "--urls", BaseUrl, "--DataRoot", DataRoot, "--StateDir", Path.Combine(_root, "state") })
             start.ArgumentList.Add(arg);
         _server = Process.Start(start)!;
         _server.OutputDataReceived += (_, e) => ServerLog.Add(e.Data ?? "");
@@ -92,7 +93,7 @@ public sealed class AppFixture : IAsyncLifetime
             _server.Kill(true);
             await _server.WaitForExitAsync();
         }
-        try { Directory.Delete(DataRoot, true); } catch (IOException) { }
+        try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
     private static int FreePort()

@@ -48,7 +48,7 @@ public class ShellTests(AppFixture app)
         await page.FillAsync("#registerPassword", "first-pass1");
         await page.FillAsync("#confirmPassword", "first-pass1");
         await page.ClickAsync("form button[type=submit]");
-        await Expect(page.Locator(".alert-success")).ToBeVisibleAsync();
+        await Expect(page.Locator("#username")).ToHaveValueAsync(user);
         await (await app.SignInAsync(user, "first-pass1")).Context.CloseAsync();
 
         await page.ReloadAsync();
@@ -61,7 +61,7 @@ public class ShellTests(AppFixture app)
         await page.FillAsync("#newPassword", "second-pass2");
         await page.FillAsync("#confirmNewPassword", "second-pass2");
         await page.ClickAsync("form button[type=submit]");
-        await Expect(page.Locator(".alert-success")).ToBeVisibleAsync();
+        await Expect(page.Locator("#username")).ToHaveValueAsync(user);
         await app.SignInAsync(user, "second-pass2");
     }
 
