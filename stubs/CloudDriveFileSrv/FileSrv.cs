@@ -95,6 +95,9 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
             MemUsageKB = (ulong)process.WorkingSet64 / 1024,
             TotalMemoryKB = (ulong)GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024,
             Uptime = (ulong)uptime.TotalSeconds,
+            DownloadBytesPerSecond = SpeedMeter.Download.BytesPerSecond,
+            UploadBytesPerSecond = SpeedMeter.Upload.BytesPerSecond,
+            FhTableCount = (ulong)OpenFiles.Count,
         });
     }
 
@@ -104,7 +107,7 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(TasksCount());
     }
 
-    private GetAllTasksCountResult TasksCount() => new();
+    private GetAllTasksCountResult TasksCount() => TaskCounts.Current;
 
     public override Task<AccountStatusResult> GetAccountStatus(Empty request, ServerCallContext context) =>
         Task.FromResult(new AccountStatusResult { UserName = sessions.Require(context).User });

@@ -9,6 +9,11 @@ builder.Services.AddGrpc();
 builder.Services.AddSingleton<Sessions>();
 builder.Services.AddSingleton<PushHub>();
 builder.Services.AddSingleton<Store>();
+builder.Services.AddSingleton<Drive>();
+builder.Services.AddSingleton<TaskCounts>();
+builder.Services.AddSingleton<CopyTasks>();
+builder.Services.AddSingleton<Uploads>();
+builder.Services.AddSingleton<Downloads>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
@@ -18,6 +23,7 @@ app.UseStaticFiles();
 app.UseRouting();
 app.UseGrpcWeb(new GrpcWebOptions { DefaultEnabled = true });
 app.MapGrpcService<FileSrv>().EnableGrpcWeb();
+app.MapGet("/static/{scheme}/{host}/{preview}/{*path}", Downloads.Serve);
 app.MapFallbackToFile("index.html");
 
 app.Run();

@@ -42,7 +42,13 @@ public sealed class Sessions(IConfiguration config)
     {
         var auth = context.RequestHeaders.GetValue("authorization");
         if (auth == null || !auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)) return null;
-        var parts = auth[7..].Trim().Split('.');
+        return FindToken(auth[7..]);
+    }
+
+    /// <summary>The session of a raw token (e.g. the `token` query of a download URL), or null.</summary>
+    public Session? FindToken(string? token)
+    {
+        var parts = (token ?? "").Trim().Split('.');
         if (parts.Length != 3 || !CryptographicOperations.FixedTimeEquals(
                 Encoding.ASCII.GetBytes(Sign(parts[0] + "." + parts[1])), Encoding.ASCII.GetBytes(parts[2])))
             return null;

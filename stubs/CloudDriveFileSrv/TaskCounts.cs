@@ -1,0 +1,36 @@
+using CloudDriveSrv.Protos;
+
+namespace CloudDriveFileSrv;
+
+/// <summary>
+/// The counts of running downloads, uploads and copy tasks; each change is pushed to the app with
+/// the message type of the count that changed.
+/// </summary>
+public sealed class TaskCounts(PushHub push)
+{
+    private static readonly object Lock = new();
+    private static GetAllTasksCountResult _current = new();
+
+    /// <summary>The counts as they are now (GetAllTasksCount, the first message of a push stream).</summary>
+    public static GetAllTasksCountResult Current
+    {
+        get { lock (Lock) return _current.Clone(); }
+    }
+
+    public void SetDownloads(int count) => Set(CloudDrivePushMessage.Types.MessageType.DownloaderCount, r => r.DownloadCount, (r, v) => r.DownloadCount = v, count);
+    public void SetUploads(int count) => Set(CloudDrivePushMessage.Types.MessageType.UploaderCount, r => r.UploadCount, (r, v) => r.UploadCount = v, count);
+    public void SetCopyTasks(int count) => Set(CloudDrivePushMessage.Types.MessageType.CopyTaskCount, r => r.CopyTaskCount, (r, v) => r.CopyTaskCount = v, count);
+
+    private void Set(CloudDrivePushMessage.Types.MessageType type, Func<GetAllTasksCountResult, uint> get,
+        Action<GetAllTasksCountResult, uint> set, int count)
+    {
+        GetAllTasksCountResult snapshot;
+        lock (Lock)
+        {
+            if (get(_current) == (uint)count) return;
+            set(_current, (uint)count);
+            snapshot = _current.Clone();
+        }
+        push.Send(new CloudDrivePushMessage { MessageType = type, TransferTaskStatus = snapshot });
+    }
+}
