@@ -14,6 +14,7 @@ builder.Services.AddSingleton<TaskCounts>();
 builder.Services.AddSingleton<CopyTasks>();
 builder.Services.AddSingleton<Uploads>();
 builder.Services.AddSingleton<Downloads>();
+builder.Services.AddSingleton<OfflineDownloads>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));

@@ -210,6 +210,7 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ILogger<Uploads> log
         var temp = TempOf(upload);
         try
         {
+            Directory.CreateDirectory(TempDir);
             if (upload.ClientHashes && upload.Md5 == null)
             {
                 upload.Phase = UploadFileInfo.Types.Status.Preprocessing;
@@ -223,7 +224,6 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ILogger<Uploads> log
             upload.Phase = UploadFileInfo.Types.Status.Transfer;
             SetStatus(upload, upload.Phase);
 
-            Directory.CreateDirectory(TempDir);
             using (OpenFiles.Open(upload.Path, "upload"))
             await using (var file = new FileStream(temp, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
             {
