@@ -82,7 +82,9 @@ public sealed class Drive(Store store, PushHub push)
     public IEnumerable<(string Path, FileSystemInfo Info)> Children(string folder)
     {
         var dir = new DirectoryInfo(Disk(folder));
-        IEnumerable<FileSystemInfo> entries = folder == "/" ? dir.EnumerateDirectories() : dir.EnumerateFileSystemInfos();
+        IEnumerable<FileSystemInfo> entries = folder == "/"
+            ? dir.EnumerateDirectories().Where(d => !d.Name.StartsWith('.'))
+            : dir.EnumerateFileSystemInfos();
         return entries.Where(e => e.Name != EncryptedMarker)
             .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
             .Select(e => (Combine(folder, e.Name), e));
@@ -119,8 +121,9 @@ public sealed class Drive(Store store, PushHub push)
 
     public CloudDriveFile ToFile(string path) => ToFile(path, Require(path));
 
-    /// <summary>The cloud storage that a top-level folder stands for.</summary>
-    public static CloudAPI CloudOf(string cloud) => new() { Name = cloud, Path = "/" + cloud };
+    /// <summary>The cloud storage that a top-level folder stands for: a plain local cloud named after the folder.</summary>
+    public static CloudAPI CloudOf(string cloud) =>
+        new() { Name = "LocalFsAPI", UserName = cloud, Path = "/" + cloud, SupportHttpDownload = true };
 
     /// <summary>A name that is free in <paramref name="folder"/>: "a.txt", "a (1).txt", "a (2).txt"…</summary>
     public string FreeName(string folder, string name)
