@@ -7,9 +7,9 @@ namespace CloudDriveFileSrv;
 /// <summary>
 /// The copy tasks (one per copied item, run one at a time in the background with progress, pause,
 /// cancel and restart) and the merge tasks (a moved folder merged into a folder of the same name).
-/// Setting `CopyBytesPerSecond` (0: no limit) slows copies down to that speed.
+/// Copies keep to the upload speed limit of the system settings.
 /// </summary>
-public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, IConfiguration config, ILogger<CopyTasks> log)
+public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, ServerConfig config, ILogger<CopyTasks> log)
 {
     private sealed class Job(CopyTask task, MoveFileRequest.Types.ConflictPolicy policy)
     {
@@ -26,7 +26,6 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, ICon
     private readonly List<Job> _jobs = [];
     private readonly List<MergeRun> _merges = [];
     private readonly SemaphoreSlim _oneAtATime = new(1, 1);
-    private readonly long _bytesPerSecond = config.GetValue<long>("CopyBytesPerSecond");
 
     // ---- copy tasks ----
 
@@ -246,21 +245,20 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, ICon
             await using (var from = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, true))
             await using (var to = new FileStream(disk, FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16, true))
             {
-                var buffer = new byte[_bytesPerSecond > 0 ? Math.Clamp(_bytesPerSecond / 4, 4096, 1 << 20) : 1 << 20];
+                var buffer = new byte[1 << 20];
                 int read;
-                while ((read = await from.ReadAsync(buffer, ct)) > 0)
+                while (true)
                 {
+                    var limit = SpeedMeter.UploadLimit(config);
+                    var chunk = limit > 0 ? (int)Math.Clamp(limit / 4, 4096, buffer.Length) : buffer.Length;
+                    if ((read = await from.ReadAsync(buffer.AsMemory(0, chunk), ct)) == 0) break;
                     await job.Gate.WaitAsync(ct);
                     var started = Stopwatch.GetTimestamp();
                     await to.WriteAsync(buffer.AsMemory(0, read), ct);
                     copied += (ulong)read;
                     Update(job, t => t.UploadedBytes += (ulong)read);
                     SpeedMeter.Upload.Add(read);
-                    if (_bytesPerSecond > 0)
-                    {
-                        var wait = TimeSpan.FromSeconds((double)read / _bytesPerSecond) - Stopwatch.GetElapsedTime(started);
-                        if (wait > TimeSpan.Zero) await Task.Delay(wait, ct);
-                    }
+                    await SpeedMeter.Throttle(read, limit, started, ct);
                 }
             }
             File.SetLastWriteTimeUtc(disk, file.LastWriteTimeUtc);

@@ -13,7 +13,7 @@ namespace CloudDriveFileSrv;
 /// An encrypted folder holds a marker file with its password hash; it stays locked (not listed)
 /// until unlocked with the password.
 /// </summary>
-public sealed class Drive(Store store, PushHub push)
+public sealed class Drive(Store store, PushHub push, CloudApis clouds)
 {
     public const string EncryptedMarker = ".clouddrive-encrypted";
 
@@ -121,9 +121,16 @@ public sealed class Drive(Store store, PushHub push)
 
     public CloudDriveFile ToFile(string path) => ToFile(path, Require(path));
 
-    /// <summary>The cloud storage that a top-level folder stands for: a plain local cloud named after the folder.</summary>
-    public static CloudAPI CloudOf(string cloud) =>
-        new() { Name = "LocalFsAPI", UserName = cloud, Path = "/" + cloud, SupportHttpDownload = true };
+    /// <summary>The cloud storage that a top-level folder stands for: its recorded login, else a plain local cloud.</summary>
+    public CloudAPI CloudOf(string cloud)
+    {
+        CloudApis.Entry? entry;
+        lock (clouds.Lock) clouds.Entries.TryGetValue(cloud, out entry);
+        return new CloudAPI
+        {
+            Name = entry?.Name ?? CloudApis.LocalName, UserName = entry?.UserName ?? cloud, Path = "/" + cloud, SupportHttpDownload = true,
+        };
+    }
 
     /// <summary>A name that is free in <paramref name="folder"/>: "a.txt", "a (1).txt", "a (2).txt"…</summary>
     public string FreeName(string folder, string name)

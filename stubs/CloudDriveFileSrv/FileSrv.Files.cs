@@ -395,13 +395,6 @@ public partial class FileSrv
         return Task.FromResult(new FileDetailProperties());
     }
 
-    public override Task<CloudMemberships> GetCloudMemberships(FileRequest request, ServerCallContext context)
-    {
-        sessions.Require(context);
-        DriveOf(context).Require(Drive.Normalize(request.Path));
-        return Task.FromResult(new CloudMemberships());
-    }
-
     /// <summary>The real numbers of the disk that holds DataRoot.</summary>
     public override Task<SpaceInfo> GetSpaceInfo(FileRequest request, ServerCallContext context)
     {

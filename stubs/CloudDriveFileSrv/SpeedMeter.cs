@@ -14,6 +14,23 @@ public sealed class SpeedMeter
 
     private static long Now => Stopwatch.GetTimestamp() / Stopwatch.Frequency;
 
+    /// <summary>
+    /// The upload speed limit of the system settings in bytes per second (0: none); copies and
+    /// uploads write into a cloud, so both keep to it.
+    /// </summary>
+    public static long UploadLimit(ServerConfig config)
+    {
+        lock (config.Lock) return (long)(config.Settings.MaxUploadSpeedKBytesPerSecond * 1024);
+    }
+
+    /// <summary>Waits as long as <paramref name="bytes"/> take at <paramref name="limit"/> bytes per second, less the time already spent.</summary>
+    public static Task Throttle(long bytes, long limit, long startedTimestamp, CancellationToken ct)
+    {
+        if (limit <= 0) return Task.CompletedTask;
+        var wait = TimeSpan.FromSeconds((double)bytes / limit) - Stopwatch.GetElapsedTime(startedTimestamp);
+        return wait > TimeSpan.Zero ? Task.Delay(wait, ct) : Task.CompletedTask;
+    }
+
     public void Add(long bytes)
     {
         lock (_buckets)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Threading.Channels;
 using CloudDriveSrv.Protos;
@@ -11,9 +12,10 @@ namespace CloudDriveFileSrv;
 /// it, the server asks the browser over the user's RemoteUploadChannel for the file's MD5 and then for
 /// its bytes range by range (RemoteHashProgress and RemoteReadData answer), writes them to a temporary
 /// file next to DataRoot, checks the MD5 and moves the file into place. A request that is still
-/// unanswered is asked again when the user's channel reopens or the upload is resumed.
+/// unanswered is asked again when the user's channel reopens or the upload is resumed. Uploads keep
+/// to the upload speed limit of the system settings.
 /// </summary>
-public sealed class Uploads(Drive drive, TaskCounts counts, ILogger<Uploads> log)
+public sealed class Uploads(Drive drive, TaskCounts counts, ServerConfig config, ILogger<Uploads> log)
 {
     private const ulong ChunkSize = 1 << 20;
     private const uint Md5 = (uint)CloudDriveFile.Types.HashType.Md5;
@@ -231,6 +233,7 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ILogger<Uploads> log
                 while (upload.Transferred < upload.Size)
                 {
                     await upload.Gate.WaitAsync(ct);
+                    var started = Stopwatch.GetTimestamp();
                     var offset = upload.Transferred;
                     upload.Data = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
                     Ask(upload, new RemoteUploadChannelReply
@@ -246,6 +249,7 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ILogger<Uploads> log
                     await file.WriteAsync(data.AsMemory(0, length), ct);
                     SpeedMeter.Upload.Add(length);
                     lock (upload) upload.Transferred = offset + (ulong)length;
+                    await SpeedMeter.Throttle(length, SpeedMeter.UploadLimit(config), started, ct);
                 }
             }
 
