@@ -14,6 +14,12 @@ builder.Services.AddSingleton<ILoggerProvider, LogFiles>();
 builder.Services.AddSingleton<CloudApis>();
 builder.Services.AddSingleton<MountPoints>();
 builder.Services.AddSingleton<BackupTasks>();
+builder.Services.AddSingleton<Drive>();
+builder.Services.AddSingleton<TaskCounts>();
+builder.Services.AddSingleton<CopyTasks>();
+builder.Services.AddSingleton<Uploads>();
+builder.Services.AddSingleton<Downloads>();
+builder.Services.AddSingleton<OfflineDownloads>();
 
 var app = builder.Build();
 Directory.CreateDirectory(Store.DataRootOf(app.Configuration));
@@ -23,6 +29,7 @@ app.UseStaticFiles();
 app.UseRouting();
 app.UseGrpcWeb(new GrpcWebOptions { DefaultEnabled = true });
 app.MapGrpcService<FileSrv>().EnableGrpcWeb();
+app.MapGet("/static/{scheme}/{host}/{preview}/{*path}", Downloads.Serve);
 app.MapFallbackToFile("index.html");
 
 app.Run();
