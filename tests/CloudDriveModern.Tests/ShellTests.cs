@@ -100,11 +100,11 @@ public class ShellTests(AppFixture app)
     public async Task Language_and_theme_choices_survive_a_reload()
     {
         var page = await app.SignInAsync();
-        await page.ClickAsync(".user-avatar");
-        await page.GetByText("中文").ClickAsync();
+        await page.ClickAsync(".language-btn");
+        await page.ClickAsync(".language-switcher .dropdown-menu >> text=中文");
         await Expect(page.GetByText("欢迎使用 CloudDrive")).ToBeVisibleAsync();
-        await page.ClickAsync(".user-avatar");
-        await page.ClickAsync(".dropdown-menu >> text=深色");
+        await page.ClickAsync(".theme-btn");
+        await page.ClickAsync(".theme-selector .dropdown-menu >> text=深色");
         await Expect(page.Locator("html")).ToHaveAttributeAsync("data-theme", "dark");
 
         await page.ReloadAsync();
