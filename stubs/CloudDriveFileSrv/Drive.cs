@@ -9,18 +9,31 @@ namespace CloudDriveFileSrv;
 
 /// <summary>
 /// The files under DataRoot as the app sees them: app paths are "/" + the path relative to DataRoot,
-/// each top-level folder is one cloud storage. Deleted items go to the trash folder next to DataRoot.
+/// each top-level folder is one cloud storage. Deleted items go to the trash folder under StateDir.
 /// An encrypted folder holds a marker file with its password hash; it stays locked (not listed)
 /// until unlocked with the password.
 /// </summary>
-public sealed class Drive(Store store, PushHub push, CloudApis clouds)
+public sealed class Drive(Store store, PushHub push, CloudApis clouds, ServerConfig config)
 {
     public const string EncryptedMarker = ".clouddrive-encrypted";
 
     private readonly ConcurrentDictionary<string, byte> _unlocked = new();
 
     public string Root => store.DataRoot;
-    public string TrashRoot => store.DataRoot.TrimEnd(Path.DirectorySeparatorChar) + ".trash";
+    public string TrashRoot => config.InState("trash");
+
+    /// <summary>Where transfers keep their partial files: the temp file location of the system settings.</summary>
+    public string TempDir
+    {
+        get
+        {
+            lock (config.Lock)
+            {
+                var location = config.Settings.TempFileLocation;
+                return string.IsNullOrWhiteSpace(location) ? config.InState("temp") : config.InState(location);
+            }
+        }
+    }
 
     public static RpcException NotFound(string path) => new(new Status(StatusCode.NotFound, $"{path} not found"));
     public static RpcException Invalid(string message) => new(new Status(StatusCode.InvalidArgument, message));

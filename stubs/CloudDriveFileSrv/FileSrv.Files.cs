@@ -351,7 +351,7 @@ public partial class FileSrv
     public override Task<FileOperationResult> DeleteFilesPermanently(MultiFileRequest request, ServerCallContext context) =>
         Delete(context, request.Path, true);
 
-    /// <summary>Moves the items to the trash next to DataRoot, or deletes them for good.</summary>
+    /// <summary>Moves the items to the trash, or deletes them for good.</summary>
     private Task<FileOperationResult> Delete(ServerCallContext context, IEnumerable<string> paths, bool permanently)
     {
         sessions.Require(context);

@@ -25,8 +25,6 @@ public sealed class OfflineDownloads(Drive drive, IConfiguration config, ILogger
 
     public int Quota => config.GetValue("OfflineQuota", 100);
 
-    private string TempDir => drive.Root.TrimEnd(Path.DirectorySeparatorChar) + ".offline";
-
     /// <summary>The tasks of the cloud that <paramref name="path"/> lies in.</summary>
     public int CountIn(string path) => _jobs.Values.Count(j => Drive.CloudName(j.File.ParentId) == Drive.CloudName(path));
 
@@ -87,10 +85,10 @@ public sealed class OfflineDownloads(Drive drive, IConfiguration config, ILogger
     {
         string url, folder;
         lock (job) (url, folder, job.File.Status) = (job.File.Url, job.File.ParentId, OfflineFileStatus.OfflineDownloading);
-        var temp = Path.Combine(TempDir, job.File.InfoHash + ".part");
+        var temp = Path.Combine(drive.TempDir, "offline-" + job.File.InfoHash);
         try
         {
-            Directory.CreateDirectory(TempDir);
+            Directory.CreateDirectory(drive.TempDir);
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
                 throw new InvalidOperationException("Only http and https URLs can be downloaded");
             using var response = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);

@@ -11,7 +11,7 @@ namespace CloudDriveFileSrv;
 /// Browser uploads by the pull protocol: StartRemoteUpload registers the file; once the app resumes
 /// it, the server asks the browser over the user's RemoteUploadChannel for the file's MD5 and then for
 /// its bytes range by range (RemoteHashProgress and RemoteReadData answer), writes them to a temporary
-/// file next to DataRoot, checks the MD5 and moves the file into place. A request that is still
+/// file, checks the MD5 and moves the file into place. A request that is still
 /// unanswered is asked again when the user's channel reopens or the upload is resumed. Uploads keep
 /// to the upload speed limit of the system settings.
 /// </summary>
@@ -49,9 +49,7 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ServerConfig config,
     private readonly ConcurrentDictionary<string, Upload> _uploads = new();
     private readonly ConcurrentDictionary<Channel<RemoteUploadChannelReply>, string> _channels = new();
 
-    private string TempDir => drive.Root.TrimEnd(System.IO.Path.DirectorySeparatorChar) + ".uploads";
-
-    private string TempOf(Upload upload) => System.IO.Path.Combine(TempDir, upload.Id + ".part");
+    private string TempOf(Upload upload) => System.IO.Path.Combine(drive.TempDir, "upload-" + upload.Id);
 
     public string Start(string user, StartRemoteUploadRequest request)
     {
@@ -212,7 +210,7 @@ public sealed class Uploads(Drive drive, TaskCounts counts, ServerConfig config,
         var temp = TempOf(upload);
         try
         {
-            Directory.CreateDirectory(TempDir);
+            Directory.CreateDirectory(drive.TempDir);
             if (upload.ClientHashes && upload.Md5 == null)
             {
                 upload.Phase = UploadFileInfo.Types.Status.Preprocessing;
