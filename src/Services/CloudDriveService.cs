@@ -672,7 +672,7 @@ public class CloudDriveService : IDisposable
                 DestPath = destinationPath 
             };
             
-            var result = await _client.MoveFileAsync(request);
+            var result = await _client.MoveFileAsync(request, CreateAuthorizedCallOptions());
             
             return result;
         }
@@ -692,7 +692,7 @@ public class CloudDriveService : IDisposable
                 DestPath = destinationPath 
             };
             
-            var result = await _client.CopyFileAsync(request);
+            var result = await _client.CopyFileAsync(request, CreateAuthorizedCallOptions());
             
             return result;
         }

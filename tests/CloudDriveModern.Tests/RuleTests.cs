@@ -1,5 +1,6 @@
 using CloudDriveModern.Services;
 using Grpc.Core;
+using Microsoft.AspNetCore.Components;
 
 namespace CloudDriveModern.Tests;
 
@@ -41,4 +42,41 @@ public class RuleTests
     [Fact]
     public void Http_request_failures_count_as_connection_errors_whatever_the_message() =>
         Assert.True(Program.IsConnectionError(new HttpRequestException("anything")));
+
+    private sealed class TestNavigation : NavigationManager
+    {
+        public TestNavigation() => Initialize("http://app/", "http://app/");
+        protected override void NavigateToCore(string uri, bool forceLoad) => Uri = ToAbsoluteUri(uri).ToString();
+    }
+
+    [Theory]
+    [InlineData("http://app/?page=Settings", "settings", null)]
+    [InlineData("http://app/?path=%2Fcloud%2Fdocs", "files", "/cloud/docs")]
+    [InlineData("http://app/?page=files", "files", "/")]
+    [InlineData("http://app/mounts", "mounts", null)]
+    [InlineData("http://app/", "dashboard", null)]
+    public async Task The_address_names_the_view(string url, string view, string? filesPath)
+    {
+        var service = new ViewService(new TestNavigation());
+        await service.ParseUrlAndUpdateViewAsync(url);
+        Assert.Equal(view, service.CurrentView);
+        Assert.Equal(filesPath, service.LastFilesPath);
+    }
+
+    [Fact]
+    public async Task Back_returns_through_the_views_and_skips_the_login()
+    {
+        var navigation = new TestNavigation();
+        var service = new ViewService(navigation);
+        await service.InitializeWithStartupPageAsync();
+        service.NavigateToView("mounts");
+        service.NavigateToFiles("/cloud", page: 2);
+        Assert.EndsWith("?page=files&path=%2Fcloud&p=2", navigation.Uri);
+        service.GoBack();
+        Assert.Equal("mounts", service.CurrentView);
+        service.NavigateToLogin();
+        Assert.False(service.CanGoBack);
+        service.NavigateToView("devices");
+        Assert.False(service.CanGoBack);
+    }
 }
