@@ -187,6 +187,8 @@ namespace CloudDriveModern.Pages
                 currentFocusedFile = focusedPath != null ? files.FirstOrDefault(f => f.FullPath == focusedPath) : null;
                 pathNotFound = false;
                 InvalidateAllCaches();
+                // 先重建过滤/排序与统计缓存，页码校正才有正确的总数
+                _ = sortedFiles;
                 EnsureValidCurrentPage();
                 isWaterfallInitialized = false;
 
@@ -449,6 +451,35 @@ namespace CloudDriveModern.Pages
             {
                 Console.WriteLine($"[ERROR] Failed to update grid columns: {ex.Message}");
             }
+        }
+
+        private string ItemStateClass(FileItem file)
+        {
+            var classes = file.Selected ? "selected table-active border-primary" : "";
+            if (ReferenceEquals(file, currentFocusedFile)) classes += " focused";
+            if (ReferenceEquals(file, dragOverFolder)) classes += " drag-target bg-primary-subtle";
+            if (ReferenceEquals(file, dragMoveTarget) && !isDragMoveValid) classes += " drag-invalid";
+            return classes;
+        }
+
+        private static string FileIcon(FileItem file)
+        {
+            if (file.IsDirectory) return "fas fa-folder text-warning";
+            return file.FileType switch
+            {
+                "image" => "fas fa-file-image",
+                "video" => "fas fa-file-video",
+                "audio" => "fas fa-file-audio",
+                "archive" => "fas fa-file-archive",
+                "pdf" => "fas fa-file-pdf",
+                "text" => "fas fa-file-alt",
+                _ => "fas fa-file"
+            };
+        }
+
+        private string SortIndicator(SortBy column)
+        {
+            return sortBy == column ? (sortAscending ? "▲" : "▼") : "";
         }
 
         private string GetCurrentFolderSurfaceVariant()
