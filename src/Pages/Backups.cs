@@ -73,7 +73,7 @@ __builder.AddContent(32, (string)((Microsoft.Extensions.Localization.IStringLoca
             {
                 __builder.OpenElement(33, "button");
                 __builder.AddAttribute(34, "class", "btn btn-outline me-2");
-                __builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleShowAllPanels));
+                __builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleAllBackupStatusPanels));
                 __builder.AddAttribute(36, "title", showAllStatusPanels ? (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["HideAllStatus"] : (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ShowAllStatus"]);
                 __builder.AddAttribute(37, "b-goh01nakzb");
                 __builder.OpenElement(38, "i");
@@ -273,7 +273,7 @@ __builder.AddContent(139, (string)((Microsoft.Extensions.Localization.IStringLoc
                             // For a checkbox, Blazor delivers the change value as a bool, which
                             // the cast relies on. The handler gets the source path as well as the
                             // destination, so the update can be addressed to the owning task.
-                            __builder.AddAttribute(174, "onchange", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, async (e) => await ToggleDestinationStatus(sp, destination, (bool)e.Value)));
+                            __builder.AddAttribute(174, "onchange", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, async (e) => await ToggleDestinationEnabled(sp, destination, (bool)e.Value)));
                             __builder.AddAttribute(175, "class", "destination-checkbox");
                             __builder.AddAttribute(176, "b-goh01nakzb");
                             __builder.CloseElement();
@@ -720,7 +720,6 @@ __builder.AddContent(456, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
-                    __builder.CloseElement();
                     __builder.CloseElement();
                 }
                 __builder.CloseElement();

@@ -5,10 +5,12 @@ using Google.Protobuf.WellKnownTypes;
 namespace CloudDriveFileSrv;
 
 /// <summary>
-/// The backup tasks. A walk copies new or changed files from the local source folder to each enabled
-/// destination (app path "/cloud/x" = DataRoot/cloud/x), applying the task's file rules and its
-/// replace, delete and completion rules. Walks run when a task is added, enabled or rescanned, on its
-/// interval and time schedules while enabled, and after changes the file-system watcher sees.
+/// The backup tasks. A walk copies new or changed files from the source folder to each enabled
+/// destination (both app paths, as the app's cloud folder picker gives them: "/cloud/x" =
+/// DataRoot/cloud/x; a linked local folder is a cloud of its own), applying the task's file rules
+/// and its replace, delete and completion rules. Walks run when a task is added, enabled or
+/// rescanned, on its interval and time schedules while enabled, and after changes the file-system
+/// watcher sees.
 /// </summary>
 public sealed class BackupTasks : IDisposable
 {
@@ -82,7 +84,7 @@ public sealed class BackupTasks : IDisposable
         if (task.Watcher != null) return;
         try
         {
-            var watcher = new FileSystemWatcher(task.Backup.SourcePath) { IncludeSubdirectories = true };
+            var watcher = new FileSystemWatcher(Real(task.Backup.SourcePath) ?? "") { IncludeSubdirectories = true };
             FileSystemEventHandler changed = (_, _) => task.Debounce?.Change(TimeSpan.FromSeconds(2), Timeout.InfiniteTimeSpan);
             watcher.Created += changed;
             watcher.Changed += changed;
@@ -179,7 +181,7 @@ public sealed class BackupTasks : IDisposable
 
     private void RunWalk(Item task, Backup backup)
     {
-        var source = backup.SourcePath;
+        var source = Real(backup.SourcePath) ?? "";
         if (!Directory.Exists(source)) throw new DirectoryNotFoundException("The source folder does not exist: " + source);
         var files = new List<string>();
         Scan(backup, source, "", files);
@@ -267,7 +269,7 @@ public sealed class BackupTasks : IDisposable
             task.Status = failed > 0 ? BackupStatus.Types.Status.Error : BackupStatus.Types.Status.Finished;
             task.StatusMessage = message;
         }
-        _log.LogInformation("Backup of {Source}: {Message}", source, message);
+        _log.LogInformation("Backup of {Source}: {Message}", backup.SourcePath, message);
     }
 
     /// <summary>name.ext → name.yyyyMMddHHmmss.ext, for the replaced or deleted copy kept as history.</summary>

@@ -18,7 +18,7 @@ public partial class FileSrv
         backups.Tasks.TryGetValue(sourcePath ?? "", out var task) ? task
             : throw new RpcException(new Status(StatusCode.NotFound, "No backup of " + sourcePath));
 
-    /// <summary>Checks the destinations: app paths under DataRoot, not inside the source folder.</summary>
+    /// <summary>Checks the destinations: app paths under DataRoot, not inside the source folder (on disk).</summary>
     private static List<BackupDestination> CheckDestinations(BackupTasks backups, string source, IEnumerable<BackupDestination> destinations)
     {
         var result = new List<BackupDestination>();
@@ -39,11 +39,11 @@ public partial class FileSrv
     private static Backup CheckBackup(BackupTasks backups, Backup request)
     {
         if (string.IsNullOrWhiteSpace(request.SourcePath)) throw Invalid("A source folder is required");
-        if (!Path.IsPathFullyQualified(request.SourcePath)) throw Invalid("The source folder must be a full local path");
         var backup = request.Clone();
-        backup.SourcePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(request.SourcePath));
-        if (!Directory.Exists(backup.SourcePath)) throw Invalid("The source folder does not exist");
-        var destinations = CheckDestinations(backups, backup.SourcePath, request.Destinations);
+        backup.SourcePath = AppPath(request.SourcePath);
+        var source = backups.Real(backup.SourcePath);
+        if (source == null || !Directory.Exists(source)) throw Invalid("The source folder does not exist");
+        var destinations = CheckDestinations(backups, source, request.Destinations);
         backup.Destinations.Clear();
         backup.Destinations.AddRange(destinations);
         return backup;
