@@ -128,15 +128,19 @@ public partial class Settings
         "RemoteUpload"
     };
 
+    /// <summary>
+    /// The system settings load last: the page shows its spinner until they end it, so no field
+    /// can be edited before its loaded value arrives. The disk-cache stats need them loaded.
+    /// </summary>
     protected override async Task OnInitializedAsync()
     {
-        await LoadSystemSettings();
         await LoadStartupPage();
         await LoadSubtitleEncoding();
-        await LoadFileBufferDiskCacheStats();
         await LoadWebServerConfig();
         await LoadWebhooks();
         await LoadLogFiles();
+        await LoadSystemSettings();
+        await LoadFileBufferDiskCacheStats();
     }
 
     /// <summary>

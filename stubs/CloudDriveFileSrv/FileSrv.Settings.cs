@@ -44,8 +44,18 @@ public partial class FileSrv
 
     // ---- disk cache ----
 
-    public override Task<FileBufferDiskCacheStats> GetFileBufferDiskCacheStats(Empty request, ServerCallContext context) =>
-        Task.FromResult(new FileBufferDiskCacheStats { EvictionStrategy = Config(context).EvictionStrategy });
+    /// <summary>The strategy set, and the size and number of the files in the disk-cache folder.</summary>
+    public override Task<FileBufferDiskCacheStats> GetFileBufferDiskCacheStats(Empty request, ServerCallContext context)
+    {
+        var config = Config(context);
+        var dir = new DirectoryInfo(config.DiskCacheDir);
+        var files = dir.Exists ? dir.GetFiles("*", SearchOption.AllDirectories) : [];
+        return Task.FromResult(new FileBufferDiskCacheStats
+        {
+            EvictionStrategy = config.EvictionStrategy,
+            TotalSizeBytes = (ulong)files.Sum(f => f.Length), FileCount = (ulong)files.Length,
+        });
+    }
 
     public override Task<Empty> SetDiskCacheEvictionStrategy(SetDiskCacheEvictionStrategyRequest request, ServerCallContext context)
     {
@@ -255,7 +265,7 @@ public partial class FileSrv
         var result = new ListLogFileResult();
         if (dir.Exists)
             result.LogFiles.AddRange(dir.EnumerateFiles().OrderBy(f => f.Name)
-                .Select(f => new LogFileRecord { FileSizeBytes = (ulong)f.Length }));
+                .Select(f => new LogFileRecord { FileSizeBytes = (ulong)f.Length, FileName = f.Name, WriteTime = Timestamp.FromDateTime(f.LastWriteTimeUtc) }));
         return Task.FromResult(result);
     }
 }
