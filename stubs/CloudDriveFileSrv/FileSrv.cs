@@ -124,11 +124,20 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         var result = new OnlineDevices();
         result.Devices.AddRange(sessions.All.Where(s => s.User == user).Select(s => new Device
         {
-            DeviceId = s.Id, DeviceName = s.Device, IpAddress = s.Address,
+            DeviceId = s.Id, DeviceName = s.Device, OsType = OsTypeOf(s.Device), IpAddress = s.Address,
             LastUpdateTime = Timestamp.FromDateTime(s.LastSeen),
         }));
         return Task.FromResult(result);
     }
+
+    /// <summary>The system a browser's user agent names, as the devices page spells it ("" when unknown).</summary>
+    private static string OsTypeOf(string userAgent) =>
+        userAgent.Contains("Android") ? "Android"
+        : userAgent.Contains("iPhone") || userAgent.Contains("iPad") ? "iOS"
+        : userAgent.Contains("Windows") ? "Windows"
+        : userAgent.Contains("Mac OS") ? "MacOS"
+        : userAgent.Contains("Linux") ? "Linux"
+        : "";
 
     private Task<T> Signed<T>(ServerCallContext context, T result)
     {
