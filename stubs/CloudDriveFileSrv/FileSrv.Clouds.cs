@@ -46,8 +46,8 @@ public partial class FileSrv
 
     private static APILoginResult LoginFailed(string message) => new() { Success = false, ErrorMessage = message };
 
-    /// <summary>Records the login as a new top-level folder (or a link to localPath) named after folderHint.</summary>
-    private APILoginResult AddCloud(CloudApis clouds, string name, string userName, string folderHint, string? localPath = null)
+    /// <summary>Records the login as a new top-level folder (or a link to localPath) named after folderHint, and pushes its creation.</summary>
+    private APILoginResult AddCloud(ServerCallContext context, CloudApis clouds, string name, string userName, string folderHint, string? localPath = null)
     {
         string folder;
         lock (clouds.Lock)
@@ -66,6 +66,7 @@ public partial class FileSrv
             clouds.Entries[folder] = new CloudApis.Entry { Folder = folder, Name = name, UserName = userName };
         }
         log.LogInformation("Cloud storage {Name} ({User}) added as /{Folder}", name, userName, folder);
+        DriveOf(context).Created("/" + folder);
         return new APILoginResult { Success = true };
     }
 
@@ -86,7 +87,7 @@ public partial class FileSrv
         lock (clouds.Lock)
         {
             var account = NextAccount(clouds, name, slug);
-            return AddCloud(clouds, name, account, account);
+            return AddCloud(context, clouds, name, account, account);
         }
     }
 
@@ -125,6 +126,7 @@ public partial class FileSrv
                 dir.MoveTo(Path.Combine(aside, $"{folder}-{DateTime.UtcNow:yyyyMMddHHmmss}"));
             }
             clouds.Entries.Remove(folder);
+            DriveOf(context).Deleted("/" + folder);
         }
         log.LogInformation("Cloud storage {Name} ({User}) removed", request.CloudName, request.UserName);
         return Task.FromResult(new FileOperationResult { Success = true });
@@ -166,7 +168,7 @@ public partial class FileSrv
             return Task.FromResult(LoginFailed("A server URL (http or https) is required"));
         if (string.IsNullOrWhiteSpace(request.UserName)) return Task.FromResult(LoginFailed("A user name is required"));
         var account = $"{request.UserName.Trim()}@{uri.Authority}";
-        return Task.FromResult(AddCloud(clouds, "WebDAV", account, "webdav-" + account));
+        return Task.FromResult(AddCloud(context, clouds, "WebDAV", account, "webdav-" + account));
     }
 
     public override Task<APILoginResult> APILoginS3(LoginS3Request request, ServerCallContext context)
@@ -178,7 +180,7 @@ public partial class FileSrv
         if (request.Endpoint != "" && !Uri.TryCreate(request.Endpoint, UriKind.Absolute, out _))
             return Task.FromResult(LoginFailed("The endpoint is not a valid URL"));
         var account = request.Endpoint == "" ? request.Bucket.Trim() : $"{request.Bucket.Trim()}@{new Uri(request.Endpoint).Authority}";
-        return Task.FromResult(AddCloud(clouds, "S3", account, "s3-" + request.Bucket.Trim()));
+        return Task.FromResult(AddCloud(context, clouds, "S3", account, "s3-" + request.Bucket.Trim()));
     }
 
     public override Task<APILoginResult> APILoginCloudDrive(LoginCloudDriveRequest request, ServerCallContext context)
@@ -187,7 +189,7 @@ public partial class FileSrv
         if (!Uri.TryCreate(request.GrpcUrl, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
             return Task.FromResult(LoginFailed("A server URL (http or https) is required"));
         if (string.IsNullOrWhiteSpace(request.Token)) return Task.FromResult(LoginFailed("An API token is required"));
-        return Task.FromResult(AddCloud(clouds, "CloudDrive", uri.Authority, "clouddrive-" + uri.Authority));
+        return Task.FromResult(AddCloud(context, clouds, "CloudDrive", uri.Authority, "clouddrive-" + uri.Authority));
     }
 
     /// <summary>Links an existing folder of this machine in as a cloud.</summary>
@@ -201,7 +203,7 @@ public partial class FileSrv
         var root = Path.TrimEndingDirectorySeparator(store.DataRoot);
         if (path == root || path.StartsWith(root + Path.DirectorySeparatorChar) || root.StartsWith(path + Path.DirectorySeparatorChar) || Path.GetPathRoot(path) == path)
             return Task.FromResult(LoginFailed("This folder holds or is inside the clouds' folder"));
-        return Task.FromResult(AddCloud(clouds, CloudApis.LocalName, path, Path.GetFileName(path), path));
+        return Task.FromResult(AddCloud(context, clouds, CloudApis.LocalName, path, Path.GetFileName(path), path));
     }
 
     public override Task<APILoginResult> ApiLoginGoogleDriveRefreshToken(LoginGoogleDriveRefreshTokenRequest request, ServerCallContext context)
@@ -260,7 +262,7 @@ public partial class FileSrv
         lock (clouds.Lock)
         {
             var account = NextAccount(clouds, name, slug);
-            result = AddCloud(clouds, name, account, account);
+            result = AddCloud(context, clouds, name, account, account);
         }
         await stream.WriteAsync(result.Success
             ? new QRCodeScanMessage { MessageType = QRCodeScanMessageType.Close, Message = "Signed in" }

@@ -395,17 +395,17 @@ public partial class FileSrv
         return Task.FromResult(new FileDetailProperties());
     }
 
-    /// <summary>The real numbers of the disk that holds DataRoot.</summary>
+    /// <summary>Used: the real size of the path's cloud folder; free: what the disk holding it has left.</summary>
     public override Task<SpaceInfo> GetSpaceInfo(FileRequest request, ServerCallContext context)
     {
         sessions.Require(context);
         var drive = DriveOf(context);
-        drive.Require(Drive.Normalize(request.Path));
-        var disk = new DriveInfo(drive.Root);
-        return Task.FromResult(new SpaceInfo
-        {
-            TotalSpace = disk.TotalSize, FreeSpace = disk.AvailableFreeSpace, UsedSpace = disk.TotalSize - disk.TotalFreeSpace,
-        });
+        var path = Drive.Normalize(request.Path);
+        drive.Require(path);
+        var cloud = new DirectoryInfo(drive.Disk("/" + Drive.CloudName(path)));
+        var used = cloud.EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).Sum(f => f.Length);
+        var free = new DriveInfo(cloud.ResolveLinkTarget(true)?.FullName ?? cloud.FullName).AvailableFreeSpace;
+        return Task.FromResult(new SpaceInfo { TotalSpace = used + free, FreeSpace = free, UsedSpace = used });
     }
 
     /// <summary>Where the item really is: its path on this machine's disk.</summary>

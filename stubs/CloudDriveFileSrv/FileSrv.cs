@@ -1,4 +1,6 @@
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -49,6 +51,20 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(added
             ? new FileOperationResult { Success = true }
             : new FileOperationResult { ErrorMessage = "User already exists" });
+    }
+
+    /// <summary>
+    /// A sign-in through another service (a plain stand-in): the tokens name no account, so the user
+    /// is named after the cloud and the token given, and is added on its first sign-in.
+    /// </summary>
+    public override Task<JWTToken> LoginWithThirdPartyAccount(LoginWithThirdPartyAccountRequest request, ServerCallContext context)
+    {
+        var token = request.RefreshToken != "" ? request.RefreshToken : request.AccessToken;
+        if (string.IsNullOrWhiteSpace(request.CloudName) || string.IsNullOrWhiteSpace(token))
+            return Task.FromResult(new JWTToken { Success = false, ErrorMessage = "A cloud name and a token are required" });
+        var user = $"{request.CloudName}-{Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token)))[..8]}";
+        store.Accounts.TryAdd(user, new Store.Account { UserName = user, Password = Guid.NewGuid().ToString("N") });
+        return Task.FromResult(Token(user, context));
     }
 
     /// <summary>The e-mail is a stand-in: the reset code goes to the server's log.</summary>
