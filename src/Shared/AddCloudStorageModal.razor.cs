@@ -183,7 +183,8 @@ public partial class AddCloudStorageModal : ComponentBase
             "webdav" => !string.IsNullOrWhiteSpace(webdavUrl) && !string.IsNullOrWhiteSpace(webdavUserName),
             "localfolder" => !string.IsNullOrWhiteSpace(localFolderPath),
             "clouddrive" => !string.IsNullOrWhiteSpace(cloudDriveGrpcUrl) && !string.IsNullOrWhiteSpace(cloudDriveToken),
-            "googledrive-token" => !string.IsNullOrWhiteSpace(googleRefreshToken),
+            "googledrive-token" => !string.IsNullOrWhiteSpace(googleRefreshToken) && !string.IsNullOrWhiteSpace(googleClientId)
+                                   && !string.IsNullOrWhiteSpace(googleClientSecret),
             "xunleiopen" => !string.IsNullOrWhiteSpace(xunleiRefreshToken),
             _ => true
         };
