@@ -88,6 +88,12 @@ public class InlinePerformanceBar : ComponentBase, IDisposable
         builder.AddAttribute(19, "title", (string)Localizer["HidePerformanceBar"]);
         builder.AddMarkupContent(20, "<i class=\"fas fa-times\"></i>");
         builder.CloseElement();
+        builder.OpenElement(21, "button");
+        builder.AddAttribute(22, "class", "inline-btn expand-btn");
+        builder.AddAttribute(23, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ExpandPanel));
+        builder.AddAttribute(24, "title", (string)Localizer["Expand"]);
+        builder.AddMarkupContent(25, "<i class=\"fas fa-expand-alt\"></i>");
+        builder.CloseElement();
         builder.CloseElement();
 
         builder.CloseElement();
@@ -267,6 +273,12 @@ public class InlinePerformanceBar : ComponentBase, IDisposable
     {
         // The parent decides what hiding means; this component only raises the callback with true.
         await OnHideClicked.InvokeAsync(true);
+    }
+
+    private async Task ExpandPanel()
+    {
+        // The parent opens the floating panel; the bar itself stays.
+        await OnExpandClicked.InvokeAsync(true);
     }
 
     /// <summary>

@@ -107,7 +107,7 @@ public partial class FileSrv
             account.PendingTotpSecret = null;
             account.RecoveryCodes = NewRecoveryCodes();
             log.LogInformation("2FA enabled for {User}", account.UserName);
-            var result = new TwoFactorAuthEnableResult();
+            var result = new TwoFactorAuthEnableResult { Success = true };
             result.RecoveryCodes.AddRange(account.RecoveryCodes);
             return Task.FromResult(result);
         }
@@ -124,7 +124,7 @@ public partial class FileSrv
             account.TotpSecret = null;
             account.RecoveryCodes = new List<string>();
             log.LogInformation("2FA disabled for {User}", account.UserName);
-            return Task.FromResult(new TwoFactorAuthMessageResult { Message = "2FA disabled" });
+            return Task.FromResult(new TwoFactorAuthMessageResult { Success = true, Message = "2FA disabled" });
         }
     }
 

@@ -82,11 +82,12 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(new CloudDriveSystemInfo { IsLogin = session != null, UserName = session?.User ?? "" });
     }
 
+    /// <summary>The version is the one an UpdateSystem installed, else the stand-in's own.</summary>
     public override Task<RuntimeInfo> GetRuntimeInfo(Empty request, ServerCallContext context) =>
         Task.FromResult(new RuntimeInfo
         {
             ProductName = "CloudDriveFileSrv (stand-in)",
-            ProductVersion = typeof(FileSrv).Assembly.GetName().Version?.ToString() ?? "",
+            ProductVersion = Service<ServerConfig>(context).InstalledVersion ?? typeof(FileSrv).Assembly.GetName().Version?.ToString() ?? "",
             OsInfo = RuntimeInformation.OSDescription,
         });
 
