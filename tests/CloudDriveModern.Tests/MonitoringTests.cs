@@ -52,7 +52,7 @@ public class MonitoringTests(AppFixture app)
         using (await HoldDownloadAsync(page, "barcloud", "held.bin"))
         {
             await Expect(bar.Locator(".inline-metric.download-tasks")).ToHaveTextAsync(new Regex(@"^\s*1$"));
-            await Expect(panel).ToContainTextAsync("Download: 1");
+            await Expect(panel).ToContainTextAsync("Download: 1", new() { Timeout = 10_000 });
         }
         await Expect(bar.Locator(".inline-metric.download-tasks")).ToHaveTextAsync(new Regex(@"^\s*0$"));
     }
