@@ -137,13 +137,14 @@ public partial class FileSrv
         }
     }
 
-    /// <summary>Ends that session of the signed-in user: its next call is refused.</summary>
+    /// <summary>Ends that session of the signed-in user: its push streams get ForceExit, its next call is refused.</summary>
     public override Task<Empty> KickoutDevice(DeviceRequest request, ServerCallContext context)
     {
         var user = sessions.Require(context).User;
         if (sessions.All.FirstOrDefault(s => s.Id == request.DeviceId && s.User == user) is not { } session)
             throw new RpcException(new Status(StatusCode.NotFound, "No such device"));
         sessions.End(session.Id);
+        push.ForceExit(session.Id);
         log.LogInformation("Device {Device} of {User} signed out", session.Id, user);
         return Task.FromResult(new Empty());
     }

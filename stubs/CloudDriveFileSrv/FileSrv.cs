@@ -139,8 +139,7 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
     /// <summary>Sends the task counts at once, then every message the hub fans out, until the call ends.</summary>
     public override async Task PushMessage(Empty request, IServerStreamWriter<CloudDrivePushMessage> responseStream, ServerCallContext context)
     {
-        sessions.Require(context);
-        var channel = push.Open();
+        var channel = push.Open(sessions.Require(context).Id);
         try
         {
             await responseStream.WriteAsync(new CloudDrivePushMessage
