@@ -63,6 +63,7 @@ public class CloudDriveService : IDisposable
         }
         
         InitializeChannel();
+        FileItem.SetCloudDriveService(this);
     }
     
     private void InitializeChannel()

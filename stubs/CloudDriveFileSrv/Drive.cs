@@ -122,6 +122,8 @@ public sealed class Drive(Store store, PushHub push, CloudApis clouds, ServerCon
             IsCloudRoot = IsCloudRoot(path),
             HasDetailProperties = path != "/",
             CanLock = encrypted && IsUnlocked(path),
+            FileEncryptionType = !encrypted ? CloudDriveFile.Types.FileEncryptionType.None
+                : IsUnlocked(path) ? CloudDriveFile.Types.FileEncryptionType.Unlocked : CloudDriveFile.Types.FileEncryptionType.Encrypted,
             CanSearch = isDir,
             CanAddShareLink = isDir && path != "/",
             CanDeletePermanently = path != "/" && !IsCloudRoot(path),

@@ -388,11 +388,27 @@ public partial class FileSrv
         return Task.FromResult(new FileMetaData());
     }
 
+    /// <summary>The number of files and their total size at or under the path; a locked folder's contents are not counted.</summary>
     public override Task<FileDetailProperties> GetFileDetailProperties(FileRequest request, ServerCallContext context)
     {
         sessions.Require(context);
-        DriveOf(context).Require(Drive.Normalize(request.Path));
-        return Task.FromResult(new FileDetailProperties());
+        var drive = DriveOf(context);
+        var path = Drive.Normalize(request.Path);
+        var result = new FileDetailProperties();
+        var folders = new Stack<string>();
+        if (drive.Require(path) is FileInfo file) (result.TotalFileCount, result.TotalSize) = (1, file.Length);
+        else folders.Push(path);
+        while (folders.Count > 0)
+        {
+            var folder = folders.Pop();
+            if (drive.LockedFolderOf(folder) != null) continue;
+            foreach (var (child, info) in drive.Children(folder))
+            {
+                if (info is FileInfo f) (result.TotalFileCount, result.TotalSize) = (result.TotalFileCount + 1, result.TotalSize + f.Length);
+                else folders.Push(child);
+            }
+        }
+        return Task.FromResult(result);
     }
 
     /// <summary>The real numbers of the disk that holds DataRoot.</summary>

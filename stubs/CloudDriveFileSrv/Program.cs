@@ -30,6 +30,7 @@ app.UseRouting();
 app.UseGrpcWeb(new GrpcWebOptions { DefaultEnabled = true });
 app.MapGrpcService<FileSrv>().EnableGrpcWeb();
 app.MapGet("/static/{scheme}/{host}/{preview}/{*path}", Downloads.Serve);
+app.MapGet("/thunder-link.js", () => Results.File(Path.Combine(AppContext.BaseDirectory, "thunder-link.js"), "text/javascript"));
 app.MapFallbackToFile("index.html");
 
 app.Run();
