@@ -104,7 +104,7 @@ public class TransfersTests(AppFixture app)
         await page.ClickAsync("#settings-tab-tasks");
         await page.FillAsync("#max-upload-speed", kilobytesPerSecond.ToString());
         await page.PressAsync("#max-upload-speed", "Tab");
-        await page.WaitForTimeoutAsync(500);
+        await Expect(page.Locator(".toast-body", new() { HasText = "MaxUploadSpeed saved successfully" })).ToBeVisibleAsync();
     }
 
     [Fact]
@@ -171,6 +171,8 @@ public class TransfersTests(AppFixture app)
         await Expect(Item(page, $"/{cloud}/thunder-link.js")).ToBeVisibleAsync(new() { Timeout = 15000 });
         Assert.Equal(await new HttpClient().GetByteArrayAsync($"{app.BaseUrl}/thunder-link.js"),
             await File.ReadAllBytesAsync(Path.Combine(app.DataRoot, cloud, "thunder-link.js")));
+        int Failures() => app.ServerLog.ToArray().Count(line => line.Contains($"Offline download of {failing} failed"));
+        for (var i = 0; i < 100 && Failures() < 1; i++) await Task.Delay(100);
 
         await page.ClickAsync("#files-btn-offline-manager");
         var rows = page.Locator(".offline-manager-modal .file-row");
@@ -178,10 +180,9 @@ public class TransfersTests(AppFixture app)
         var failed = rows.Filter(new() { HasText = "missing.bin" });
         await Expect(failed).ToContainTextAsync("Error");
 
-        int Failures() => app.ServerLog.ToArray().Count(line => line.Contains($"Offline download of {failing} failed"));
         await failed.Locator(":scope > .actions-cell [title='Restart download']").ClickAsync();
         await page.ClickAsync(".confirm-dialog .btn-warning:visible");
-        for (var i = 0; i < 50 && Failures() < 2; i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && Failures() < 2; i++) await Task.Delay(100);
         Assert.Equal(2, Failures());
 
         await failed.Locator(":scope > .actions-cell .remove-btn").ClickAsync();
