@@ -26,14 +26,17 @@ public partial class RenameModal : ComponentBase
     private bool HasError { get; set; }
     private string ErrorMessage { get; set; } = "";
     private bool _hasInitialized = false;
+    private FileItem? _shownFile;
 
     /// <summary>
-    /// Each parameter set while visible with a file resets the name, clears any error and arms the
-    /// focus/selection step for the next render.
+    /// Opening the dialog or handing it another file resets the name, clears any error and arms the
+    /// focus/selection step for the next render; a re-render of the parent keeps what is typed.
     /// </summary>
     protected override void OnParametersSet()
     {
-        if (IsVisible && CurrentFile != null)
+        var opened = !ReferenceEquals(_shownFile, CurrentFile);
+        _shownFile = IsVisible ? CurrentFile : null;
+        if (IsVisible && CurrentFile != null && opened)
         {
             NewFileName = CurrentFile.Name;
             HasError = false;
