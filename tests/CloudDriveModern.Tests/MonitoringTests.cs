@@ -18,7 +18,8 @@ namespace CloudDriveModern.Tests;
 public class MonitoringTests(AppFixture app)
 {
     private static readonly HttpClient Http = new();
-    private const string PointCount = "window.performanceChart ? window.performanceChart.data.labels.length : -1";
+    // Until Chart.js takes it, window.performanceChart is the canvas of that id.
+    private const string PointCount = "window.performanceChart?.data ? window.performanceChart.data.labels.length : -1";
 
     [Fact]
     public async Task Performance_chart_fills_pauses_clears_and_lists_a_file_the_server_holds_open()
