@@ -247,7 +247,7 @@ namespace CloudDriveModern
         {   
         }
         
-        private string GetClientIdForCloudType(string cloudType)
+        internal static string GetClientIdForCloudType(string cloudType)
         {
             // The key is lowercased before matching, and a null key falls to "" through the
             // null-conditional. The default arm also returns "".
@@ -264,7 +264,7 @@ namespace CloudDriveModern
             };
         }
 
-        private string GetRedirectUriForCloudType(string cloudType)
+        internal static string GetRedirectUriForCloudType(string cloudType)
         {
             // These keys must match the output of MapOAuthTypeToCloudType. Any key not listed here
             // gets an empty redirect URI.

@@ -228,35 +228,4 @@ public partial class AddCloudStorageModal : ComponentBase
     {
         await OnClose.InvokeAsync();
     }
-
-    // The same client ids and redirect addresses App uses when the OAuth callback tab comes back.
-    private static string GetClientIdForCloudType(string cloudType)
-    {
-        return cloudType switch
-        {
-            "onedrive" => "YOUR_ONEDRIVE_CLIENT_ID",
-            "googledrive" => "YOUR_GOOGLE_DRIVE_CLIENT_ID",
-            "aliyundriveopen" => "YOUR_ALIYUNDRIVE_CLIENT_ID",
-            "baidupan" => "YOUR_BAIDUPAN_CLIENT_ID",
-            "xunlei" => "YOUR_XUNLEI_CLIENT_ID",
-            "123pan" => "YOUR_123PAN_CLIENT_ID",
-            "cloud115open" => "YOUR_CLOUD115_CLIENT_ID",
-            _ => ""
-        };
-    }
-
-    private static string GetRedirectUriForCloudType(string cloudType)
-    {
-        return cloudType switch
-        {
-            "onedrive" => "https://redirect.drivehost.example/redirect_onedrive_common",
-            "googledrive" => "https://redirect.driveapp.example/redirect_google_drive",
-            "aliyundriveopen" => "https://aliredirect.drivehost.example",
-            "baidupan" => "https://baiduredirect.drivehost.example/redirect_baidupan",
-            "xunlei" => "https://redirect.drivehost.example/redirect_xunlei",
-            "123pan" => "https://redirect123pan.drivehost.example/redirect_pan123",
-            "cloud115open" => "https://redirect.drivehost.example/redirect_115open",
-            _ => ""
-        };
-    }
 }
