@@ -88,7 +88,7 @@ namespace CloudDriveModern.Shared
                 builder.AddMarkupContent(31, "<i class=\"fas fa-external-link-alt\" b-lobe4ig8pu></i>\n                ");
                 builder.AddContent(32, (string)Localizer["AuthorizeWith"]);
                 builder.AddContent(33, " ");
-                builder.AddContent(34, GetCloudDisplayName());
+                builder.AddContent(34, GetCloudDisplayName(CloudType));
                 builder.CloseElement();
                 builder.AddMarkupContent(35, "\n            ");
                 builder.OpenElement(36, "small");
@@ -286,8 +286,16 @@ namespace CloudDriveModern.Shared
         {
             // The current page address goes into the OAuth state parameter. The provider hands
             // state back unchanged, so the callback can return to the page that started the flow.
-            var baseUrl = NavigationManager.Uri;
-            if (CloudType == "xunlei")
+            return GetOAuthUrl(CloudType, ClientId, RedirectUri, NavigationManager.Uri);
+        }
+
+        /// <summary>
+        /// The provider's authorize address for a cloud type, with baseUrl as the state that the
+        /// callback returns to. ThirdPartyOAuthLogin builds its address here too.
+        /// </summary>
+        internal static string GetOAuthUrl(string cloudType, string clientId, string redirectAddress, string baseUrl)
+        {
+            if (cloudType == "xunlei")
             {
                 // For xunlei only, "localhost" in the state URL is replaced with the literal host
                 // name shown. Other cloud types send the address unchanged.
@@ -296,41 +304,41 @@ namespace CloudDriveModern.Shared
             // State and redirect_uri are percent-encoded because they are full URLs carried inside
             // another URL's query. ClientId is inserted as it stands.
             var currentUrl = Uri.EscapeDataString(baseUrl);
-            var redirectUri = Uri.EscapeDataString(RedirectUri);
+            var redirectUri = Uri.EscapeDataString(redirectAddress);
 
             // Returning an empty string for an unknown CloudType is what makes StartOAuth report
             // "OAuth not supported". Keep these keys in step with GetExpectedOAuthType,
             // CallCloudStorageAPI and GetCloudDisplayName.
-            var oauthUrl = CloudType switch
+            var oauthUrl = cloudType switch
             {
                 "onedrive" => $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" +
-                             $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}&response_mode=query" +
+                             $"client_id={clientId}&response_type=code&redirect_uri={redirectUri}&response_mode=query" +
                              $"&scope=Files.ReadWrite.All offline_access&state={currentUrl}",
                 
                 "googledrive" => $"https://accounts.google.com/o/oauth2/v2/auth?" +
-                                $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}" +
+                                $"client_id={clientId}&response_type=code&redirect_uri={redirectUri}" +
                                 $"&scope=https://www.googleapis.com/auth/drive&state={currentUrl}&access_type=offline&" +
                                 $"prompt=consent",
                 
                 "aliyundriveopen" => $"https://open.aliyundrive.com/oauth/authorize?" +
-                                    $"client_id={ClientId}&redirect_uri={redirectUri}" +
+                                    $"client_id={clientId}&redirect_uri={redirectUri}" +
                                     $"&scope=user:base,file:all:read,file:all:write&state={currentUrl}",
                 
                 "baidupan" => $"https://openapi.baidu.com/oauth/2.0/authorize?" +
-                             $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}" +
+                             $"client_id={clientId}&response_type=code&redirect_uri={redirectUri}" +
                              $"&scope=basic,netdisk&state={currentUrl}",
                 
                 "xunlei" => $"https://i.xunlei.com/center/account/personal/oauth/?" +
-                           $"response_type=code&client_id={ClientId}&redirect_uri={redirectUri}" +
+                           $"response_type=code&client_id={clientId}&redirect_uri={redirectUri}" +
                            $"&scope=user%20profile%20offline%20pan%2F*%2Fshare%2Frestore%20sso%20pan%2F*%2Fdrive%2Fget%20pan%2F*%2Ffile%2Fget%20pan%2F*%2Ffile%2Fcreate%20pan%2F*%2Ffile%2Fdelete%20pan%2F*%2Ffile%2Fupdate" +
                            $"&state={currentUrl}",
                 
                 "123pan" => $"https://www.123pan.com/auth?" +
-                           $"client_id={ClientId}&redirect_uri={redirectUri}" +
+                           $"client_id={clientId}&redirect_uri={redirectUri}" +
                            $"&scope=user:base,file:all:read,file:all:write&state={currentUrl}",
                 
                 "cloud115open" => $"https://passportapi.115.com/open/authorize?" +
-                                  $"client_id={ClientId}&redirect_uri={redirectUri}" +
+                                  $"client_id={clientId}&redirect_uri={redirectUri}" +
                                   $"&response_type=code" +
                                   $"&state={currentUrl}",
                 
@@ -716,9 +724,9 @@ namespace CloudDriveModern.Shared
         /// <summary>
         /// Labels for the authorize button. Unknown types show the raw CloudType.
         /// </summary>
-        private string GetCloudDisplayName()
+        internal static string GetCloudDisplayName(string cloudType)
         {
-            return CloudType switch
+            return cloudType switch
             {
                 "onedrive" => "OneDrive",
                 "googledrive" => "Google Drive",
@@ -727,7 +735,7 @@ namespace CloudDriveModern.Shared
                 "xunlei" => "迅雷云盘",
                 "123pan" => "123云盘",
                 "cloud115open" => "115open",
-                _ => CloudType
+                _ => cloudType
             };
         }
 

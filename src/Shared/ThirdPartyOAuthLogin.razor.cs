@@ -155,57 +155,8 @@ public partial class ThirdPartyOAuthLogin : ComponentBase, IDisposable
     /// The provider hands state back unchanged; the callback returns to the app's root with the
     /// third-party flag and the sync choice, plus the tokens the redirect adds.
     /// </summary>
-    private string GetOAuthUrl()
-    {
-        var baseUrl = $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}";
-        if (CloudType == "xunlei")
-        {
-            baseUrl = baseUrl.Replace("localhost", "local_clfs_host");
-        }
-        var state = Uri.EscapeDataString(baseUrl);
-        var redirectUri = Uri.EscapeDataString(RedirectUri);
-
-        return CloudType switch
-        {
-            "onedrive" => $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" +
-                          $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}&response_mode=query" +
-                          $"&scope=Files.ReadWrite.All offline_access&state={state}",
-            "googledrive" => $"https://accounts.google.com/o/oauth2/v2/auth?" +
-                             $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}" +
-                             $"&scope=https://www.googleapis.com/auth/drive&state={state}&access_type=offline&prompt=consent",
-            "aliyundriveopen" => $"https://open.aliyundrive.com/oauth/authorize?" +
-                                 $"client_id={ClientId}&redirect_uri={redirectUri}" +
-                                 $"&scope=user:base,file:all:read,file:all:write&state={state}",
-            "baidupan" => $"https://openapi.baidu.com/oauth/2.0/authorize?" +
-                          $"client_id={ClientId}&response_type=code&redirect_uri={redirectUri}" +
-                          $"&scope=basic,netdisk&state={state}",
-            "xunlei" => $"https://i.xunlei.com/center/account/personal/oauth/?" +
-                        $"response_type=code&client_id={ClientId}&redirect_uri={redirectUri}" +
-                        $"&scope=user%20profile%20offline%20pan%2F*%2Fshare%2Frestore%20sso%20pan%2F*%2Fdrive%2Fget%20pan%2F*%2Ffile%2Fget%20pan%2F*%2Ffile%2Fcreate%20pan%2F*%2Ffile%2Fdelete%20pan%2F*%2Ffile%2Fupdate" +
-                        $"&state={state}",
-            "123pan" => $"https://www.123pan.com/auth?" +
-                        $"client_id={ClientId}&redirect_uri={redirectUri}" +
-                        $"&scope=user:base,file:all:read,file:all:write&state={state}",
-            "cloud115open" => $"https://passportapi.115.com/open/authorize?" +
-                              $"client_id={ClientId}&redirect_uri={redirectUri}&response_type=code&state={state}",
-            _ => ""
-        };
-    }
-
-    private string GetCloudDisplayName()
-    {
-        return CloudType switch
-        {
-            "onedrive" => "OneDrive",
-            "googledrive" => "Google Drive",
-            "aliyundriveopen" => "阿里云盘Open",
-            "baidupan" => "百度网盘",
-            "xunlei" => "迅雷云盘",
-            "123pan" => "123云盘",
-            "cloud115open" => "115open",
-            _ => CloudType
-        };
-    }
+    private string GetOAuthUrl() => OAuthLogin.GetOAuthUrl(CloudType, ClientId, RedirectUri,
+        $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}");
 
     private async Task ReportError(string message)
     {
