@@ -1,7 +1,8 @@
 namespace CloudDriveModern.Services;
 
 /// <summary>
-/// The download list of the Tasks view, read from the server.
+/// Injected into the Tasks view beside the other task services; it holds the client and no members
+/// of its own (the view reads the download list through CloudDriveService).
 /// </summary>
 public class DownloadTaskService
 {

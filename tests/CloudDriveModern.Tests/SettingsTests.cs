@@ -175,7 +175,7 @@ public class SettingsTests(AppFixture app)
         await page.ClickAsync("#speed-test-close");
         await Expect(page.Locator(".speed-test-modal")).ToHaveCountAsync(0);
 
-        await page.ClickAsync("#settings-tab-apikeys");
+        await page.Locator(".settings-tabs .tab-button", new() { HasText = "API keys" }).ClickAsync();
         await Expect(page.GetByText("Existing tokens")).ToBeVisibleAsync();
     }
 
