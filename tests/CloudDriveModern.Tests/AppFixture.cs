@@ -13,6 +13,7 @@ public sealed class AppFixture : IAsyncLifetime
 {
     public const string User = "admin@example.com";
     public const string Password = "admin123";
+    internal static AppFixture? Current { get; private set; }
 
     private Process? _server;
     private IPlaywright? _playwright;
@@ -23,6 +24,7 @@ public sealed class AppFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        Current = this;
         var port = FreePort();
         BaseUrl = $"http://127.0.0.1:{port}";
         var serverDll = AppContext.BaseDirectory.Replace(
