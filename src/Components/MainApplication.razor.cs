@@ -13,6 +13,7 @@ namespace CloudDriveModern.Components
     public class MainApplication : ComponentBase, IDisposable
     {
         [Inject] private ViewService ViewService { get; set; } = null!;
+        [Inject] private Microsoft.JSInterop.IJSRuntime JSRuntime { get; set; } = null!;
         [Inject] private IStringLocalizer<SharedResources> Localizer { get; set; } = null!;
         
         /// <summary>
@@ -40,7 +41,7 @@ namespace CloudDriveModern.Components
             ViewService.ViewChanged += OnViewChanged;
             
             // Initialize with startup page
-            await ViewService.InitializeWithStartupPageAsync();
+            await ViewService.InitializeWithStartupPageAsync(await JSRuntime.InvokeAsync<string?>("localStorage.getItem", "startup-page"));
             
             // Set initial view
             currentView = ViewService.CurrentView;

@@ -79,9 +79,15 @@ public class ViewService
         CanGoBackChanged?.Invoke(false);
     }
 
-    public Task InitializeWithStartupPageAsync()
+    /// <summary>
+    /// An address that names no page or path opens the startup page chosen in Settings.
+    /// </summary>
+    public Task InitializeWithStartupPageAsync(string? startupPage = null)
     {
-        return ParseUrlAndUpdateViewAsync(_navigation.Uri);
+        var uri = _navigation.Uri;
+        if (startupPage == "files" && _navigation.ToBaseRelativePath(uri).Trim('/').Length == 0)
+            _navigation.NavigateTo(uri = "?page=files&path=%2F&p=1", replace: true);
+        return ParseUrlAndUpdateViewAsync(uri);
     }
 
     /// <summary>
@@ -171,8 +177,9 @@ public class ViewService
 
         var viewChanged = view != CurrentView;
         CurrentView = view;
+        if (_currentUrl != url)
+            _navigation.NavigateTo(url);
         _currentUrl = url;
-        _navigation.NavigateTo(url);
 
         if (viewChanged)
             ViewChanged?.Invoke(view);

@@ -67,6 +67,17 @@ public class SettingsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Startup_page_files_opens_my_files_at_the_bare_address()
+    {
+        var page = await OpenSettingsAsync("system");
+        await page.SelectOptionAsync("#startup-page", "files");
+        await Expect(Toasts(page)).ToContainTextAsync("Settings saved");
+        await page.GotoAsync("/");
+        await Expect(page).ToHaveURLAsync(new Regex("page=files&path=%2F&p=1$"));
+        await Expect(page.Locator("#files-breadcrumb")).ToBeVisibleAsync();
+    }
+
+    [Fact]
     public async Task Update_proxy_refuses_port_zero_and_keeps_an_http_proxy()
     {
         var page = await OpenSettingsAsync("update");

@@ -88,6 +88,10 @@ public class ShellTests(AppFixture app)
         await Expect(page).ToHaveURLAsync(new Regex("page=devices"));
         await page.ClickAsync(".go-back-btn");
         await Expect(page).ToHaveURLAsync(new Regex("page=dashboard|/$"));
+        await page.ClickAsync("nav >> text=API tokens");
+        await Expect(page).ToHaveURLAsync(new Regex("page=api-tokens"));
+        await page.ClickAsync(".go-back-btn");
+        await Expect(page).ToHaveURLAsync(new Regex("page=dashboard|/$"));
         await page.ClickAsync("nav >> text=Mounts");
         await page.ClickAsync(".home-btn");
         await Expect(page.GetByText("Welcome to CloudDrive")).ToBeVisibleAsync();
