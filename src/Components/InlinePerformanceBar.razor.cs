@@ -322,7 +322,7 @@ public class InlinePerformanceBar : ComponentBase, IDisposable
         _monitoringCts?.Cancel();
         _monitoringCts?.Dispose();
         updateTimer?.Dispose();
-        _updateSemaphore?.Dispose();
+        // _updateSemaphore stays undisposed: a poll still running releases it after this.
         
         // 清除全局状态：inline monitor已停止使用
         PerformanceDataService.IsInlineMonitorActive = false;

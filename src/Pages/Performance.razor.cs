@@ -956,7 +956,7 @@ public class Performance : ComponentBase, IDisposable
         _monitoringCts?.Cancel();
         _monitoringCts?.Dispose();
         _timer?.Dispose();
-        _updateSemaphore?.Dispose();
+        // _updateSemaphore stays undisposed: a poll still running releases it after this.
         PerformanceDataService.PerformanceDataUpdated -= OnPerformanceDataUpdated;
         PerformanceDataService.PerformanceHistoryUpdated -= OnPerformanceHistoryUpdated;
     }
