@@ -170,7 +170,8 @@ public partial class Backups : ComponentBase, IDisposable
                 FileCompletionRule = originalBackup.FileCompletionRule,
                 ForceWalkingThroughOnStart = originalBackup.ForceWalkingThroughOnStart,
                 WalkingThroughIntervalSecs = originalBackup.WalkingThroughIntervalSecs,
-                IsTimeSchedulesEnabled = originalBackup.IsTimeSchedulesEnabled
+                IsTimeSchedulesEnabled = originalBackup.IsTimeSchedulesEnabled,
+                SyncDeleteFromDest = originalBackup.SyncDeleteFromDest
             };
 
             foreach (var dest in originalBackup.Destinations)

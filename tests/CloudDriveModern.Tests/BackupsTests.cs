@@ -113,6 +113,13 @@ public class BackupsTests(AppFixture app)
         await card.Locator("button:has-text('Enable')").ClickAsync();
         await Expect(card.Locator("button:has-text('Disable')")).ToBeVisibleAsync();
 
+        await card.Locator("button:has-text('Settings')").ClickAsync();
+        var settings = page.Locator(".backup-settings-modal");
+        var syncDeletes = settings.Locator("label:has-text('Sync deletions to destination') input");
+        await settings.Locator(".tab-btn:has-text('Full scan rules')").ClickAsync();
+        await syncDeletes.CheckAsync();
+        await settings.Locator(".modal-footer button:has-text('Apply')").ClickAsync();
+
         await card.Locator(".destinations-title-compact .backup-action-btn").ClickAsync();
         await card.Locator(".destination-item-adding button.btn-outline-secondary").ClickAsync();
         await PickAsync(page, cloud, "Mirror");
@@ -126,7 +133,6 @@ public class BackupsTests(AppFixture app)
         await Expect(mirror).ToHaveCountAsync(0);
 
         await card.Locator("button:has-text('Settings')").ClickAsync();
-        var settings = page.Locator(".backup-settings-modal");
         await settings.Locator(".tab-btn:has-text('File filter rules')").ClickAsync();
         await settings.Locator("button:has-text('Add rule')").ClickAsync();
         await settings.Locator(".dropdown-item:has-text('Extensions')").ClickAsync();
@@ -137,6 +143,8 @@ public class BackupsTests(AppFixture app)
         await card.Locator("button:has-text('Settings')").ClickAsync();
         await settings.Locator(".tab-btn:has-text('File filter rules')").ClickAsync();
         await Expect(settings.Locator(".filter-rule-item .item-text")).ToHaveTextAsync("log");
+        await settings.Locator(".tab-btn:has-text('Full scan rules')").ClickAsync();
+        await Expect(syncDeletes).ToBeCheckedAsync();
         await settings.Locator(".modal-footer button:has-text('Cancel')").ClickAsync();
 
         File.WriteAllText(Path.Combine(app.DataRoot, cloud, "Photos", "c.log"), "c");
