@@ -512,9 +512,10 @@ public partial class ApiTokens : ComponentBase
     // Convert time component inputs (never-expire + years/months/days/hours/minutes/seconds) to total seconds (tokens)
     private ulong? GetExpiresInSecondsFromTimeInputs(bool neverExpire, int years, int months, int days, int hours, int minutes, int seconds)
     {
-        // The checkbox wins over any component values left in the inputs.
+        // The checkbox wins over any component values left in the inputs; 0 means never, while null
+        // would leave the expiry unchanged.
         if (neverExpire)
-            return null;
+            return 0;
 
         try
         {
@@ -529,7 +530,7 @@ public partial class ApiTokens : ComponentBase
             totalSeconds = checked(totalSeconds + (ulong)minutes * 60UL);
             totalSeconds = checked(totalSeconds + (ulong)seconds);
 
-            // All-zero components give null, which the service receives the same as never expire.
+            // All-zero components give null, which leaves the expiry unchanged.
             // Unlike the create path, overflow here also returns null instead of clamping.
             return totalSeconds > 0 ? totalSeconds : null;
         }

@@ -108,11 +108,13 @@ public class WebDavTokensTests(AppFixture app)
         await card.Locator("[title='Edit token']").ClickAsync();
         var edit = page.Locator(".edit-token-modal");
         await edit.Locator(".permission-item").Filter(new() { HasText = "Delete files" }).First.ClickAsync();
+        await edit.Locator(".never-expire input").CheckAsync();
         await edit.Locator(".modal-footer .btn-primary").ClickAsync();
         await Expect(edit).ToHaveCountAsync(0);
         await page.ReloadAsync();
         await card.Locator("[title='Edit token']").ClickAsync();
         await Expect(edit.Locator(".permission-item").Filter(new() { HasText = "Delete files" }).First.Locator("input")).ToBeCheckedAsync();
+        await Expect(edit.Locator(".never-expire input")).ToBeCheckedAsync();
         await edit.Locator(".modal-footer .btn-secondary").ClickAsync();
 
         await card.Locator("[title='Delete token']").ClickAsync();
