@@ -16,110 +16,9 @@
         ? crypto.randomUUID().replace(/-/g, '')
         : Date.now().toString(36) + Math.random().toString(36).slice(2) + Math.random().toString(36).slice(2));
 
-    // ---- Hashes: incremental MD5 and SHA-1 over Uint8Array chunks --------------------------
-    class Hasher {
-        constructor(h, bigEndian, words) {
-            this.h = Int32Array.from(h);
-            this.bigEndian = bigEndian;
-            this.w = new Int32Array(words);
-            this.buf = new Uint8Array(64);
-            this.fill = 0;
-            this.length = 0;
-        }
-        update(data) {
-            let p = 0;
-            this.length += data.length;
-            if (this.fill) {
-                const n = Math.min(64 - this.fill, data.length);
-                this.buf.set(data.subarray(0, n), this.fill);
-                this.fill += n;
-                p = n;
-                if (this.fill < 64) return this;
-                this.block(this.buf, 0);
-                this.fill = 0;
-            }
-            for (; p + 64 <= data.length; p += 64) this.block(data, p);
-            this.buf.set(data.subarray(p), 0);
-            this.fill = data.length - p;
-            return this;
-        }
-        digest() {
-            const bits = this.length * 8;
-            const pad = new Uint8Array((this.fill < 56 ? 64 : 128) - this.fill);
-            const lo = bits % 4294967296;
-            const hi = Math.floor(bits / 4294967296);
-            const view = new DataView(pad.buffer);
-            pad[0] = 0x80;
-            if (this.bigEndian) {
-                view.setUint32(pad.length - 8, hi);
-                view.setUint32(pad.length - 4, lo);
-            } else {
-                view.setUint32(pad.length - 8, lo, true);
-                view.setUint32(pad.length - 4, hi, true);
-            }
-            this.update(pad);
-            let hex = '';
-            for (const word of this.h) {
-                for (let i = 0; i < 4; i++) {
-                    const byte = this.bigEndian ? (word >>> (24 - 8 * i)) & 255 : (word >>> (8 * i)) & 255;
-                    hex += (byte < 16 ? '0' : '') + byte.toString(16);
-                }
-            }
-            return hex;
-        }
-    }
-
-    const MD5_K = Array.from({ length: 64 }, (_, i) => Math.floor(Math.abs(Math.sin(i + 1)) * 4294967296) | 0);
-    const MD5_S = [7, 12, 17, 22, 5, 9, 14, 20, 4, 11, 16, 23, 6, 10, 15, 21];
-
-    class Md5 extends Hasher {
-        constructor() { super([0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476], false, 16); }
-        block(b, o) {
-            const w = this.w;
-            const h = this.h;
-            for (let i = 0; i < 16; i++, o += 4) w[i] = b[o] | (b[o + 1] << 8) | (b[o + 2] << 16) | (b[o + 3] << 24);
-            let a = h[0], x = h[1], c = h[2], d = h[3];
-            for (let i = 0; i < 64; i++) {
-                let f, g;
-                if (i < 16) { f = (x & c) | (~x & d); g = i; }
-                else if (i < 32) { f = (d & x) | (~d & c); g = (5 * i + 1) & 15; }
-                else if (i < 48) { f = x ^ c ^ d; g = (3 * i + 5) & 15; }
-                else { f = c ^ (x | ~d); g = (7 * i) & 15; }
-                const s = MD5_S[((i >> 4) << 2) | (i & 3)];
-                const t = (a + f + MD5_K[i] + w[g]) | 0;
-                a = d; d = c; c = x;
-                x = (x + ((t << s) | (t >>> (32 - s)))) | 0;
-            }
-            h[0] += a; h[1] += x; h[2] += c; h[3] += d;
-        }
-    }
-
-    class Sha1 extends Hasher {
-        constructor() { super([0x67452301, 0xefcdab89, 0x98badcfe, 0x10325476, 0xc3d2e1f0], true, 80); }
-        block(b, o) {
-            const w = this.w;
-            const h = this.h;
-            for (let i = 0; i < 16; i++, o += 4) w[i] = (b[o] << 24) | (b[o + 1] << 16) | (b[o + 2] << 8) | b[o + 3];
-            for (let i = 16; i < 80; i++) {
-                const v = w[i - 3] ^ w[i - 8] ^ w[i - 14] ^ w[i - 16];
-                w[i] = (v << 1) | (v >>> 31);
-            }
-            let a = h[0], x = h[1], c = h[2], d = h[3], e = h[4];
-            for (let i = 0; i < 80; i++) {
-                let f, k;
-                if (i < 20) { f = (x & c) | (~x & d); k = 0x5a827999; }
-                else if (i < 40) { f = x ^ c ^ d; k = 0x6ed9eba1; }
-                else if (i < 60) { f = (x & c) | (x & d) | (c & d); k = 0x8f1bbcdc; }
-                else { f = x ^ c ^ d; k = 0xca62c1d6; }
-                const t = (((a << 5) | (a >>> 27)) + f + e + k + w[i]) | 0;
-                e = d; d = c; c = (x << 30) | (x >>> 2); x = a; a = t;
-            }
-            h[0] += a; h[1] += x; h[2] += c; h[3] += d; h[4] += e;
-        }
-    }
-
+    // ---- Hashes: incremental MD5 and SHA-1 hashers of hash-wasm (lib/hash-wasm) ----------------
     // HashType values of the C# enum: 1 = Md5, 2 = Sha1.
-    const newHasher = (hashType) => (hashType === 2 ? new Sha1() : new Md5());
+    const newHasher = (hashType) => (hashType === 2 ? hashwasm.createSHA1() : hashwasm.createMD5());
 
     // ---- IndexedDB store of File System Access handles -----------------------------------------
     function openDb() {
@@ -261,9 +160,9 @@
         async computeHash(key, hashType, blockSize, progress) {
             try {
                 const blob = blobOf(key);
-                const whole = newHasher(hashType);
+                const whole = await newHasher(hashType);
                 const blocks = [];
-                let block = blockSize ? newHasher(hashType) : null;
+                let block = blockSize ? await newHasher(hashType) : null;
                 let blockFill = 0;
                 let lastReport = Date.now();
                 for (let offset = 0; offset < blob.size;) {
@@ -276,7 +175,7 @@
                         p += n;
                         if (blockFill === blockSize) {
                             blocks.push(block.digest());
-                            block = newHasher(hashType);
+                            block = await newHasher(hashType);
                             blockFill = 0;
                         }
                     }
