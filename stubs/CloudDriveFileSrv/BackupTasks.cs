@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its backup tasks and the walks
+// that copy a source folder to its destinations.
 using System.Text.RegularExpressions;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;

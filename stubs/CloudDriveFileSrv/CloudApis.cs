@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its cloud storages (the
+// top-level folders of DataRoot), their logins and the promotions.
 using CloudDriveSrv.Protos;
 
 namespace CloudDriveFileSrv;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the copy tasks that copy items
+// in the background, and the merge tasks of moved folders.
 using System.Diagnostics;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;

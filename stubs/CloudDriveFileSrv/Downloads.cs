@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the /static download URLs that
+// stream files to the browser, and the download list.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the files under DataRoot as the
+// app sees them, encrypted folders and the trash.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;

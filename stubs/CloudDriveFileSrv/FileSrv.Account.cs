@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's account
+// RPCs: two-factor sign-in, password and e-mail changes.
 using System.Net.Mail;
 using System.Security.Cryptography;
 using CloudDriveSrv.Protos;

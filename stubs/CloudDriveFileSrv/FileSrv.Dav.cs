@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's WebDAV
+// config and user RPCs.
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;

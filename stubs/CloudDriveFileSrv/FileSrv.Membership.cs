@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's membership
+// RPCs, which answer unpaid.
 using System.Security.Cryptography;
 using System.Text;
 using CloudDriveSrv.Protos;

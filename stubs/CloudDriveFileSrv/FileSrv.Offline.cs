@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's
+// offline-download and shared-link RPCs.
 using System.Collections.Concurrent;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's settings
+// RPCs: system, disk cache, web server, webhooks, log files.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CloudDriveSrv.Protos;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service itself:
+// sign-in, system information and the push stream.
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;

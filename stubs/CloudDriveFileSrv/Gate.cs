@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the pause switch that copy
+// tasks and uploads wait on.
 namespace CloudDriveFileSrv;
 
 /// <summary>An async pause switch: WaitAsync returns at once while open and waits while paused.</summary>

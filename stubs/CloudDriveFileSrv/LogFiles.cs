@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its own log, written to daily
+// files and pushed to the app's log view.
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using MsLogLevel = Microsoft.Extensions.Logging.LogLevel;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the stored mount points.
 using CloudDriveSrv.Protos;
 
 namespace CloudDriveFileSrv;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the offline downloader that
+// fetches URLs into a cloud folder.
 using System.Collections.Concurrent;
 using CloudDriveSrv.Protos;
 

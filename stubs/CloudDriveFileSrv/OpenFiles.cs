@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the list of files it holds open
+// right now.
 using System.Collections.Concurrent;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;

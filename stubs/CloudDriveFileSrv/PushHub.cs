@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the hub that fans push messages
+// out to the app's push streams.
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using CloudDriveSrv.Protos;

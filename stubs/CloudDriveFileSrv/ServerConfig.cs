@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its own settings, kept in
+// memory, and the folder for its own files.
 using CloudDriveSrv.Protos;
 using LogLevel = CloudDriveSrv.Protos.LogLevel;
 

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the signed-in sessions and the
+// JWTs that name them.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the transfer-speed meters and
+// the speed limits.
 using System.Diagnostics;
 
 namespace CloudDriveFileSrv;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its accounts, the server's own
+// sign-in and the DataRoot folder.
 using System.Collections.Concurrent;
 
 namespace CloudDriveFileSrv;

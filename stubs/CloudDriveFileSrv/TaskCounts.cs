@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the task counts (and update
+// flag) that GetAllTasksCount answers and the push sends.
 using CloudDriveSrv.Protos;
 
 namespace CloudDriveFileSrv;

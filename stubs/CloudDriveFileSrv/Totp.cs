@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the time-based one-time codes
+// of two-factor sign-in.
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;

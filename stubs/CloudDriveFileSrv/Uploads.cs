@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): browser uploads by the pull
+// protocol.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Security.Cryptography;
