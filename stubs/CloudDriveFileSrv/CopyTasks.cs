@@ -7,8 +7,8 @@ using Google.Protobuf.WellKnownTypes;
 namespace CloudDriveFileSrv;
 
 /// <summary>
-/// The copy tasks (one per copied item, run one at a time in the background with progress, pause,
-/// cancel and restart) and the merge tasks (a moved folder merged into a folder of the same name).
+/// The copy tasks (one per copied item, run one at a time in the background with progress, pause
+/// and cancel) and the merge tasks (a moved folder merged into a folder of the same name).
 /// Copies keep to the upload speed limit of the system settings.
 /// </summary>
 public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, ServerConfig config, ILogger<CopyTasks> log)
@@ -17,10 +17,9 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, Serv
     {
         /// <summary>Guarded by lock (this).</summary>
         public CopyTask Task { get; } = task;
-        public MoveFileRequest.Types.ConflictPolicy Policy { get; set; } = policy;
-        public Gate Gate { get; set; } = new();
-        public CancellationTokenSource Cts { get; set; } = new();
-        public Task Worker { get; set; } = System.Threading.Tasks.Task.CompletedTask;
+        public MoveFileRequest.Types.ConflictPolicy Policy { get; } = policy;
+        public Gate Gate { get; } = new();
+        public CancellationTokenSource Cts { get; } = new();
     }
 
     private sealed record MergeRun(MergeTask Task, CancellationTokenSource Cts);
@@ -40,7 +39,7 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, Serv
             StartTime = Timestamp.FromDateTime(DateTime.UtcNow),
         }, policy);
         lock (_jobs) _jobs.Add(job);
-        Start(job);
+        _ = Task.Run(() => Run(job, job.Cts.Token));
         Changed();
     }
 
@@ -80,43 +79,13 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, Serv
 
     public void Cancel(string source, string dest) => Find(source, dest)?.Cts.Cancel();
 
-    /// <summary>Copies the item again from the start, over what the earlier run left.</summary>
-    public async Task Restart(string source, string dest)
-    {
-        if (Find(source, dest) is not { } job) return;
-        job.Cts.Cancel();
-        await job.Worker;
-        lock (job)
-        {
-            var t = job.Task;
-            t.Status = MergeTask.Types.TaskStatus.Pending;
-            t.Paused = t.Finished = false;
-            t.TotalFolders = t.TotalFiles = t.TotalBytes = t.UploadedFiles = t.UploadedBytes = 0;
-            t.FailedFiles = t.FailedFolders = t.CancelledFiles = t.SkippedFiles = 0;
-            t.StartTime = Timestamp.FromDateTime(DateTime.UtcNow);
-            t.EndTime = null;
-            t.Errors.Clear();
-            job.Policy = MoveFileRequest.Types.ConflictPolicy.Overwrite;
-            job.Gate = new Gate();
-        }
-        Start(job);
-        Changed();
-    }
-
     /// <summary>Removes the tasks with these keys (all when null), cancelling the unfinished ones.</summary>
-    public void Remove(IEnumerable<string>? keys, bool finishedOnly = false)
+    public void Remove(IEnumerable<string>? keys)
     {
-        var removed = Select(keys).Where(j => !finishedOnly || j.Task.Finished).ToList();
+        var removed = Select(keys);
         lock (_jobs) _jobs.RemoveAll(removed.Contains);
         foreach (var job in removed) job.Cts.Cancel();
         Changed();
-    }
-
-    private void Start(Job job)
-    {
-        job.Cts = new CancellationTokenSource();
-        var ct = job.Cts.Token;
-        job.Worker = Task.Run(() => Run(job, ct));
     }
 
     private void Changed()
@@ -278,11 +247,6 @@ public sealed class CopyTasks(Drive drive, TaskCounts counts, PushHub push, Serv
     }
 
     // ---- merge tasks ----
-
-    public List<MergeTask> Merges()
-    {
-        lock (_merges) return _merges.Select(m => { lock (m) return m.Task.Clone(); }).ToList();
-    }
 
     public void CancelMerge(string source, string dest)
     {

@@ -129,33 +129,6 @@ public partial class FileSrv
         return Task.FromResult(new Empty());
     }
 
-    /// <summary>The request carries no flag: each call switches the task's file-system watching on or off.</summary>
-    public override Task<Empty> BackupSetFileSystemWatchEnabled(BackupModifyRequest request, ServerCallContext context)
-    {
-        var backups = Backups(context);
-        lock (backups.Lock)
-        {
-            var task = BackupOf(backups, request.SourcePath);
-            task.Backup.FileSystemWatchEnabled = !task.Backup.FileSystemWatchEnabled;
-            backups.UpdateWatcher(task);
-        }
-        return Task.FromResult(new Empty());
-    }
-
-    /// <summary>Applies the enabled flag of each listed destination to the stored one of the same path.</summary>
-    public override Task<Empty> BackupUpdateStrategies(BackupModifyRequest request, ServerCallContext context)
-    {
-        var backups = Backups(context);
-        lock (backups.Lock)
-        {
-            var task = BackupOf(backups, request.SourcePath);
-            foreach (var destination in request.Destinations)
-                if (task.Backup.Destinations.FirstOrDefault(d => d.DestinationPath == AppPath(destination.DestinationPath)) is { } stored)
-                    stored.IsEnabled = destination.IsEnabled;
-        }
-        return Task.FromResult(new Empty());
-    }
-
     /// <summary>Adds the destinations (a path already there takes the new enabled flag) and walks the task.</summary>
     public override Task<Empty> BackupAddDestination(BackupModifyRequest request, ServerCallContext context)
     {

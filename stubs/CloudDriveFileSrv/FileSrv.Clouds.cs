@@ -289,13 +289,6 @@ public partial class FileSrv
         Id = p.Id, Title = p.Title, SubTitle = p.SubTitle, Url = p.Url, Rules = p.Rules, Notice = p.Notice,
     };
 
-    public override Task<GetPromotionsResult> GetPromotions(Empty request, ServerCallContext context)
-    {
-        var result = new GetPromotionsResult();
-        result.Promotions.AddRange(Clouds(context).Promotions.Select(ToPromotion));
-        return Task.FromResult(result);
-    }
-
     public override Task<GetPromotionsResult> GetPromotionsByCloud(CloudAPIRequest request, ServerCallContext context)
     {
         var result = new GetPromotionsResult();
@@ -309,9 +302,6 @@ public partial class FileSrv
         log.LogInformation("Promotion: {Line}", line);
         return new Empty();
     }
-
-    public override Task<Empty> UpdatePromotionResult(Empty request, ServerCallContext context) =>
-        Task.FromResult(RecordPromotion(Clouds(context), "result updated"));
 
     public override Task<Empty> UpdatePromotionResultByCloud(UpdatePromotionResultByCloudRequest request, ServerCallContext context) =>
         Task.FromResult(RecordPromotion(Clouds(context),

@@ -47,12 +47,6 @@ public partial class FileSrv
         return Task.FromResult(new Empty());
     }
 
-    public override Task<DavUser> GetDavUser(StringValue request, ServerCallContext context)
-    {
-        var config = Config(context);
-        lock (config.Lock) return Task.FromResult(DavUserOf(config, request.Value).Clone());
-    }
-
     public override Task<Empty> AddDavUser(AddDavUserRequest request, ServerCallContext context)
     {
         var config = Config(context);

@@ -344,9 +344,6 @@ public partial class FileSrv
         return Task.FromResult(new FileOperationResult { Success = true });
     }
 
-    public override Task<FileOperationResult> DeleteFile(FileRequest request, ServerCallContext context) =>
-        Delete(context, [request.Path], false);
-
     public override Task<FileOperationResult> DeleteFiles(MultiFileRequest request, ServerCallContext context) =>
         Delete(context, request.Path, false);
 
@@ -383,13 +380,6 @@ public partial class FileSrv
         }));
     }
 
-    public override Task<FileMetaData> GetMetaData(FileRequest request, ServerCallContext context)
-    {
-        sessions.Require(context);
-        DriveOf(context).Require(Drive.Normalize(request.Path));
-        return Task.FromResult(new FileMetaData());
-    }
-
     /// <summary>The number of files and their total size at or under the path; a locked folder's contents are not counted.</summary>
     public override Task<FileDetailProperties> GetFileDetailProperties(FileRequest request, ServerCallContext context)
     {
@@ -424,14 +414,6 @@ public partial class FileSrv
         var used = cloud.EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).Sum(f => f.Length);
         var free = new DriveInfo(cloud.ResolveLinkTarget(true)?.FullName ?? cloud.FullName).AvailableFreeSpace;
         return Task.FromResult(new SpaceInfo { TotalSpace = used + free, FreeSpace = free, UsedSpace = used });
-    }
-
-    /// <summary>Where the item really is: its path on this machine's disk.</summary>
-    public override Task<StringResult> GetOriginalPath(FileRequest request, ServerCallContext context)
-    {
-        sessions.Require(context);
-        var drive = DriveOf(context);
-        return Task.FromResult(new StringResult { Result = drive.Require(Drive.Normalize(request.Path)).FullName });
     }
 
     /// <summary>

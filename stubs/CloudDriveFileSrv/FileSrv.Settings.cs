@@ -10,7 +10,7 @@ using StringValue = CloudDriveSrv.Protos.StringValue;
 namespace CloudDriveFileSrv;
 
 /// <summary>
-/// This part: system settings, disk cache, dir cache, web-server config and certificate, webhooks,
+/// This part: system settings, disk cache, web-server config and certificate, webhooks,
 /// log files. All stored in ServerConfig; files under its StateDir.
 /// </summary>
 public partial class FileSrv
@@ -24,6 +24,8 @@ public partial class FileSrv
         sessions.Require(context);
         return Service<ServerConfig>(context);
     }
+
+    private static string AppPath(string path) => "/" + string.Join('/', (path ?? "").Split('/', '\\', StringSplitOptions.RemoveEmptyEntries));
 
     public override Task<SystemSettings> GetSystemSettings(Empty request, ServerCallContext context)
     {
@@ -76,61 +78,6 @@ public partial class FileSrv
         }
         log.LogInformation("Disk cache purged");
         return Task.FromResult(new Empty());
-    }
-
-    // ---- dir cache (the stand-in lists folders afresh each time; these are its settings) ----
-
-    private static string AppPath(string path) => "/" + string.Join('/', (path ?? "").Split('/', '\\', StringSplitOptions.RemoveEmptyEntries));
-
-    /// <summary>The time set for the folder or its nearest parent, else the system setting.</summary>
-    public override Task<GetEffectiveDirCacheTimeResult> GetEffectiveDirCacheTimeSecs(GetEffectiveDirCacheTimeRequest request, ServerCallContext context)
-    {
-        var config = Config(context);
-        lock (config.Lock)
-        {
-            for (var path = AppPath(request.Path); ; path = AppPath(path[..path.LastIndexOf('/')]))
-            {
-                if (config.DirCacheTimes.TryGetValue(path, out var secs))
-                    return Task.FromResult(new GetEffectiveDirCacheTimeResult { DirCacheTimeSecs = secs });
-                if (path == "/") break;
-            }
-            return Task.FromResult(new GetEffectiveDirCacheTimeResult { DirCacheTimeSecs = config.Settings.DirCacheTimeToLiveSecs });
-        }
-    }
-
-    public override Task<Empty> SetDirCacheTimeSecs(SetDirCacheTimeRequest request, ServerCallContext context)
-    {
-        var config = Config(context);
-        lock (config.Lock)
-        {
-            if (request.HasDirCachTimeToLiveSecs) config.DirCacheTimes[AppPath(request.Path)] = request.DirCachTimeToLiveSecs;
-            else config.DirCacheTimes.Remove(AppPath(request.Path));
-        }
-        return Task.FromResult(new Empty());
-    }
-
-    public override Task<Empty> ForceExpireDirCache(FileRequest request, ServerCallContext context)
-    {
-        Config(context);
-        return Task.FromResult(new Empty());
-    }
-
-    public override Task<Empty> VacuumDirCache(Empty request, ServerCallContext context)
-    {
-        Config(context);
-        return Task.FromResult(new Empty());
-    }
-
-    public override Task<VacuumProgressResult> GetVacuumProgress(Empty request, ServerCallContext context)
-    {
-        Config(context);
-        return Task.FromResult(new VacuumProgressResult());
-    }
-
-    public override Task<GetDirCacheDbSizeResult> GetDirCacheDbSize(Empty request, ServerCallContext context)
-    {
-        Config(context);
-        return Task.FromResult(new GetDirCacheDbSizeResult());
     }
 
     // ---- web server ----

@@ -30,16 +30,6 @@ public partial class FileSrv
     public override Task<Empty> PauseCopyTask(PauseCopyTaskRequest request, ServerCallContext context) =>
         OnCopyTasks(context, t => t.Pause(request.SourcePath, request.DestPath, request.Pause), new Empty());
 
-    public override async Task<Empty> RestartCopyTask(CopyTaskRequest request, ServerCallContext context)
-    {
-        sessions.Require(context);
-        await CopyTasksOf(context).Restart(request.SourcePath, request.DestPath);
-        return new Empty();
-    }
-
-    public override Task<Empty> RemoveCompletedCopyTasks(Empty request, ServerCallContext context) =>
-        OnCopyTasks(context, t => t.Remove(null, finishedOnly: true), new Empty());
-
     public override Task<BatchOperationResult> RemoveAllCopyTasks(Empty request, ServerCallContext context) =>
         OnCopyTasks(context, t => t.Remove(null), new BatchOperationResult());
 
@@ -57,14 +47,6 @@ public partial class FileSrv
 
     public override Task<BatchOperationResult> ResumeCopyTasks(CopyTaskBatchRequest request, ServerCallContext context) =>
         OnCopyTasks(context, t => t.Pause(request.TaskKeys, false), new BatchOperationResult());
-
-    public override Task<GetMergeTasksResult> GetMergeTasks(Empty request, ServerCallContext context)
-    {
-        sessions.Require(context);
-        var result = new GetMergeTasksResult();
-        result.MergeTasks.AddRange(CopyTasksOf(context).Merges());
-        return Task.FromResult(result);
-    }
 
     public override Task<Empty> CancelMergeTask(CancelMergeTaskRequest request, ServerCallContext context) =>
         OnCopyTasks(context, t => t.CancelMerge(request.SourcePath, request.DestPath), new Empty());

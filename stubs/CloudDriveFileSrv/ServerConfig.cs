@@ -6,8 +6,8 @@ using LogLevel = CloudDriveSrv.Protos.LogLevel;
 namespace CloudDriveFileSrv;
 
 /// <summary>
-/// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache and
-/// dir-cache settings, the WebDAV server config and users, the API tokens. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
+/// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache
+/// strategy, the WebDAV server config and users, the API tokens. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
 /// next to DataRoot (setting `StateDir`, default `&lt;DataRoot&gt;.state`).
 /// </summary>
 public sealed class ServerConfig
@@ -17,8 +17,6 @@ public sealed class ServerConfig
     public SystemSettings Settings { get; }
     public WebServerConfig WebServer { get; set; }
     public EvictionStrategy EvictionStrategy { get; set; } = EvictionStrategy.Lru;
-    /// <summary>Dir-cache times set for single folders (app path → seconds).</summary>
-    public Dictionary<string, ulong> DirCacheTimes { get; } = new();
     /// <summary>The WebDAV server config; its user list is the stored WebDAV users.</summary>
     public DavServerConfig Dav { get; } = new()
     {
