@@ -34,16 +34,23 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
             : new JWTToken { Success = false, ErrorMessage = error });
     }
 
+    /// <summary>Signs the server itself in to the account (GetSystemInfo's IsLogin) until a full logout.</summary>
     public override Task<FileOperationResult> Login(UserLoginRequest request, ServerCallContext context)
     {
         var (account, error) = SignIn(request.UserName, request.Password, null);
+        if (account != null) store.SignedIn = account.UserName;
         return Task.FromResult(account != null
             ? new FileOperationResult { Success = true }
             : new FileOperationResult { Success = false, ErrorMessage = error });
     }
 
-    public override Task<JWTToken> LoginWith2FA(LoginWith2FARequest request, ServerCallContext context) =>
-        GetToken(new GetTokenRequest { UserName = request.UserName, Password = request.Password, TotpCode = request.TotpCode }, context);
+    /// <summary>Login for an account with 2FA on; it answers with the token at once.</summary>
+    public override async Task<JWTToken> LoginWith2FA(LoginWith2FARequest request, ServerCallContext context)
+    {
+        var token = await GetToken(new GetTokenRequest { UserName = request.UserName, Password = request.Password, TotpCode = request.TotpCode }, context);
+        if (token.Success) store.SignedIn = store.Accounts[request.UserName].UserName;
+        return token;
+    }
 
     public override Task<FileOperationResult> Register(UserRegisterRequest request, ServerCallContext context)
     {
@@ -88,16 +95,19 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         return Task.FromResult(new Empty());
     }
 
+    /// <summary>Ends the caller's session; a full logout (LogoutFromCloudFS) also signs the server out.</summary>
     public override Task<FileOperationResult> Logout(UserLogoutRequest request, ServerCallContext context)
     {
         sessions.End(sessions.Require(context).Id);
+        if (request.LogoutFromCloudFS) store.SignedIn = null;
         return Task.FromResult(new FileOperationResult { Success = true });
     }
 
+    /// <summary>Whether the server itself is signed in, and to which account: the login page then asks only for a token.</summary>
     public override Task<CloudDriveSystemInfo> GetSystemInfo(Empty request, ServerCallContext context)
     {
-        var session = sessions.Find(context);
-        return Task.FromResult(new CloudDriveSystemInfo { IsLogin = session != null, UserName = session?.User ?? "" });
+        var user = store.SignedIn;
+        return Task.FromResult(new CloudDriveSystemInfo { IsLogin = user != null, UserName = user ?? "" });
     }
 
     /// <summary>The version is the one an UpdateSystem installed, else the stand-in's own.</summary>

@@ -4,7 +4,10 @@ using System.Collections.Concurrent;
 
 namespace CloudDriveFileSrv;
 
-/// <summary>The stand-in's state: the accounts, and the folder whose top-level folders are the clouds.</summary>
+/// <summary>
+/// The stand-in's state: the accounts, the account the server itself is signed in to, and the folder
+/// whose top-level folders are the clouds.
+/// </summary>
 public sealed class Store
 {
     public sealed class Account
@@ -27,6 +30,8 @@ public sealed class Store
 
     public string DataRoot { get; }
     public ConcurrentDictionary<string, Account> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The account that signed the server in (Login), until a full logout; null while signed out.</summary>
+    public string? SignedIn { get; set; }
 
     public Store(IConfiguration config)
     {

@@ -167,7 +167,7 @@ public class AccountMembershipTests(AppFixture app)
     private async Task<(IPage Page, string User)> NewAccountAsync(string password)
     {
         var user = $"acct{Guid.NewGuid():N}@example.com";
-        var page = await app.OpenAsync();
+        var page = await app.SignOutAsync();
         await page.GetByText("Create a new account").ClickAsync();
         await page.FillAsync("#registerEmail", user);
         await page.FillAsync("#registerPassword", password);

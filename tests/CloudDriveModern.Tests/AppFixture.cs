@@ -84,6 +84,21 @@ public sealed class AppFixture : IAsyncLifetime
         return page;
     }
 
+    /// <summary>
+    /// Signs in, then signs out from the header with the given choice; back on the login form. Only a
+    /// full logout signs the server itself out, so that the form offers Register again.
+    /// </summary>
+    public async Task<IPage> SignOutAsync(string choice = "Log out completely")
+    {
+        var page = await SignInAsync();
+        await page.ClickAsync(".user-avatar");
+        await page.GetByText("Sign out").ClickAsync();
+        await page.GetByText(choice).ClickAsync();
+        await page.ClickAsync("button:has-text('Logout')");
+        await page.Locator("#username").WaitForAsync();
+        return page;
+    }
+
     public async Task DisposeAsync()
     {
         if (Browser != null) await Browser.CloseAsync();

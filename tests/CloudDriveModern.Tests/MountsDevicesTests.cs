@@ -113,7 +113,7 @@ public class MountsDevicesTests(AppFixture app)
     public async Task See_two_devices_and_kick_one_out_which_is_signed_out()
     {
         var user = $"dev{Guid.NewGuid():N}@example.com";
-        var page = await app.OpenAsync();
+        var page = await app.SignOutAsync();
         await page.GetByText("Create a new account").ClickAsync();
         await page.FillAsync("#registerEmail", user);
         await page.FillAsync("#registerPassword", "device-pass1");

@@ -42,7 +42,7 @@ public class ShellTests(AppFixture app)
     public async Task Register_then_sign_in_and_reset_a_forgotten_password()
     {
         var user = $"new{Guid.NewGuid():N}@example.com";
-        var page = await app.OpenAsync();
+        var page = await app.SignOutAsync();
         await page.GetByText("Create a new account").ClickAsync();
         await page.FillAsync("#registerEmail", user);
         await page.FillAsync("#registerPassword", "first-pass1");
@@ -66,18 +66,17 @@ public class ShellTests(AppFixture app)
     }
 
     [Theory]
-    [InlineData("Log out of the web client only")]
-    [InlineData("Log out completely")]
-    public async Task Sign_out_returns_to_the_login_form(string choice)
+    [InlineData("Log out of the web client only", false)]
+    [InlineData("Log out completely", true)]
+    public async Task Sign_out_returns_to_the_login_form(string choice, bool serverSignedOut)
     {
-        var page = await app.SignInAsync();
-        await page.ClickAsync(".user-avatar");
-        await page.GetByText("Sign out").ClickAsync();
-        await page.GetByText(choice).ClickAsync();
-        await page.ClickAsync("button:has-text('Logout')");
-        await Expect(page.Locator("#username")).ToBeVisibleAsync();
+        var page = await app.SignOutAsync(choice);
         await page.ReloadAsync();
         await Expect(page.Locator("#username")).ToBeVisibleAsync();
+        // While the server itself stays signed in, the form only asks for a token and offers no Register.
+        await Expect(page.GetByText("Create a new account")).ToHaveCountAsync(serverSignedOut ? 1 : 0);
+        await Expect(page.Locator(".login-subtitle")).ToContainTextAsync(serverSignedOut ? "Please log in" : "Welcome back");
+        await app.SignInAsync();
     }
 
     [Fact]
