@@ -13,16 +13,7 @@ namespace CloudDriveFileSrv;
 /// </summary>
 public partial class FileSrv
 {
-    private UpdateResult UpdateInfo(ServerCallContext context)
-    {
-        var config = Config(context);
-        var settings = Service<IConfiguration>(context).GetSection("Update");
-        var version = settings["NewVersion"] ?? "";
-        lock (config.Lock)
-            return version != "" && version != config.InstalledVersion
-                ? new UpdateResult { HasUpdate = true, NewVersion = version, Description = settings["Description"] ?? "" }
-                : new UpdateResult();
-    }
+    private UpdateResult UpdateInfo(ServerCallContext context) => Config(context).Update();
 
     public override Task<UpdateResult> HasUpdate(Empty request, ServerCallContext context) =>
         Task.FromResult(UpdateInfo(context));
@@ -34,10 +25,14 @@ public partial class FileSrv
         return Task.FromResult(result);
     }
 
-    /// <summary>Reports downloading, ready, updating and success through UpdateStatus pushes, then counts the version as installed.</summary>
+    /// <summary>
+    /// Reports downloading, ready, updating and success through UpdateStatus pushes, then counts the
+    /// version as installed (pushed with the task counts too).
+    /// </summary>
     public override Task<Empty> UpdateSystem(Empty request, ServerCallContext context)
     {
         var config = Config(context);
+        var counts = Service<TaskCounts>(context);
         var update = UpdateInfo(context);
         if (!update.HasUpdate) throw new RpcException(new Status(StatusCode.FailedPrecondition, "No update available"));
         lock (config.Lock)
@@ -70,6 +65,7 @@ public partial class FileSrv
                 config.InstalledVersion = update.NewVersion;
                 config.Updating = false;
             }
+            counts.UpdateChanged();
             Report(UpdateStatus.Types.UpdatePhase.UpdateSuccess, "Updated to " + update.NewVersion);
             log.LogInformation("Updated to version {Version}", update.NewVersion);
         });

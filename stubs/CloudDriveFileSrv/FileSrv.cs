@@ -115,7 +115,7 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         Task.FromResult(new RuntimeInfo
         {
             ProductName = "CloudDriveFileSrv (stand-in)",
-            ProductVersion = Service<ServerConfig>(context).InstalledVersion ?? typeof(FileSrv).Assembly.GetName().Version?.ToString() ?? "",
+            ProductVersion = Service<ServerConfig>(context).Version,
             OsInfo = RuntimeInformation.OSDescription,
         });
 
@@ -139,10 +139,10 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
     public override Task<GetAllTasksCountResult> GetAllTasksCount(Empty request, ServerCallContext context)
     {
         sessions.Require(context);
-        return Task.FromResult(TasksCount());
+        return Task.FromResult(TasksCount(context));
     }
 
-    private GetAllTasksCountResult TasksCount() => TaskCounts.Current;
+    private static GetAllTasksCountResult TasksCount(ServerCallContext context) => Service<TaskCounts>(context).Current;
 
     public override Task<AccountStatusResult> GetAccountStatus(Empty request, ServerCallContext context) =>
         Task.FromResult(new AccountStatusResult { UserName = sessions.Require(context).User });
@@ -182,7 +182,7 @@ public partial class FileSrv(Sessions sessions, PushHub push, Store store, ILogg
         {
             await responseStream.WriteAsync(new CloudDrivePushMessage
             {
-                MessageType = CloudDrivePushMessage.Types.MessageType.CopyTaskCount, TransferTaskStatus = TasksCount(),
+                MessageType = CloudDrivePushMessage.Types.MessageType.CopyTaskCount, TransferTaskStatus = TasksCount(context),
             });
             await foreach (var message in channel.Reader.ReadAllAsync(context.CancellationToken))
                 await responseStream.WriteAsync(message);

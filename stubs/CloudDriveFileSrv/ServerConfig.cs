@@ -27,10 +27,12 @@ public sealed class ServerConfig
     /// <summary>The version an UpdateSystem installed (the stand-in's own one until then), and whether one runs.</summary>
     public string? InstalledVersion { get; set; }
     public bool Updating { get; set; }
+    private readonly IConfigurationSection _update;
 
     public ServerConfig(IConfiguration config)
     {
         StateDir = StateDirOf(config);
+        _update = config.GetSection("Update");
         Settings = new SystemSettings
         {
             DirCacheTimeToLiveSecs = 60, MaxPreProcessTasks = 4, MaxProcessTasks = 4,
@@ -52,6 +54,19 @@ public sealed class ServerConfig
             HttpPort = Uri.TryCreate(url.Replace("*", "localhost").Replace("+", "localhost"), UriKind.Absolute, out var uri) ? (uint)uri.Port : 5000,
             HttpsPort = 443,
         };
+    }
+
+    /// <summary>The version installed: the one an UpdateSystem installed, else the stand-in's own.</summary>
+    public string Version => InstalledVersion ?? typeof(ServerConfig).Assembly.GetName().Version?.ToString() ?? "";
+
+    /// <summary>The update offered: the settings' Update:NewVersion, until it is the installed one.</summary>
+    public UpdateResult Update()
+    {
+        var version = _update["NewVersion"] ?? "";
+        lock (Lock)
+            return version != "" && version != InstalledVersion
+                ? new UpdateResult { HasUpdate = true, NewVersion = version, Description = _update["Description"] ?? "" }
+                : new UpdateResult();
     }
 
     public static string StateDirOf(IConfiguration config) =>

@@ -107,7 +107,7 @@ public class MonitoringTests(AppFixture app)
             await page.FillAsync("#username", AppFixture.User);
             await page.FillAsync("#password", AppFixture.Password);
             await page.ClickAsync("form button[type=submit]");
-            await page.Locator(".user-avatar").WaitForAsync();
+            await Expect(page.Locator(".user-avatar .update-indicator")).ToBeVisibleAsync();
             await page.GotoAsync("/?page=about");
             await Expect(page.GetByText("Update available")).ToBeVisibleAsync();
             await Expect(page.GetByText("Stand-in release")).ToBeVisibleAsync();
@@ -116,6 +116,7 @@ public class MonitoringTests(AppFixture app)
             await Expect(page.GetByText("Downloading update...")).ToBeVisibleAsync();
             await Expect(page.Locator(".version-badge").First).ToHaveTextAsync("2.0.0", new() { Timeout = 20_000 });
             await Expect(page.GetByText("Your system is up to date")).ToBeVisibleAsync();
+            await Expect(page.Locator(".update-indicator")).ToHaveCountAsync(0);
             await context.CloseAsync();
         }
         finally
