@@ -1,5 +1,6 @@
 // Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's file RPCs:
 // listing, search, folders, rename, move, copy, delete.
+using System.Collections.Concurrent;
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -13,6 +14,9 @@ namespace CloudDriveFileSrv;
 public partial class FileSrv
 {
     private const int FilesPerReply = 500;
+
+    /// <summary>The fuzzy flag of the last search behind each "&lt;folder&gt;/[Search]&lt;term&gt;" path.</summary>
+    private static readonly ConcurrentDictionary<string, bool> FuzzySearches = new();
 
     private static Drive DriveOf(ServerCallContext context) => context.GetHttpContext().RequestServices.GetRequiredService<Drive>();
 
@@ -55,11 +59,12 @@ public partial class FileSrv
         sessions.Require(context);
         var drive = DriveOf(context);
         var path = Drive.Normalize(request.Path);
-        // The app shows search results under "<folder>/[Search]<term>"; listing that path searches again.
+        // The app shows search results under "<folder>/[Search]<term>"; listing that path searches again, as fuzzy as before.
         if (Drive.NameOf(path).StartsWith("[Search]", StringComparison.Ordinal))
         {
             var term = Drive.NameOf(path)["[Search]".Length..];
-            await WriteFiles(Search(drive, Drive.Parent(path), term, false, context.CancellationToken), responseStream, context.CancellationToken);
+            var fuzzy = FuzzySearches.GetValueOrDefault(path);
+            await WriteFiles(Search(drive, Drive.Parent(path), term, fuzzy, context.CancellationToken), responseStream, context.CancellationToken);
             return;
         }
         drive.RequireFolder(path);
@@ -75,6 +80,7 @@ public partial class FileSrv
         drive.RequireFolder(path);
         drive.RequireUnlocked(path);
         if (string.IsNullOrWhiteSpace(request.SearchFor)) throw Invalid("Nothing to search for");
+        FuzzySearches[Drive.Combine(path, "[Search]" + request.SearchFor.Trim())] = request.FuzzyMatch;
         await WriteFiles(Search(drive, path, request.SearchFor.Trim(), request.FuzzyMatch, context.CancellationToken), responseStream, context.CancellationToken);
     }
 

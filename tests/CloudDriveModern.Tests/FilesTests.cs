@@ -224,11 +224,15 @@ public class FilesTests(AppFixture app)
         var cloud = NewCloud("deep/er/needle-folder/inside.txt", "other.txt");
         var page = await OpenFolderAsync(cloud);
         await page.ClickAsync("#files-btn-search");
-        await page.FillAsync("#files-search-input", "needle");
+        await page.FillAsync("#files-search-input", "ndl");
+        await page.CheckAsync("#files-search-fuzzy");
         await page.ClickAsync("#files-search-submit");
         var result = Item(page, cloud + "/deep/er/needle-folder");
         await Expect(page.Locator(".file-item")).ToHaveCountAsync(1);
-        await Expect(page.Locator("#files-breadcrumb")).ToContainTextAsync("[Search]needle");
+        await Expect(page.Locator("#files-breadcrumb")).ToContainTextAsync("[Search]ndl");
+        await page.ClickAsync("#files-btn-refresh");
+        await Expect(result).ToBeVisibleAsync();
+        await Expect(page.Locator(".file-item")).ToHaveCountAsync(1);
         await result.DblClickAsync();
         await Expect(Item(page, cloud + "/deep/er/needle-folder/inside.txt")).ToBeVisibleAsync();
     }
