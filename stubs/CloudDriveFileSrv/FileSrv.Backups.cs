@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's backup-task
+// RPCs.
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -124,33 +126,6 @@ public partial class FileSrv
             backups.UpdateWatcher(task);
         }
         if (request.IsEnabled) backups.Walk(request.SourcePath);
-        return Task.FromResult(new Empty());
-    }
-
-    /// <summary>The request carries no flag: each call switches the task's file-system watching on or off.</summary>
-    public override Task<Empty> BackupSetFileSystemWatchEnabled(BackupModifyRequest request, ServerCallContext context)
-    {
-        var backups = Backups(context);
-        lock (backups.Lock)
-        {
-            var task = BackupOf(backups, request.SourcePath);
-            task.Backup.FileSystemWatchEnabled = !task.Backup.FileSystemWatchEnabled;
-            backups.UpdateWatcher(task);
-        }
-        return Task.FromResult(new Empty());
-    }
-
-    /// <summary>Applies the enabled flag of each listed destination to the stored one of the same path.</summary>
-    public override Task<Empty> BackupUpdateStrategies(BackupModifyRequest request, ServerCallContext context)
-    {
-        var backups = Backups(context);
-        lock (backups.Lock)
-        {
-            var task = BackupOf(backups, request.SourcePath);
-            foreach (var destination in request.Destinations)
-                if (task.Backup.Destinations.FirstOrDefault(d => d.DestinationPath == AppPath(destination.DestinationPath)) is { } stored)
-                    stored.IsEnabled = destination.IsEnabled;
-        }
         return Task.FromResult(new Empty());
     }
 

@@ -1,3 +1,5 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): the gRPC service's WebDAV
+// config and user RPCs.
 using CloudDriveSrv.Protos;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -43,12 +45,6 @@ public partial class FileSrv
         }
         log.LogInformation("WebDAV server config changed");
         return Task.FromResult(new Empty());
-    }
-
-    public override Task<DavUser> GetDavUser(StringValue request, ServerCallContext context)
-    {
-        var config = Config(context);
-        lock (config.Lock) return Task.FromResult(DavUserOf(config, request.Value).Clone());
     }
 
     public override Task<Empty> AddDavUser(AddDavUserRequest request, ServerCallContext context)

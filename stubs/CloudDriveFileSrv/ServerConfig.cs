@@ -1,11 +1,13 @@
+// Part of the stand-in for the cloud-drive server (see Program.cs): its own settings, kept in
+// memory, and the folder for its own files.
 using CloudDriveSrv.Protos;
 using LogLevel = CloudDriveSrv.Protos.LogLevel;
 
 namespace CloudDriveFileSrv;
 
 /// <summary>
-/// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache and
-/// dir-cache settings, the WebDAV server config and users, the API tokens. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
+/// The stand-in's own settings, kept in memory: system settings, web-server config, disk-cache
+/// strategy, the WebDAV server config and users, the API tokens. Its own files (logs, certificates, webhooks, disk cache) live under StateDir,
 /// next to DataRoot (setting `StateDir`, default `&lt;DataRoot&gt;.state`).
 /// </summary>
 public sealed class ServerConfig
@@ -15,8 +17,6 @@ public sealed class ServerConfig
     public SystemSettings Settings { get; }
     public WebServerConfig WebServer { get; set; }
     public EvictionStrategy EvictionStrategy { get; set; } = EvictionStrategy.Lru;
-    /// <summary>Dir-cache times set for single folders (app path → seconds).</summary>
-    public Dictionary<string, ulong> DirCacheTimes { get; } = new();
     /// <summary>The WebDAV server config; its user list is the stored WebDAV users.</summary>
     public DavServerConfig Dav { get; } = new()
     {
@@ -27,10 +27,12 @@ public sealed class ServerConfig
     /// <summary>The version an UpdateSystem installed (the stand-in's own one until then), and whether one runs.</summary>
     public string? InstalledVersion { get; set; }
     public bool Updating { get; set; }
+    private readonly IConfigurationSection _update;
 
     public ServerConfig(IConfiguration config)
     {
         StateDir = StateDirOf(config);
+        _update = config.GetSection("Update");
         Settings = new SystemSettings
         {
             DirCacheTimeToLiveSecs = 60, MaxPreProcessTasks = 4, MaxProcessTasks = 4,
@@ -52,6 +54,19 @@ public sealed class ServerConfig
             HttpPort = Uri.TryCreate(url.Replace("*", "localhost").Replace("+", "localhost"), UriKind.Absolute, out var uri) ? (uint)uri.Port : 5000,
             HttpsPort = 443,
         };
+    }
+
+    /// <summary>The version installed: the one an UpdateSystem installed, else the stand-in's own.</summary>
+    public string Version => InstalledVersion ?? typeof(ServerConfig).Assembly.GetName().Version?.ToString() ?? "";
+
+    /// <summary>The update offered: the settings' Update:NewVersion, until it is the installed one.</summary>
+    public UpdateResult Update()
+    {
+        var version = _update["NewVersion"] ?? "";
+        lock (Lock)
+            return version != "" && version != InstalledVersion
+                ? new UpdateResult { HasUpdate = true, NewVersion = version, Description = _update["Description"] ?? "" }
+                : new UpdateResult();
     }
 
     public static string StateDirOf(IConfiguration config) =>
