@@ -916,8 +916,8 @@ namespace CloudDriveModern.Pages
                     var fileCount = draggingFiles.Count;
                     var fileNames = draggingFiles.Select(f => f.Name).ToList();
 
-                    // Perform the move
-                    await MoveFilesToFolder(draggingFiles, folder.FullPath);
+                    // Perform the move; a refusal has shown its error already
+                    if (!await MoveFilesToFolder(draggingFiles, folder.FullPath)) return;
 
                     // Show success toast
                     var toastMessage = fileCount == 1

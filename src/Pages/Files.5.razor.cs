@@ -14,9 +14,10 @@ namespace CloudDriveModern.Pages
     {
         /// <summary>
         /// Moves the dragged items into destinationPath, choosing the move mode from the first
-        /// item's cloud only; a mixed selection is judged entirely by that first item.
+        /// item's cloud only; a mixed selection is judged entirely by that first item. Returns
+        /// whether the move was done; a refusal or failure has shown its error.
         /// </summary>
-        private async Task MoveFilesToFolder(List<FileItem> filesToMove, string destinationPath)
+        private async Task<bool> MoveFilesToFolder(List<FileItem> filesToMove, string destinationPath)
         {
             // Adaptive move: default to moving across clouds, override when clearly cross-cloud
             bool usedMoveAcrossClouds = true;
@@ -61,9 +62,14 @@ namespace CloudDriveModern.Pages
                 // false for a cross-cloud one, inverting isCrossCloud.
                 usedMoveAcrossClouds = !isCrossCloud; // same-cloud -> true, otherwise false
 
-                // This throws on name conflicts; everything after it runs only when the move
-                // succeeded.
-                await CloudDriveService.MoveFilesAsync(filePaths, destinationPath, null, false, usedMoveAcrossClouds);
+                // This throws on name conflicts and answers other refusals in its result;
+                // everything after the check runs only when the move succeeded.
+                var result = await CloudDriveService.MoveFilesAsync(filePaths, destinationPath, null, false, usedMoveAcrossClouds);
+                if (!result.Success)
+                {
+                    ToastService.ShowError($"{Localizer["MoveTaskAddedFailed"]}: {result.ErrorMessage}");
+                    return false;
+                }
                 
                 // The list reloads before the tree notifications so the tree and the file list
                 // reflect the same post-move state.
@@ -84,7 +90,7 @@ namespace CloudDriveModern.Pages
                         ViewService.NotifyFolderOrderChanged(destinationPath, destChildren);
                     }
                 }
-                
+                return true;
             }
             catch (Grpc.Core.RpcException ex) when (ex.StatusCode == Grpc.Core.StatusCode.AlreadyExists)
             {
@@ -105,6 +111,7 @@ namespace CloudDriveModern.Pages
                 Console.WriteLine($"[ERROR] Failed to move files via drag-and-drop: {ex.Message}");
                 ToastService.ShowError($"{Localizer["MoveFailedTitle"]}: {ex.Message}", 5000);
             }
+            return false;
         }
         
         // Splitter functionality

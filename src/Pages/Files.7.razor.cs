@@ -392,9 +392,10 @@ namespace CloudDriveModern.Pages
         private async Task RefreshDisplayedFiles()
         {
             // Invalidate cache since files list changed
+            _cachedFilteredFiles = null;
             _materializedSortedFiles = null;
-            // All three cache fields are reset together so the next render recomputes both the
-            // sorted and the paged lists.
+            // All four cache fields are reset together so the next render recomputes the
+            // filtered, sorted and paged lists.
             _cachedPagedFilesList = null;
             _lastSortCacheKey = string.Empty; // Force cache refresh
             

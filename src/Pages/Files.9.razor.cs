@@ -214,6 +214,11 @@ namespace CloudDriveModern.Pages
             {
                 Console.WriteLine($"[ERROR] LoadFilesAsync failed for {path}: {ex.Message}");
                 ToastService.ShowError(ex.Message, 5000);
+                if (string.Equals(path, currentPath, StringComparison.Ordinal))
+                {
+                    files = new List<FileItem>();
+                    InvalidateAllCaches();
+                }
             }
             finally
             {

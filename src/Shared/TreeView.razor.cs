@@ -165,21 +165,17 @@ public partial class TreeView : ComponentBase, IDisposable
             var files = await CloudDriveService.GetSubFilesAsync(node.Path, false, true);
             var directories = files.Where(f => f.IsDirectory).ToList();
 
-            IEnumerable<string> sortedNames;
+            // Apply the sorting chosen for this folder
+            var (sortBy, ascending) = FolderSortingService.GetFolderSorting(node.Path);
+            IEnumerable<string> sortedNames = ApplyFolderSortingForTree(directories, sortBy, ascending);
 
-            // Check for external sorting (e.g., from MultiSelectModal) first
+            // An external sorting (e.g., from MultiSelectModal) comes first; folders it lacks follow
             var normalized = NormalizePathKey(node.Path);
             // Keys are normalized because node paths and external keys may differ by a trailing
             // slash, for example "/a/" and "/a".
             if (ExternalSortedFolders != null && ExternalSortedFolders.TryGetValue(normalized, out var external))
             {
-                sortedNames = external;
-            }
-            else
-            {
-                // Apply the sorting chosen for this folder
-                var (sortBy, ascending) = FolderSortingService.GetFolderSorting(node.Path);
-                sortedNames = ApplyFolderSortingForTree(directories, sortBy, ascending);
+                sortedNames = external.Concat(sortedNames.Except(external));
             }
             
             node.Children.Clear();

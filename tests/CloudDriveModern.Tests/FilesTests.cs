@@ -93,6 +93,17 @@ public class FilesTests(AppFixture app)
         await Expect(Item(page, cloud + "/folder")).ToBeVisibleAsync();
         await page.ClickAsync($".tree-node-content[data-path='{cloud}/many'] .tree-node-name");
         await Expect(Item(page, cloud + "/many/f1.txt")).ToBeVisibleAsync();
+
+        // The tree's refresh shows a cloud added since My files last listed the root.
+        var added = NewCloud();
+        await page.ClickAsync(".tree-refresh-btn");
+        await Expect(page.Locator($".tree-node-content[data-path='{added}']")).ToBeVisibleAsync();
+
+        // A folder that can't be listed (here locked) shows none of the previous folder's items.
+        File.WriteAllText(Disk(cloud + "/folder/.clouddrive-encrypted"), "");
+        await page.ClickAsync($".tree-node-content[data-path='{cloud}/folder'] .tree-node-name");
+        await Expect(page.Locator("#files-breadcrumb")).ToContainTextAsync("folder");
+        await Expect(page.Locator(".file-item")).ToHaveCountAsync(0);
     }
 
     [Fact]
@@ -209,10 +220,16 @@ public class FilesTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Dragging_an_item_onto_a_folder_moves_it()
+    public async Task Dragging_an_item_onto_a_folder_moves_it_and_a_refusal_is_shown()
     {
-        var cloud = NewCloud("d.txt", "target/");
+        var cloud = NewCloud("d.txt", "target/", "vault/");
+        File.WriteAllText(Disk(cloud + "/vault/.clouddrive-encrypted"), "");
         var page = await OpenFolderAsync(cloud);
+        await page.DragAndDropAsync($".file-item[data-path='{cloud}/d.txt']", $".file-item[data-path='{cloud}/vault']");
+        await Expect(page.Locator(".toast-notification.error")).ToContainTextAsync("locked");
+        await Expect(page.Locator(".toast-notification", new() { HasText = "Moved" })).ToHaveCountAsync(0);
+        Assert.True(File.Exists(Disk(cloud + "/d.txt")));
+
         await page.DragAndDropAsync($".file-item[data-path='{cloud}/d.txt']", $".file-item[data-path='{cloud}/target']");
         await Expect(Item(page, cloud + "/d.txt")).ToHaveCountAsync(0);
         await WaitForAsync(() => File.Exists(Disk(cloud + "/target/d.txt")));
@@ -253,6 +270,15 @@ public class FilesTests(AppFixture app)
         await watcher.PressAsync("#newFileName", "Enter");
         await Expect(Item(watcher, cloud + "/typed.txt")).ToBeVisibleAsync();
         Assert.True(File.Exists(Disk(cloud + "/typed.txt")));
+
+        // With a filter typed, a rename from the other tab shows the new name.
+        await watcher.FillAsync("#files-filter", "typed");
+        await Expect(watcher.Locator(".file-item")).ToHaveCountAsync(1);
+        await Item(other, cloud + "/typed.txt").ClickAsync();
+        await other.ClickAsync("#files-btn-rename");
+        await other.FillAsync("#newFileName", "typed-again.txt");
+        await other.PressAsync("#newFileName", "Enter");
+        await Expect(Item(watcher, cloud + "/typed-again.txt")).ToBeVisibleAsync();
     }
 
     // ---- rules, through the Files view's own members ----
