@@ -91,6 +91,7 @@ namespace CloudDriveModern.Pages
                 {
                     await JSRuntime.InvokeVoidAsync("filesPageInstance.init", dotNetRef);
                     await JSRuntime.InvokeVoidAsync("containerSizeHelper.init", dotNetRef, "#main-files-content");
+                    await JSRuntime.InvokeVoidAsync("responsiveHeaderHelper.init", dotNetRef, ".files-toolbar");
                     isTouch = await JSRuntime.InvokeAsync<bool>("eval", "('ontouchstart' in window) || navigator.maxTouchPoints > 0");
                     await ApplySplitterPosition();
                 }
@@ -662,6 +663,7 @@ namespace CloudDriveModern.Pages
 
         private async Task PlaySelectedWith(string player)
         {
+            await JSRuntime.InvokeVoidAsync("eval", "document.getElementById('play-with-submenu')?.classList.remove('show')");
             var file = SelectedFiles.FirstOrDefault(f => !f.IsDirectory);
             if (file == null)
             {

@@ -64,10 +64,10 @@ public sealed class AppFixture : IAsyncLifetime
 
     public List<string> ServerLog { get; } = new();
 
-    /// <summary>A new browser context (its own storage) on the app's start page.</summary>
+    /// <summary>A new browser context (its own storage) on the app's start page, wide enough for the whole Files toolbar.</summary>
     public async Task<IPage> OpenAsync()
     {
-        var context = await Browser.NewContextAsync(new() { BaseURL = BaseUrl });
+        var context = await Browser.NewContextAsync(new() { BaseURL = BaseUrl, ViewportSize = new() { Width = 3400, Height = 720 }, ScreenSize = new() { Width = 3400, Height = 720 } });
         var page = await context.NewPageAsync();
         await page.GotoAsync("/");
         return page;

@@ -225,6 +225,8 @@ public class FilesTests(AppFixture app)
         var cloud = NewCloud("d.txt", "target/", "vault/");
         File.WriteAllText(Disk(cloud + "/vault/.clouddrive-encrypted"), "");
         var page = await OpenFolderAsync(cloud);
+        // The list's rows keep their place; the grid's cards shrink once its column count is worked out.
+        await page.ClickAsync("#files-view-list");
         await page.DragAndDropAsync($".file-item[data-path='{cloud}/d.txt']", $".file-item[data-path='{cloud}/vault']");
         await Expect(page.Locator(".toast-notification.error")).ToContainTextAsync("locked");
         await Expect(page.Locator(".toast-notification", new() { HasText = "Moved" })).ToHaveCountAsync(0);
@@ -279,6 +281,24 @@ public class FilesTests(AppFixture app)
         await other.FillAsync("#newFileName", "typed-again.txt");
         await other.PressAsync("#newFileName", "Enter");
         await Expect(Item(watcher, cloud + "/typed-again.txt")).ToBeVisibleAsync();
+    }
+
+    [Fact]
+    public async Task A_narrow_toolbar_moves_its_buttons_into_a_menu_that_works()
+    {
+        var cloud = NewCloud("a.mp4");
+        var page = await OpenFolderAsync(cloud);
+        await page.SetViewportSizeAsync(700, 720);
+        await Item(page, cloud + "/a.mp4").Locator(".file-select").CheckAsync();
+        await page.ClickAsync(".overflow-toggle");
+        var menu = page.Locator("#files-overflow-menu");
+        await menu.Locator("#files-btn-properties").ClickAsync();
+        await Expect(page.Locator("#files-properties")).ToBeVisibleAsync();
+
+        // Choosing a player closes the Play with menu.
+        await menu.Locator("#files-btn-play-with").ClickAsync();
+        await menu.Locator("#play-with-submenu").GetByText("VLC").ClickAsync();
+        await Expect(page.Locator("#play-with-submenu")).ToBeHiddenAsync();
     }
 
     // ---- rules, through the Files view's own members ----
