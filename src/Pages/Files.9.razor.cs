@@ -91,6 +91,7 @@ namespace CloudDriveModern.Pages
                 {
                     await JSRuntime.InvokeVoidAsync("filesPageInstance.init", dotNetRef);
                     await JSRuntime.InvokeVoidAsync("containerSizeHelper.init", dotNetRef, "#main-files-content");
+                    await JSRuntime.InvokeVoidAsync("responsiveHeaderHelper.init", dotNetRef, ".files-toolbar");
                     isTouch = await JSRuntime.InvokeAsync<bool>("eval", "('ontouchstart' in window) || navigator.maxTouchPoints > 0");
                     await ApplySplitterPosition();
                 }
@@ -214,6 +215,11 @@ namespace CloudDriveModern.Pages
             {
                 Console.WriteLine($"[ERROR] LoadFilesAsync failed for {path}: {ex.Message}");
                 ToastService.ShowError(ex.Message, 5000);
+                if (string.Equals(path, currentPath, StringComparison.Ordinal))
+                {
+                    files = new List<FileItem>();
+                    InvalidateAllCaches();
+                }
             }
             finally
             {
@@ -657,6 +663,7 @@ namespace CloudDriveModern.Pages
 
         private async Task PlaySelectedWith(string player)
         {
+            await JSRuntime.InvokeVoidAsync("eval", "document.getElementById('play-with-submenu')?.classList.remove('show')");
             var file = SelectedFiles.FirstOrDefault(f => !f.IsDirectory);
             if (file == null)
             {

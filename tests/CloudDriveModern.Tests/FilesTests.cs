@@ -93,6 +93,17 @@ public class FilesTests(AppFixture app)
         await Expect(Item(page, cloud + "/folder")).ToBeVisibleAsync();
         await page.ClickAsync($".tree-node-content[data-path='{cloud}/many'] .tree-node-name");
         await Expect(Item(page, cloud + "/many/f1.txt")).ToBeVisibleAsync();
+
+        // The tree's refresh shows a cloud added since My files last listed the root.
+        var added = NewCloud();
+        await page.ClickAsync(".tree-refresh-btn");
+        await Expect(page.Locator($".tree-node-content[data-path='{added}']")).ToBeVisibleAsync();
+
+        // A folder that can't be listed (here locked) shows none of the previous folder's items.
+        File.WriteAllText(Disk(cloud + "/folder/.clouddrive-encrypted"), "");
+        await page.ClickAsync($".tree-node-content[data-path='{cloud}/folder'] .tree-node-name");
+        await Expect(page.Locator("#files-breadcrumb")).ToContainTextAsync("folder");
+        await Expect(page.Locator(".file-item")).ToHaveCountAsync(0);
     }
 
     [Fact]
@@ -209,10 +220,18 @@ public class FilesTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Dragging_an_item_onto_a_folder_moves_it()
+    public async Task Dragging_an_item_onto_a_folder_moves_it_and_a_refusal_is_shown()
     {
-        var cloud = NewCloud("d.txt", "target/");
+        var cloud = NewCloud("d.txt", "target/", "vault/");
+        File.WriteAllText(Disk(cloud + "/vault/.clouddrive-encrypted"), "");
         var page = await OpenFolderAsync(cloud);
+        // The list's rows keep their place; the grid's cards shrink once its column count is worked out.
+        await page.ClickAsync("#files-view-list");
+        await page.DragAndDropAsync($".file-item[data-path='{cloud}/d.txt']", $".file-item[data-path='{cloud}/vault']");
+        await Expect(page.Locator(".toast-notification.error")).ToContainTextAsync("locked");
+        await Expect(page.Locator(".toast-notification", new() { HasText = "Moved" })).ToHaveCountAsync(0);
+        Assert.True(File.Exists(Disk(cloud + "/d.txt")));
+
         await page.DragAndDropAsync($".file-item[data-path='{cloud}/d.txt']", $".file-item[data-path='{cloud}/target']");
         await Expect(Item(page, cloud + "/d.txt")).ToHaveCountAsync(0);
         await WaitForAsync(() => File.Exists(Disk(cloud + "/target/d.txt")));
@@ -257,6 +276,33 @@ public class FilesTests(AppFixture app)
         await watcher.PressAsync("#newFileName", "Enter");
         await Expect(Item(watcher, cloud + "/typed.txt")).ToBeVisibleAsync();
         Assert.True(File.Exists(Disk(cloud + "/typed.txt")));
+
+        // With a filter typed, a rename from the other tab shows the new name.
+        await watcher.FillAsync("#files-filter", "typed");
+        await Expect(watcher.Locator(".file-item")).ToHaveCountAsync(1);
+        await Item(other, cloud + "/typed.txt").ClickAsync();
+        await other.ClickAsync("#files-btn-rename");
+        await other.FillAsync("#newFileName", "typed-again.txt");
+        await other.PressAsync("#newFileName", "Enter");
+        await Expect(Item(watcher, cloud + "/typed-again.txt")).ToBeVisibleAsync();
+    }
+
+    [Fact]
+    public async Task A_narrow_toolbar_moves_its_buttons_into_a_menu_that_works()
+    {
+        var cloud = NewCloud("a.mp4");
+        var page = await OpenFolderAsync(cloud);
+        await page.SetViewportSizeAsync(700, 720);
+        await Item(page, cloud + "/a.mp4").Locator(".file-select").CheckAsync();
+        await page.ClickAsync(".overflow-toggle");
+        var menu = page.Locator("#files-overflow-menu");
+        await menu.Locator("#files-btn-properties").ClickAsync();
+        await Expect(page.Locator("#files-properties")).ToBeVisibleAsync();
+
+        // Choosing a player closes the Play with menu.
+        await menu.Locator("#files-btn-play-with").ClickAsync();
+        await menu.Locator("#play-with-submenu").GetByText("VLC").ClickAsync();
+        await Expect(page.Locator("#play-with-submenu")).ToBeHiddenAsync();
     }
 
     // ---- rules, through the Files view's own members ----
