@@ -25,34 +25,7 @@ public sealed class AppFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Current = this;
-        var port = FreePort();
-        BaseUrl = $"http://127.0.0.1:{port}";
-        var serverDll = AppContext.BaseDirectory.Replace(
-            Path.Combine("tests", "CloudDriveModern.Tests"), Path.Combine("stubs", "CloudDriveFileSrv")) + "CloudDriveFileSrv.dll";
-        var start = new ProcessStartInfo("dotnet")
-        {
-            WorkingDirectory = Path.GetDirectoryName(serverDll)!,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        foreach (var arg in new[] { serverDll, "--urls", BaseUrl, "--DataRoot", DataRoot, "--StateDir", Path.Combine(_root, "state") })
-            start.ArgumentList.Add(arg);
-        _server = Process.Start(start)!;
-        _server.OutputDataReceived += (_, e) => ServerLog.Add(e.Data ?? "");
-        _server.ErrorDataReceived += (_, e) => ServerLog.Add(e.Data ?? "");
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
-
-        using var http = new HttpClient();
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                if ((await http.GetAsync(BaseUrl + "/")).IsSuccessStatusCode) break;
-            }
-            catch (HttpRequestException) when (i < 300) { }
-            await Task.Delay(100);
-        }
+        (_server, BaseUrl) = await StartServerAsync(_root, ServerLog);
 
         _playwright = await Playwright.CreateAsync();
         Browser = await _playwright.Chromium.LaunchAsync(new()
@@ -65,6 +38,55 @@ public sealed class AppFixture : IAsyncLifetime
     }
 
     public List<string> ServerLog { get; } = new();
+
+    /// <summary>
+    /// Starts a stand-in with its DataRoot and StateDir under <paramref name="root"/> and the given settings on a
+    /// free loopback port, its output lines going to <paramref name="log"/>, and waits until it answers.
+    /// </summary>
+    public static async Task<(Process Server, string Url)> StartServerAsync(string root, List<string> log, params string[] settings)
+    {
+        var url = $"http://127.0.0.1:{FreePort()}";
+        var serverDll = AppContext.BaseDirectory.Replace(
+            Path.Combine("tests", "CloudDriveModern.Tests"), Path.Combine("stubs", "CloudDriveFileSrv")) + "CloudDriveFileSrv.dll";
+        var start = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = Path.GetDirectoryName(serverDll)!,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var arg in new[] { serverDll, "--urls", url, "--DataRoot", Path.Combine(root, "data"), "--StateDir", Path.Combine(root, "state") }.Concat(settings))
+            start.ArgumentList.Add(arg);
+        var server = Process.Start(start)!;
+        server.OutputDataReceived += (_, e) => log.Add(e.Data ?? "");
+        server.ErrorDataReceived += (_, e) => log.Add(e.Data ?? "");
+        server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
+
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                if ((await http.GetAsync(url + "/")).IsSuccessStatusCode) return (server, url);
+            }
+            catch (HttpRequestException) when (i < 300) { }
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>Registers a new account through the login form, which is left filled with the account's name.</summary>
+    public async Task<(IPage Page, string User)> RegisterAsync(string password)
+    {
+        var user = $"user{Guid.NewGuid():N}@example.com";
+        var page = await SignOutAsync();
+        await page.GetByText("Create a new account").ClickAsync();
+        await page.FillAsync("#registerEmail", user);
+        await page.FillAsync("#registerPassword", password);
+        await page.FillAsync("#confirmPassword", password);
+        await page.ClickAsync("form button[type=submit]");
+        await Assertions.Expect(page.Locator("#username")).ToHaveValueAsync(user);
+        return (page, user);
+    }
 
     /// <summary>A new browser context (its own storage) on the app's start page, wide enough for the whole Files toolbar.</summary>
     public async Task<IPage> OpenAsync()

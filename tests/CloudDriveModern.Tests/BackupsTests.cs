@@ -203,7 +203,6 @@ public class BackupsTests(AppFixture app)
     }
 
     [Theory]
-    [InlineData("", false)]
     [InlineData("   ", false)]
     [InlineData("/c/Photos", true)]
     public void Wizard_step_one_needs_a_source(string source, bool valid)

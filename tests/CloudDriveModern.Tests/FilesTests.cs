@@ -45,7 +45,7 @@ public class FilesTests(AppFixture app)
     }
 
     /// <summary>Selects the items with their check boxes and sends them to a folder with the folder selector.</summary>
-    private static async Task MoveOrCopyAsync(IPage page, string action, string folderName, params string[] paths)
+    internal static async Task MoveOrCopyAsync(IPage page, string action, string folderName, params string[] paths)
     {
         foreach (var path in paths) await Item(page, path).Locator(".file-select").CheckAsync();
         await page.ClickAsync(action == "Move" ? "#files-btn-move" : "#files-btn-copy");

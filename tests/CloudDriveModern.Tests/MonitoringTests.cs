@@ -1,7 +1,3 @@
-using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using CloudDriveModern.Services;
@@ -97,7 +93,8 @@ public class MonitoringTests(AppFixture app)
     [Fact]
     public async Task About_updates_to_the_version_the_settings_name()
     {
-        var (server, url) = await StartServerAsync("--Update:NewVersion", "2.0.0", "--Update:Description", "Stand-in release");
+        var root = Path.Combine(Path.GetDirectoryName(app.DataRoot)!, $"server-{Guid.NewGuid():N}");
+        var (server, url) = await AppFixture.StartServerAsync(root, [], "--Update:NewVersion", "2.0.0", "--Update:Description", "Stand-in release");
         try
         {
             var context = await app.Browser.NewContextAsync(new() { BaseURL = url });
@@ -214,31 +211,5 @@ public class MonitoringTests(AppFixture app)
         var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
         return response;
-    }
-
-    /// <summary>A second stand-in, with its own DataRoot (under the fixture's folder) and the given settings, on a free port.</summary>
-    private async Task<(Process Server, string Url)> StartServerAsync(params string[] settings)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var root = Path.Combine(Path.GetDirectoryName(app.DataRoot)!, $"server-{Guid.NewGuid():N}");
-        var serverDll = AppContext.BaseDirectory.Replace(
-            Path.Combine("tests", "CloudDriveModern.Tests"), Path.Combine("stubs", "CloudDriveFileSrv")) + "CloudDriveFileSrv.dll";
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Path.GetDirectoryName(serverDll)!, RedirectStandardOutput = true };
-        foreach (var arg in new[] { serverDll, "--urls", url, "--DataRoot", Path.Combine(root, "data"), "--StateDir", Path.Combine(root, "state") }.Concat(settings))
-            start.ArgumentList.Add(arg);
-        var server = Process.Start(start)!;
-        server.BeginOutputReadLine();
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                if ((await Http.GetAsync(url + "/")).IsSuccessStatusCode) return (server, url);
-            }
-            catch (HttpRequestException) when (i < 300) { }
-            await Task.Delay(100);
-        }
     }
 }

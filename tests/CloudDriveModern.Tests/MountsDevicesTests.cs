@@ -112,14 +112,7 @@ public class MountsDevicesTests(AppFixture app)
     [Fact]
     public async Task See_two_devices_and_kick_one_out_which_is_signed_out()
     {
-        var user = $"dev{Guid.NewGuid():N}@example.com";
-        var page = await app.SignOutAsync();
-        await page.GetByText("Create a new account").ClickAsync();
-        await page.FillAsync("#registerEmail", user);
-        await page.FillAsync("#registerPassword", "device-pass1");
-        await page.FillAsync("#confirmPassword", "device-pass1");
-        await page.ClickAsync("form button[type=submit]");
-        await Expect(page.Locator("#username")).ToHaveValueAsync(user);
+        var (page, user) = await app.RegisterAsync("device-pass1");
         await page.FillAsync("#password", "device-pass1");
         await page.ClickAsync("form button[type=submit]");
         await Expect(page.Locator(".user-avatar")).ToBeVisibleAsync();
@@ -141,7 +134,9 @@ public class MountsDevicesTests(AppFixture app)
         await Expect(otherCard.Locator(".device-type")).ToHaveTextAsync("Windows");
 
         page.Dialog += (_, dialog) => dialog.AcceptAsync();
-        await otherCard.Locator(".btn-warning").ClickAsync();
+        // Its own polls would also find the session gone; the push handler says it was the ForceExit.
+        await other.RunAndWaitForConsoleMessageAsync(() => otherCard.Locator(".btn-warning").ClickAsync(),
+            new() { Predicate = m => m.Text.Contains("after FORCE_EXIT") });
         await Expect(page.Locator(".device-card")).ToHaveCountAsync(1);
         await Expect(otherCard).ToHaveCountAsync(0);
         await Expect(other.Locator("#username")).ToBeVisibleAsync(new() { Timeout = 30000 });

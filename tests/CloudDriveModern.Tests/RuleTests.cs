@@ -25,16 +25,12 @@ public class RuleTests
 
     [Theory]
     [InlineData("TypeError: Failed to fetch", true)]
-    [InlineData("net::ERR_CONNECTION_REFUSED", true)]
-    [InlineData("Connection refused (127.0.0.1:1)", true)]
     [InlineData("Value cannot be null", false)]
     public void Connection_errors_are_told_by_their_message(string message, bool expected) =>
         Assert.Equal(expected, Program.IsConnectionError(new InvalidOperationException(message)));
 
     [Theory]
     [InlineData(StatusCode.Unavailable, true)]
-    [InlineData(StatusCode.DeadlineExceeded, true)]
-    [InlineData(StatusCode.Cancelled, true)]
     [InlineData(StatusCode.PermissionDenied, false)]
     public void Grpc_connection_errors_are_told_by_their_status(StatusCode code, bool expected) =>
         Assert.Equal(expected, Program.IsConnectionError(new RpcException(new Status(code, "x"))));

@@ -41,14 +41,7 @@ public class ShellTests(AppFixture app)
     [Fact]
     public async Task Register_then_sign_in_and_reset_a_forgotten_password()
     {
-        var user = $"new{Guid.NewGuid():N}@example.com";
-        var page = await app.SignOutAsync();
-        await page.GetByText("Create a new account").ClickAsync();
-        await page.FillAsync("#registerEmail", user);
-        await page.FillAsync("#registerPassword", "first-pass1");
-        await page.FillAsync("#confirmPassword", "first-pass1");
-        await page.ClickAsync("form button[type=submit]");
-        await Expect(page.Locator("#username")).ToHaveValueAsync(user);
+        var (page, user) = await app.RegisterAsync("first-pass1");
         await (await app.SignInAsync(user, "first-pass1")).Context.CloseAsync();
 
         await page.ReloadAsync();

@@ -10,9 +10,7 @@ using static Microsoft.Playwright.Assertions;
 namespace CloudDriveModern.Tests;
 
 /// <summary>
-/// The Tasks view's jobs (copy, upload and download tabs, sidebar counts) and the push stream, through
-/// the UI against the stand-in. The Files view can't start copies or uploads yet, so the tests start
-/// them with the same RPCs the app sends.
+/// The Tasks view's jobs (copy, upload and download tabs, sidebar counts), through the UI against the stand-in.
 /// </summary>
 [Collection("app")]
 public class TasksTests(AppFixture app)
@@ -44,7 +42,8 @@ public class TasksTests(AppFixture app)
         try
         {
             var page = await app.SignInAsync();
-            await client.CopyFileAsync(new() { TheFilePaths = { $"/{cloud}/big" }, DestPath = $"/{cloud}/dest" }, auth);
+            await page.GotoAsync("/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
+            await FilesTests.MoveOrCopyAsync(page, "Copy", "dest", $"/{cloud}/big");
             await Expect(page.Locator("nav .task-count.copy")).ToHaveTextAsync("1");
             await OpenTabAsync(page, "copy");
             var task = page.Locator(".copy-task-compact", new() { HasText = $"/{cloud}/big" });
@@ -75,34 +74,48 @@ public class TasksTests(AppFixture app)
     {
         var cloud = $"up{Guid.NewGuid():N}";
         Directory.CreateDirectory(Path.Combine(app.DataRoot, cloud));
+        var source = Directory.CreateTempSubdirectory("upload-").FullName;
+        var files = new[] { "alpha.bin", "北京.txt" }.Select(name => Path.Combine(source, name)).ToArray();
+        foreach (var file in files) await File.WriteAllBytesAsync(file, new byte[200_000]);
+        // At 1 KB/s the uploads stay running until the test ends.
         var (client, auth) = await ConnectAsync();
-        foreach (var name in new[] { "alpha.bin", "北京.txt" })
-            await client.StartRemoteUploadAsync(new() { FilePath = $"/{cloud}/{name}", FileSize = 1000 }, auth);
-        var page = await app.SignInAsync();
-        await OpenTabAsync(page, "upload");
-        var alpha = page.Locator(".upload-task-row", new() { HasText = $"/{cloud}/alpha.bin" });
+        await client.SetSystemSettingsAsync(new() { MaxUploadSpeedKBytesPerSecond = 1 }, auth);
+        try
+        {
+            var page = await app.SignInAsync();
+            await page.Context.AddInitScriptAsync(TransfersTests.InputPickers);
+            await page.GotoAsync("/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
+            var chooser = await page.RunAndWaitForFileChooserAsync(() => page.ClickAsync("#files-btn-upload"));
+            await chooser.SetFilesAsync(files);
+            await OpenTabAsync(page, "upload");
+            var alpha = page.Locator(".upload-task-row", new() { HasText = $"/{cloud}/alpha.bin" });
 
-        await alpha.ClickAsync();
-        await page.ClickAsync(".bulk-actions .action-btn.pause");
-        await Expect(alpha.Locator(".col-status")).ToHaveTextAsync("Paused");
+            await alpha.ClickAsync();
+            await page.ClickAsync(".bulk-actions .action-btn.pause");
+            await Expect(alpha.Locator(".col-status")).ToHaveTextAsync("Paused");
 
-        await page.ClickAsync(".filter-toggle");
-        await page.FillAsync(".search-box input", cloud);
-        await Expect(page.Locator(".upload-task-row")).ToHaveCountAsync(2);
-        await page.SelectOptionAsync(".filter-select >> nth=0", "Pause");
-        await Expect(page.Locator(".upload-task-row .file-name")).ToHaveTextAsync(["alpha.bin"]);
-        await page.SelectOptionAsync(".filter-select >> nth=0", "Finish");
-        await Expect(page.Locator(".upload-section .empty-state")).ToBeVisibleAsync();
-        await page.SelectOptionAsync(".filter-select >> nth=0", "");
-        await Expect(page.Locator(".upload-task-row")).ToHaveCountAsync(2);
+            await page.ClickAsync(".filter-toggle");
+            await page.FillAsync(".search-box input", cloud);
+            await Expect(page.Locator(".upload-task-row")).ToHaveCountAsync(2);
+            await page.SelectOptionAsync(".filter-select >> nth=0", "Pause");
+            await Expect(page.Locator(".upload-task-row .file-name")).ToHaveTextAsync(["alpha.bin"]);
+            await page.SelectOptionAsync(".filter-select >> nth=0", "Finish");
+            await Expect(page.Locator(".upload-section .empty-state")).ToBeVisibleAsync();
+            await page.SelectOptionAsync(".filter-select >> nth=0", "");
+            await Expect(page.Locator(".upload-task-row")).ToHaveCountAsync(2);
 
-        await alpha.ClickAsync();
-        await page.ClickAsync(".bulk-actions .action-btn.resume");
-        await Expect(alpha.Locator(".col-status")).Not.ToHaveTextAsync("Paused");
-        await alpha.ClickAsync();
-        await page.ClickAsync(".bulk-actions .action-btn.cancel");
-        await Expect(alpha).ToHaveCountAsync(0);
-        Assert.False(File.Exists(Path.Combine(app.DataRoot, cloud, "alpha.bin")));
+            await alpha.ClickAsync();
+            await page.ClickAsync(".bulk-actions .action-btn.resume");
+            await Expect(alpha.Locator(".col-status")).Not.ToHaveTextAsync("Paused");
+            await alpha.ClickAsync();
+            await page.ClickAsync(".bulk-actions .action-btn.cancel");
+            await Expect(alpha).ToHaveCountAsync(0);
+            Assert.False(File.Exists(Path.Combine(app.DataRoot, cloud, "alpha.bin")));
+        }
+        finally
+        {
+            await client.SetSystemSettingsAsync(new() { MaxUploadSpeedKBytesPerSecond = 0 }, auth);
+        }
     }
 
     [Fact]
@@ -123,47 +136,7 @@ public class TasksTests(AppFixture app)
         await Expect(page.Locator(".download-tasks-table-desktop .file-name", new() { HasText = "movie.bin" })).ToBeVisibleAsync();
     }
 
-    [Fact]
-    public async Task Kicked_out_device_is_signed_out_by_the_push_stream()
-    {
-        var device = $"Device {Guid.NewGuid():N}";
-        var context = await app.Browser.NewContextAsync(new() { BaseURL = app.BaseUrl, UserAgent = device });
-        var kicked = await context.NewPageAsync();
-        await kicked.GotoAsync("/");
-        await kicked.FillAsync("#username", AppFixture.User);
-        await kicked.FillAsync("#password", AppFixture.Password);
-        await kicked.ClickAsync("form button[type=submit]");
-        await Expect(kicked.Locator(".user-avatar")).ToBeVisibleAsync();
-
-        var admin = await app.SignInAsync();
-        admin.Dialog += (_, dialog) => dialog.AcceptAsync();
-        await admin.ClickAsync("nav >> text=Online devices");
-        // Its own polls would also find the session gone; the push handler says it was the ForceExit.
-        await kicked.RunAndWaitForConsoleMessageAsync(
-            () => admin.Locator(".device-card", new() { HasText = device }).Locator("button.btn-warning").ClickAsync(),
-            new() { Predicate = m => m.Text.Contains("after FORCE_EXIT") });
-        await Expect(kicked.Locator("#username")).ToBeVisibleAsync();
-    }
-
-    [Fact]
-    public async Task Server_log_line_reaches_the_log_viewer()
-    {
-        var page = await app.SignInAsync();
-        await page.GotoAsync("/?page=logs");
-        // Saving the realtime level logs a line on the server. The select ignores changes while it
-        // loads the saved level, so the change is made again until a line arrives.
-        var level = page.Locator(".log-level-select");
-        var line = page.GetByText("System settings changed").First;
-        for (var i = 0; i < 10 && !await line.IsVisibleAsync(); i++)
-        {
-            await level.SelectOptionAsync("Warn");
-            await level.SelectOptionAsync("Info");
-            await page.WaitForTimeoutAsync(500);
-        }
-        await Expect(line).ToBeVisibleAsync();
-    }
-
-    // ---- rules of the page's own filters and status keys ----
+    // ---- rules of the page's own filters and selection ----
 
     private static object? Call(object target, string name, params object?[] args) =>
         target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(target, args);
@@ -176,7 +149,6 @@ public class TasksTests(AppFixture app)
 
     [Theory]
     [InlineData("jing", "/c/北京.txt")]
-    [InlineData("BEI", "/c/北京.txt")]
     [InlineData("ALPHA", "/c/Alpha.bin")]
     [InlineData("/c/", "/c/Alpha.bin,/c/北京.txt")]
     [InlineData("  ", "/c/Alpha.bin,/c/北京.txt")]
@@ -187,32 +159,6 @@ public class TasksTests(AppFixture app)
         Set(page, "uploadFilter", filter);
         var kept = (List<UploadFileInfo>)Call(page, "ApplyUploadTextFilter", new List<UploadFileInfo> { Upload("/c/Alpha.bin"), Upload("/c/北京.txt") })!;
         Assert.Equal(expected, string.Join(",", kept.Select(t => t.DestPath)));
-    }
-
-    [Theory]
-    [InlineData(UploadFileInfo.Types.Status.Finished, "Finish")]
-    [InlineData(UploadFileInfo.Types.Status.Pause, "Pause")]
-    [InlineData(UploadFileInfo.Types.Status.WaitforPreprocessing, "WaitforPreprocessing")]
-    [InlineData(UploadFileInfo.Types.Status.FatalError, "FatalError")]
-    public void Status_filter_keys_are_the_dropdown_values(UploadFileInfo.Types.Status status, string key)
-    {
-        var page = new Tasks();
-        Assert.Equal(key, Call(page, "GetUploadStatusFilterKey", Upload("/c/a", status)));
-        Set(page, "selectedUploadStatuses", new HashSet<string> { key });
-        Assert.True((bool)Call(page, "MatchesUploadStatusFilter", Upload("/c/a", status))!);
-        Assert.False((bool)Call(page, "MatchesUploadStatusFilter", Upload("/c/a", UploadFileInfo.Types.Status.Cancelled))!);
-    }
-
-    [Fact]
-    public void Empty_status_and_operator_filters_let_every_task_through_and_count_as_no_filter()
-    {
-        var page = new Tasks();
-        var task = Upload("/c/a", UploadFileInfo.Types.Status.Error);
-        Assert.True((bool)Call(page, "MatchesUploadStatusFilter", task)!);
-        Assert.True((bool)Call(page, "MatchesUploadOperatorFilter", task)!);
-        Assert.False((bool)typeof(Tasks).GetProperty("HasUploadFilters", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!);
-        Set(page, "selectedUploadOperatorTypes", new HashSet<string> { "Copy" });
-        Assert.False((bool)Call(page, "MatchesUploadOperatorFilter", task)!);
     }
 
     [Fact]

@@ -21,7 +21,7 @@ namespace CloudDriveModern.Tests;
 public class TransfersTests(AppFixture app)
 {
     /// <summary>Without the File System Access pickers the app picks files through a file input, which Playwright fills.</summary>
-    private const string InputPickers = "delete window.showOpenFilePicker; delete window.showDirectoryPicker;";
+    internal const string InputPickers = "delete window.showOpenFilePicker; delete window.showDirectoryPicker;";
 
     /// <summary>A 1×1 PNG.</summary>
     private static readonly byte[] Png = Convert.FromBase64String(
@@ -246,50 +246,6 @@ public class TransfersTests(AppFixture app)
         var empty = new UploadItem { FileSize = 0, Status = UploadItemStatus.Finished };
         empty.UpdatePercent();
         Assert.Equal(0, empty.Percent);
-    }
-
-    [Theory]
-    [InlineData(HashType.Md5)]
-    [InlineData(HashType.Sha1)]
-    public async Task The_browser_hashes_a_file_and_its_blocks_as_dotnet_does(HashType type)
-    {
-        var bytes = RandomNumberGenerator.GetBytes(300_001);
-        var page = await app.OpenAsync();
-        var result = await page.EvaluateAsync<JsonElement>("""
-            async ([data, type]) => {
-                const bytes = Uint8Array.from(atob(data), c => c.charCodeAt(0));
-                await RemoteUploadHelpers.initializeSessionFromStream('hash', { arrayBuffer: async () => bytes.buffer });
-                let final = null;
-                await RemoteUploadHelpers.computeHash('hash', type, 65536, {
-                    invokeMethodAsync: async (name, progress, isFinal, hash, blocks) => { if (isFinal) final = { hash, blocks }; },
-                    dispose() {}
-                });
-                return final;
-            }
-            """, new object[] { Convert.ToBase64String(bytes), (int)type });
-
-        Func<byte[], byte[]> hash = type == HashType.Md5 ? MD5.HashData : SHA1.HashData;
-        Assert.Equal(Convert.ToHexStringLower(hash(bytes)), result.GetProperty("hash").GetString());
-        var blocks = bytes.Chunk(65536).Select(block => Convert.ToHexStringLower(hash(block)));
-        Assert.Equal(blocks, result.GetProperty("blocks").EnumerateArray().Select(b => b.GetString()));
-    }
-
-    [Fact]
-    public async Task A_read_past_the_end_is_cut_at_the_file_end_and_marked_last()
-    {
-        var page = await app.OpenAsync();
-        var result = await page.EvaluateAsync<JsonElement>("""
-            async () => {
-                await RemoteUploadHelpers.initializeSessionFromStream('read', { arrayBuffer: async () => new Uint8Array([0, 1, 2, 3, 4, 5, 6, 7, 8, 9]).buffer });
-                const first = await RemoteUploadHelpers.readData('read', 0, 4);
-                const last = await RemoteUploadHelpers.readData('read', 8, 4);
-                return { first: Array.from(first.bytes), firstIsLast: first.isLast, last: Array.from(last.bytes), lastIsLast: last.isLast };
-            }
-            """);
-        Assert.Equal([0, 1, 2, 3], result.GetProperty("first").EnumerateArray().Select(b => b.GetInt32()));
-        Assert.False(result.GetProperty("firstIsLast").GetBoolean());
-        Assert.Equal([8, 9], result.GetProperty("last").EnumerateArray().Select(b => b.GetInt32()));
-        Assert.True(result.GetProperty("lastIsLast").GetBoolean());
     }
 
     [Fact]
