@@ -282,14 +282,17 @@ namespace CloudDriveModern.Shared
             builder.CloseElement();
         }
 
+        private bool _wasVisible;
+
         /// <summary>
-        /// This runs on every parameter update while the dialog is visible, not only when it opens,
-        /// so any parent re-render that passes IsVisible = true clears typed input and hides an
-        /// error.
+        /// Opening the dialog clears the fields and any error; a re-render of the parent keeps what
+        /// is typed.
         /// </summary>
         protected override async Task OnParametersSetAsync()
         {
-            if (IsVisible)
+            var opened = IsVisible && !_wasVisible;
+            _wasVisible = IsVisible;
+            if (opened)
             {
                 // Reset fields when modal opens
                 folderName = "";

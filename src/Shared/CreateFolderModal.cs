@@ -144,13 +144,17 @@ namespace CloudDriveModern.Shared
             builder.CloseElement();
         }
 
+        private bool _wasVisible;
+
         /// <summary>
-        /// This runs whenever parameters are set while the dialog is visible. Any parent re-render
-        /// in that state clears the typed name and the error.
+        /// Opening the dialog clears the name and the error; a re-render of the parent keeps what
+        /// is typed.
         /// </summary>
         protected override Task OnParametersSetAsync()
         {
-            if (IsVisible)
+            var opened = IsVisible && !_wasVisible;
+            _wasVisible = IsVisible;
+            if (opened)
             {
                 // Reset form when modal opens
                 folderName = "";
