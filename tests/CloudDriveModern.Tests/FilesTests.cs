@@ -191,6 +191,14 @@ public class FilesTests(AppFixture app)
         await MoveOrCopyAsync(page, "Copy", "dest", cloud + "/c.txt");
         await WaitForAsync(() => File.Exists(Disk(cloud + "/dest/c.txt")));
         Assert.True(File.Exists(Disk(cloud + "/c.txt")));
+
+        // ".." goes up from a folder without subfolders too.
+        await page.ClickAsync("#files-btn-copy");
+        var selector = page.Locator(".folder-selector-modal");
+        await selector.Locator(".folder-item").Filter(new() { HasText = "dest" }).ClickAsync();
+        await Expect(selector.Locator(".breadcrumb-container")).ToContainTextAsync("dest");
+        await selector.Locator(".up-folder").ClickAsync();
+        await Expect(selector.Locator(".breadcrumb-container")).Not.ToContainTextAsync("dest");
     }
 
     [Theory]
@@ -298,11 +306,13 @@ public class FilesTests(AppFixture app)
         var menu = page.Locator("#files-overflow-menu");
         await menu.Locator("#files-btn-properties").ClickAsync();
         await Expect(page.Locator("#files-properties")).ToBeVisibleAsync();
+        await Expect(menu).ToHaveCountAsync(0);
 
-        // Choosing a player closes the Play with menu.
+        // Opening Play with keeps the menu open; choosing a player closes both.
+        await page.ClickAsync(".overflow-toggle");
         await menu.Locator("#files-btn-play-with").ClickAsync();
         await menu.Locator("#play-with-submenu").GetByText("VLC").ClickAsync();
-        await Expect(page.Locator("#play-with-submenu")).ToBeHiddenAsync();
+        await Expect(menu).ToHaveCountAsync(0);
     }
 
     // ---- rules, through the Files view's own members ----

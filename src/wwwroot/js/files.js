@@ -387,7 +387,7 @@
 
     // Buttons in the header marked with data-overflow-id are hidden from the last one backwards
     // until the header fits; Files.OnHeaderResize gets whether any were hidden and their ids.
-    // A click outside .overflow-menu closes it through Files.CloseOverflowMenu.
+    // While .overflow-menu is shown, a click outside it closes it through Files.CloseOverflowMenu.
     let header = null;
     window.responsiveHeaderHelper = {
         init(dotNetRef, selector) {
@@ -398,7 +398,7 @@
             header.observer = new ResizeObserver(() => this.recalculateLayout());
             header.observer.observe(el);
             header.onClick = (e) => {
-                if (!e.target.closest('.overflow-menu, .overflow-toggle')) dotNetRef.invokeMethodAsync('CloseOverflowMenu').catch(ignore);
+                if (document.querySelector('.overflow-menu') && !e.target.closest('.overflow-menu, .overflow-toggle')) dotNetRef.invokeMethodAsync('CloseOverflowMenu').catch(ignore);
             };
             document.addEventListener('click', header.onClick, true);
             this.recalculateLayout();
