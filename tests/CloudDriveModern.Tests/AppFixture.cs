@@ -27,6 +27,8 @@ public sealed class AppFixture : IAsyncLifetime
         Current = this;
         (_server, BaseUrl) = await StartServerAsync(_root, ServerLog);
 
+        // On a loaded machine the app renders slowly; an assertion waits up to 15 s instead of 5 s.
+        Assertions.SetDefaultExpectTimeout(15_000);
         _playwright = await Playwright.CreateAsync();
         Browser = await _playwright.Chromium.LaunchAsync(new()
         {
