@@ -182,7 +182,7 @@ public class SettingsTests(AppFixture app)
 
         await page.ClickAsync("#open-speed-test");
         await page.ClickAsync("#speed-test-start");
-        await Expect(page.Locator("#speed-test-download")).ToHaveTextAsync(new Regex(@"^[\d.]+ [KMG]?B/s$"), new() { Timeout = 15000 });
+        await Expect(page.Locator("#speed-test-download")).ToHaveTextAsync(new Regex(@"^[\d.]+ [KMG]?B/s$"));
         await page.ClickAsync("#speed-test-close");
         await Expect(page.Locator(".speed-test-modal")).ToHaveCountAsync(0);
 

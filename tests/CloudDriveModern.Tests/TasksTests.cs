@@ -57,7 +57,7 @@ public class TasksTests(AppFixture app)
             await Expect(task.Locator(".paused-badge-compact")).ToHaveCountAsync(0);
 
             await client.SetSystemSettingsAsync(new() { MaxUploadSpeedKBytesPerSecond = 0 }, auth);
-            await Expect(task.Locator(".status-badge-compact")).ToHaveTextAsync("Completed", new() { Timeout = 15000 });
+            await Expect(task.Locator(".status-badge-compact")).ToHaveTextAsync("Completed");
             await Expect(page.Locator("nav .task-count.copy")).ToHaveCountAsync(0);
             await page.ClickAsync("text=Remove completed");
             await Expect(task).ToHaveCountAsync(0);

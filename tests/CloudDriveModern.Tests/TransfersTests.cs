@@ -168,7 +168,7 @@ public class TransfersTests(AppFixture app)
         await page.ClickAsync("#files-btn-offline-download");
         await page.FillAsync("#urlsInput", $"{app.BaseUrl}/thunder-link.js\n{failing}");
         await page.ClickAsync("button:has-text('Add downloads')");
-        await Expect(Item(page, $"/{cloud}/thunder-link.js")).ToBeVisibleAsync(new() { Timeout = 15000 });
+        await Expect(Item(page, $"/{cloud}/thunder-link.js")).ToBeVisibleAsync();
         Assert.Equal(await new HttpClient().GetByteArrayAsync($"{app.BaseUrl}/thunder-link.js"),
             await File.ReadAllBytesAsync(Path.Combine(app.DataRoot, cloud, "thunder-link.js")));
         int Failures() => app.ServerLog.ToArray().Count(line => line.Contains($"Offline download of {failing} failed"));
