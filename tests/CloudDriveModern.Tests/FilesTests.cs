@@ -288,6 +288,8 @@ public class FilesTests(AppFixture app)
         // With a filter typed, a rename from the other tab shows the new name.
         await watcher.FillAsync("#files-filter", "typed");
         await Expect(watcher.Locator(".file-item")).ToHaveCountAsync(1);
+        // The other tab's push stream may have connected after that rename; a refresh lists it.
+        await other.ClickAsync("#files-btn-refresh");
         await Item(other, cloud + "/typed.txt").ClickAsync();
         await other.ClickAsync("#files-btn-rename");
         await other.FillAsync("#newFileName", "typed-again.txt");

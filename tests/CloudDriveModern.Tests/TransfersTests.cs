@@ -134,6 +134,8 @@ public class TransfersTests(AppFixture app)
     {
         var (page, cloud) = await OpenCloudAsync();
         await page.ClickAsync("#files-btn-new-encrypted-folder");
+        // The dialog focuses the name a moment after it opens; typing elsewhere before that would be moved there.
+        await Expect(page.Locator("#folderNameInput")).ToBeFocusedAsync();
         await page.FillAsync("#folderNameInput", "vault");
         await page.FillAsync("#passwordInput", "s3cret");
         await page.FillAsync("#confirmPasswordInput", "other");
