@@ -125,6 +125,13 @@ public sealed class AppFixture : IAsyncLifetime
         return page;
     }
 
+    /// <summary>
+    /// Opens an address of the app and waits until its push stream answers: the app opens the stream
+    /// a moment after it starts, and a change made before that is never pushed to it.
+    /// </summary>
+    public static Task GotoWithPushStreamAsync(IPage page, string url) =>
+        page.RunAndWaitForResponseAsync(() => page.GotoAsync(url), response => response.Url.EndsWith("/PushMessage"));
+
     public async Task DisposeAsync()
     {
         if (Browser != null) await Browser.CloseAsync();

@@ -31,9 +31,20 @@ public class FilesTests(AppFixture app)
     private async Task<IPage> OpenFolderAsync(string path)
     {
         var page = await app.SignInAsync();
-        await page.GotoAsync("/?page=files&path=" + Uri.EscapeDataString(path));
+        await AppFixture.GotoWithPushStreamAsync(page, "/?page=files&path=" + Uri.EscapeDataString(path));
         await page.Locator("#files-page").WaitForAsync();
         return page;
+    }
+
+    /// <summary>
+    /// Opens the rename dialog and waits until it has focused the name and selected it, which it does a
+    /// moment after it opens; text typed before that would be partly replaced.
+    /// </summary>
+    private static async Task OpenRenameAsync(IPage page)
+    {
+        await page.ClickAsync("#files-btn-rename");
+        await page.WaitForFunctionAsync("() => { const input = document.getElementById('newFileName');"
+            + " return input === document.activeElement && input.selectionStart === 0 && input.selectionEnd > 0; }");
     }
 
     private static ILocator Item(IPage page, string path) => page.Locator($".file-item[data-path='{path}']");
@@ -129,7 +140,7 @@ public class FilesTests(AppFixture app)
         foreach (var (from, to) in new[] { ("a.txt", "b.txt"), ("dir", "renamed") })
         {
             await Item(page, $"{cloud}/{from}").ClickAsync();
-            await page.ClickAsync("#files-btn-rename");
+            await OpenRenameAsync(page);
             await page.FillAsync("#newFileName", to);
             await page.PressAsync("#newFileName", "Enter");
             await Expect(page.Locator("#newFileName")).ToHaveCountAsync(0);
@@ -146,7 +157,7 @@ public class FilesTests(AppFixture app)
         var cloud = NewCloud("a.txt", "b.txt");
         var page = await OpenFolderAsync(cloud);
         await Item(page, cloud + "/a.txt").ClickAsync();
-        await page.ClickAsync("#files-btn-rename");
+        await OpenRenameAsync(page);
         await page.FillAsync("#newFileName", "b.txt");
         await page.PressAsync("#newFileName", "Enter");
         await Expect(page.Locator("#newFileName + .invalid-feedback")).ToContainTextAsync("already exists");
@@ -270,7 +281,7 @@ public class FilesTests(AppFixture app)
         var cloud = NewCloud("x.txt");
         var watcher = await OpenFolderAsync(cloud);
         await Item(watcher, cloud + "/x.txt").ClickAsync();
-        await watcher.ClickAsync("#files-btn-rename");
+        await OpenRenameAsync(watcher);
         await watcher.FillAsync("#newFileName", "typed.txt");
 
         var other = await OpenFolderAsync(cloud);
@@ -288,10 +299,8 @@ public class FilesTests(AppFixture app)
         // With a filter typed, a rename from the other tab shows the new name.
         await watcher.FillAsync("#files-filter", "typed");
         await Expect(watcher.Locator(".file-item")).ToHaveCountAsync(1);
-        // The other tab's push stream may have connected after that rename; a refresh lists it.
-        await other.ClickAsync("#files-btn-refresh");
         await Item(other, cloud + "/typed.txt").ClickAsync();
-        await other.ClickAsync("#files-btn-rename");
+        await OpenRenameAsync(other);
         await other.FillAsync("#newFileName", "typed-again.txt");
         await other.PressAsync("#newFileName", "Enter");
         await Expect(Item(watcher, cloud + "/typed-again.txt")).ToBeVisibleAsync();

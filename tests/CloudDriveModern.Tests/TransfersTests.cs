@@ -35,7 +35,7 @@ public class TransfersTests(AppFixture app)
         foreach (var (name, bytes) in files) await File.WriteAllBytesAsync(Path.Combine(app.DataRoot, cloud, name), bytes);
         var page = await app.SignInAsync();
         await page.Context.AddInitScriptAsync(initScript);
-        await page.GotoAsync("/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
+        await AppFixture.GotoWithPushStreamAsync(page, "/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
         await page.Locator("#files-empty, .file-item").First.WaitForAsync();
         return (page, cloud);
     }
@@ -84,7 +84,7 @@ public class TransfersTests(AppFixture app)
         await SetUploadSpeedLimitAsync(page, 300);
         try
         {
-            await page.GotoAsync("/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
+            await AppFixture.GotoWithPushStreamAsync(page, "/?page=files&path=" + Uri.EscapeDataString("/" + cloud));
             await page.ClickAsync("#files-btn-upload");
             await page.WaitForTimeoutAsync(1500);
             var target = Path.Combine(app.DataRoot, cloud, "resume.bin");
