@@ -296,6 +296,10 @@ public class FloatingPerformancePanel : ComponentBase, IDisposable
             await LoadInitialData();
             StartPerformanceMonitoring();
         }
+        else if (IsVisible && updateTimer == null)
+        {
+            StartPerformanceMonitoring();
+        }
         else if (!IsVisible)
         {
             StopPerformanceMonitoring();
