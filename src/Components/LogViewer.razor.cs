@@ -278,8 +278,14 @@ namespace CloudDriveModern.Components
                     }
                     
                     // Clean up timer
-                    _updateTimer?.Dispose();
-                    _updateTimer = null;
+                    lock (_updateLock)
+                    {
+                        if (!_updatePending)
+                        {
+                            _updateTimer?.Dispose();
+                            _updateTimer = null;
+                        }
+                    }
                 }, null, _updateDelayMs, System.Threading.Timeout.Infinite);
             }
         }
