@@ -72,7 +72,7 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
             __builder.AddAttribute(40, "class", "quota-progress-fill");
             // Used percent is (Total - Quota) / Total × 100. For example, Total 10 and Quota 3
             // gives 70.0% and the yellow gradient. Total 0 yields 0% instead of dividing by zero.
-            __builder.AddAttribute(41, "style", "width: " + (offlineStatus.Total > 0 ? ((double)(offlineStatus.Total - offlineStatus.Quota) / offlineStatus.Total * 100).ToString("F1") : "0") + "%; background: " + GetQuotaGradientColor(offlineStatus.Total > 0 ? (double)(offlineStatus.Total - offlineStatus.Quota) / offlineStatus.Total * 100 : 0) + ";");
+            __builder.AddAttribute(41, "style", "width: " + (offlineStatus.Total > 0 ? ((double)(offlineStatus.Total - offlineStatus.Quota) / offlineStatus.Total * 100).ToString("F1", System.Globalization.CultureInfo.InvariantCulture) : "0") + "%; background: " + GetQuotaGradientColor(offlineStatus.Total > 0 ? (double)(offlineStatus.Total - offlineStatus.Quota) / offlineStatus.Total * 100 : 0) + ";");
             __builder.AddAttribute(42, "b-s1xggin9xp");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -512,9 +512,9 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
                     __builder.AddAttribute(362, "b-s1xggin9xp");
                     __builder.OpenElement(363, "div");
                     __builder.AddAttribute(364, "class", "progress-fill");
-                    // F1 formatting follows the current culture. Under a comma-decimal culture the
-                    // CSS width value would contain a comma.
-                    __builder.AddAttribute(365, "style", "width: " + file.PercendDone.ToString("F1") + "%");
+                    // F1 formatting uses the invariant culture, so the CSS width value always uses
+                    // a dot as decimal separator.
+                    __builder.AddAttribute(365, "style", "width: " + file.PercendDone.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "%");
                     __builder.AddAttribute(366, "b-s1xggin9xp");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -696,7 +696,7 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
                     __builder.AddAttribute(503, "b-s1xggin9xp");
                     __builder.OpenElement(504, "div");
                     __builder.AddAttribute(505, "class", "progress-fill");
-                    __builder.AddAttribute(506, "style", "width: " + file.PercendDone.ToString("F1") + "%");
+                    __builder.AddAttribute(506, "style", "width: " + file.PercendDone.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "%");
                     __builder.AddAttribute(507, "b-s1xggin9xp");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -1173,6 +1173,13 @@ public class OfflineDownloadManager : ComponentBase, IDisposable
             totalPages = result.PageCount;
             totalCount = result.TotalCount;
             pageRowCount = result.PageRowCount;
+            
+            if (currentPage > totalPages && totalPages > 0)
+            {
+                currentPage = totalPages;
+                await LoadOfflineFiles();
+                return;
+            }
             
             // Clear selection when loading new page
             selectedFiles.Clear();
