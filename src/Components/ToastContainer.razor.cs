@@ -80,49 +80,60 @@ public partial class ToastContainer : IDisposable
         };
         // A repeated Id replaces the existing toast and refreshes its timestamp, which moves it to
         // the top of the newest-first list.
-        toasts[toast.Id] = item;
-        _pendingDragInit = true;
-
-        // Service events may fire outside the renderer's context, so the re-render is marshalled
-        // through InvokeAsync.
-        InvokeAsync(StateHasChanged);
+        // Service events may fire outside the renderer's context, so the change and the re-render
+        // are marshalled through InvokeAsync.
+        InvokeAsync(() =>
+        {
+            toasts[toast.Id] = item;
+            _pendingDragInit = true;
+            StateHasChanged();
+        });
     }
 
     private void HideToast(string toastId)
     {
-        // A null or empty id clears every toast, not just one.
-        if (string.IsNullOrEmpty(toastId))
+        InvokeAsync(() =>
         {
-            toasts.Clear();
-        }
-        else
-        {
-            toasts.Remove(toastId);
-        }
-        InvokeAsync(StateHasChanged);
+            // A null or empty id clears every toast, not just one.
+            if (string.IsNullOrEmpty(toastId))
+            {
+                toasts.Clear();
+            }
+            else
+            {
+                toasts.Remove(toastId);
+            }
+            StateHasChanged();
+        });
     }
 
     private void UpdateProgress(string toastId, int progress, string? progressText)
     {
-        // Updates for unknown or already hidden ids are ignored without re-rendering.
-        if (toasts.TryGetValue(toastId, out var item))
+        InvokeAsync(() =>
         {
-            item.Message.Progress = progress;
-            // A null progressText keeps the previous text, so callers can update only the
-            // percentage.
-            if (progressText != null)
-                item.Message.ProgressText = progressText;
-            InvokeAsync(StateHasChanged);
-        }
+            // Updates for unknown or already hidden ids are ignored without re-rendering.
+            if (toasts.TryGetValue(toastId, out var item))
+            {
+                item.Message.Progress = progress;
+                // A null progressText keeps the previous text, so callers can update only the
+                // percentage.
+                if (progressText != null)
+                    item.Message.ProgressText = progressText;
+                StateHasChanged();
+            }
+        });
     }
 
     private void UpdateMessage(string toastId, string message)
     {
-        if (toasts.TryGetValue(toastId, out var item))
+        InvokeAsync(() =>
         {
-            item.Message.Message = message;
-            InvokeAsync(StateHasChanged);
-        }
+            if (toasts.TryGetValue(toastId, out var item))
+            {
+                item.Message.Message = message;
+                StateHasChanged();
+            }
+        });
     }
 
     private string GetToastIcon(string type)
