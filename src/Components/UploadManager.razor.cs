@@ -136,7 +136,7 @@ public partial class UploadManager : ComponentBase, IDisposable
     {
         // Only the first 10 chosen files are returned; each one's index is passed so the service
         // can find it again in the same input.
-        var files = e.GetMultipleFiles(maximumFileCount: 10);
+        var files = e.GetMultipleFiles(maximumFileCount: e.FileCount).Take(10).ToList();
         for (int i = 0; i < files.Count; i++)
         {
             var f = files[i];
