@@ -583,9 +583,9 @@ namespace CloudDriveModern.Pages
                     var folderName = GetInlineDestinationSourceFolderName(sourcePath);
                     if (!string.IsNullOrEmpty(folderName))
                     {
-                        // Unlike the wizard path, this Combine result is not normalised to forward
+                        // As in the wizard path, this Combine result is normalised to forward
                         // slashes.
-                        destinationPath = System.IO.Path.Combine(destinationPath, folderName);
+                        destinationPath = System.IO.Path.Combine(destinationPath, folderName).Replace('\\', '/');
                     }
                 }
 
