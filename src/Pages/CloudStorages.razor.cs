@@ -135,7 +135,10 @@ namespace CloudDriveModern.Pages
 
                 // If we're here, we received an OAuth callback, so the user has likely
                 // completed authentication and should be trying to add the cloud storage
-                // Always proceed with adding since we got valid tokens from OAuth
+                // Ask the user to confirm before adding the account from the OAuth tokens
+                var confirmed = await JSRuntime.InvokeAsync<bool>("confirm", $"Add the {oauthType} cloud storage account from this sign-in?");
+                if (!confirmed)
+                    return;
                 var result = await CallCloudStorageAPI(oauthType, refreshToken, accessToken, expiresIn);
                 
                 if (result != null && result.Success)
