@@ -792,6 +792,9 @@ namespace CloudDriveModern.Pages
             // file twice, or dropping below the real count.
             if (file.Selected == selected) return;
             
+            if (!_selectionCacheValid)
+                RefreshSelectionCache();
+            
             file.Selected = selected;
             
             // 直接同步更新缓存，避免遍历
