@@ -1057,7 +1057,7 @@ namespace CloudDriveModern.Pages
                 }
                 
                 // Only start own timer if inline monitoring is not active
-                if (_performanceTimer == null && isPerformanceMonitoring && !PerformanceDataService.IsInlineMonitorActive)
+                if (!isDisposed && _performanceTimer == null && isPerformanceMonitoring && !PerformanceDataService.IsInlineMonitorActive)
                 {
                     // Timer callbacks run off the render context. UpdatePerformanceData marshals
                     // its renders through InvokeAsync. The async lambda's exceptions are not
