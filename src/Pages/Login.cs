@@ -133,7 +133,8 @@ namespace CloudDriveModern.Pages
             await LoadRememberedCredentials();
 
             // 加载速率限制数据
-            await ResetLoginAttempts();
+            loginAttempts = await GetLoginAttempts();
+            lastLoginAttempt = await GetLastLoginAttempt();
         }
 
         private async Task LoadSystemInfo()
@@ -311,6 +312,12 @@ namespace CloudDriveModern.Pages
             if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
             {
                 errorMessage = Localizer["PleaseEnterUsernameAndPassword"];
+                return;
+            }
+
+            if (await IsRateLimited())
+            {
+                errorMessage = Localizer["TooManyLoginAttempts"];
                 return;
             }
 
@@ -720,7 +727,7 @@ namespace CloudDriveModern.Pages
                 var lastAttempt = await GetLastLoginAttempt();
                 if (lastAttempt.HasValue)
                 {
-                    var timeSinceLastAttempt = DateTime.UtcNow.Subtract(lastAttempt.Value);
+                    var timeSinceLastAttempt = DateTime.UtcNow.Subtract(lastAttempt.Value.ToUniversalTime());
                     // 只有在2分钟内才限制
                     if (timeSinceLastAttempt.TotalMinutes < 2)
                     {
@@ -733,9 +740,9 @@ namespace CloudDriveModern.Pages
 
         private async Task TrackLoginAttempt()
         {
-            // The in-memory counter starts at 0 on each page load, because ResetLoginAttempts runs
-            // in OnInitializedAsync. The stored value is always overwritten from this in-memory
-            // count, never added to the old stored value.
+            // The in-memory counter is loaded from storage on each page load in OnInitializedAsync.
+            // The stored value is always overwritten from this in-memory count, never added to the
+            // old stored value.
             loginAttempts++;
             lastLoginAttempt = DateTime.UtcNow;
 
@@ -775,8 +782,7 @@ namespace CloudDriveModern.Pages
         }
 
         /// <summary>
-        /// This runs on every page load as well as after a successful login. Stored counts
-        /// therefore do not carry over a reload.
+        /// This runs after a successful login. Stored counts otherwise carry over a reload.
         /// </summary>
         private async Task ResetLoginAttempts()
         {

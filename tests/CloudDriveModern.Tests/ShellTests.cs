@@ -39,6 +39,26 @@ public class ShellTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Ten_wrong_passwords_refuse_the_next_sign_in_also_after_a_reload()
+    {
+        var page = await app.OpenAsync();
+        await page.FillAsync("#username", AppFixture.User);
+        for (var attempt = 1; attempt <= 10; attempt++)
+        {
+            await page.FillAsync("#password", "wrong");
+            await page.ClickAsync("form button[type=submit]");
+            await page.WaitForFunctionAsync($"localStorage.getItem('loginAttempts') === '{attempt}'");
+        }
+
+        await page.ReloadAsync();
+        await page.FillAsync("#username", AppFixture.User);
+        await page.FillAsync("#password", AppFixture.Password);
+        await page.ClickAsync("form button[type=submit]");
+        await Expect(page.Locator(".alert-danger")).ToContainTextAsync("Too many login attempts");
+        await Expect(page.Locator("#username")).ToBeVisibleAsync();
+    }
+
+    [Fact]
     public async Task Register_then_sign_in_and_reset_a_forgotten_password()
     {
         var (page, user) = await app.RegisterAsync("first-pass1");
