@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
@@ -329,7 +330,7 @@ namespace CloudDriveModern.Pages
 
         private double GetRemainingBalanceAfterTransfer()
         {
-            if (double.TryParse(transferAmount, out double amount))
+            if (double.TryParse(transferAmount, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double amount))
             {
                 // Shows what would be left if the transfer went through, clamped at zero; an
                 // amount that does not parse leaves the full balance, for example balance 50 and
@@ -351,7 +352,7 @@ namespace CloudDriveModern.Pages
             // The amount must parse as a positive number and must not exceed the current balance;
             // the same checks are repeated in PerformTransferBalance before the call, because this
             // method only drives the form state.
-            if (!double.TryParse(transferAmount, out double amount) || amount <= 0)
+            if (!double.TryParse(transferAmount, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double amount) || amount <= 0)
             {
                 return false;
             }
@@ -418,7 +419,7 @@ namespace CloudDriveModern.Pages
                 return;
             }
 
-            if (!double.TryParse(transferAmount, out double amount) || amount <= 0)
+            if (!double.TryParse(transferAmount, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double amount) || amount <= 0)
             {
                 transferMessage = Localizer["pleaseEnterValidAmount"];
                 transferSuccess = false;

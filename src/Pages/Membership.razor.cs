@@ -1167,7 +1167,7 @@ namespace CloudDriveModern.Pages
             RenderDetailRow(builder, 24, "detail-row", "fa-user", Localize("Recipient"), "detail-value", transferToUserName);
             builder.AddMarkupContent(25, "\n");
             RenderDetailRow(builder, 26, "detail-row", "fa-coins", Localize("Amount"), "detail-value amount",
-                "¥" + (double.TryParse(transferAmount, out double amount) ? amount.ToString("N2") : "0.00"));
+                "¥" + (double.TryParse(transferAmount, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double amount) ? amount.ToString("N2") : "0.00"));
             builder.AddMarkupContent(27, "\n");
             RenderDetailRow(builder, 28, "detail-row", "fa-wallet", Localize("Current Balance"), "detail-value",
                 "¥" + (AccountStatus?.AccountBalance ?? 0d).ToString("N2"));
