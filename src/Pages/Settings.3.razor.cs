@@ -105,7 +105,7 @@ public partial class Settings
     
     // Web server settings
     private uint httpPort = 19798;
-    private uint httpsPort = 197988;
+    private uint httpsPort = 19799;
     private bool enableHttps = true;
     private string certFile = "";
     private string keyFile = "";
