@@ -71,7 +71,7 @@ public partial class Tasks
         {
             // Each selected key is looked up in the current copyTasks, and only tasks not already
             // paused are sent. If none qualify, no request is made.
-            var keysToPause= selectedCopyTaskKeys.Select(x => copyTasks.Where(y=>y.TaskKey == x).First()).Where(x=>!x.Paused).Select(x=>x.TaskKey).ToList();
+            var keysToPause= selectedCopyTaskKeys.Where(x => copyTasks?.Any(y=>y.TaskKey == x && !y.Paused) == true).ToList();
             if (keysToPause.Any())
                 await copyTaskService.PauseCopyTaskAsync(keysToPause);
         }
@@ -83,7 +83,7 @@ public partial class Tasks
         {
             // This mirrors the pause handler: only selected tasks that are currently paused are
             // sent for resume.
-            var keysToResume = selectedCopyTaskKeys.Select(x => copyTasks.Where(y=>y.TaskKey == x).First()).Where(x=>x.Paused).Select(x => x.TaskKey).ToList();
+            var keysToResume = selectedCopyTaskKeys.Where(x => copyTasks?.Any(y=>y.TaskKey == x && y.Paused) == true).ToList();
             if (keysToResume.Any())
                 await copyTaskService.ResumeCopyTaskAsync(keysToResume);
         }
