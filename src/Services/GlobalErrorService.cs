@@ -17,6 +17,8 @@ public enum GlobalErrorType
 public class GlobalErrorService
 {
     private readonly IServiceProvider _serviceProvider;
+    private int _suppressDepth;
+    private bool _stateBeforeSuppress;
     
     // Suppress error dialogs for background operations
     public bool SuppressErrorDialogs { get; set; } = false;
@@ -288,10 +290,10 @@ public class GlobalErrorService
     /// </summary>
     public async Task WithSuppressedErrorsAsync(Func<Task> operation)
     {
-        // The previous value is restored in finally, so nested calls and exceptions leave the flag
-        // as it was. The flag is shared by everything that uses this instance while the operation
-        // runs.
-        var originalState = SuppressErrorDialogs;
+        // The value from before the first active call is restored in finally when the last active
+        // call ends, so nested or overlapping calls and exceptions leave the flag as it was. The
+        // flag is shared by everything that uses this instance while the operation runs.
+        if (_suppressDepth++ == 0) _stateBeforeSuppress = SuppressErrorDialogs;
         try
         {
             SuppressErrorDialogs = true;
@@ -299,7 +301,7 @@ public class GlobalErrorService
         }
         finally
         {
-            SuppressErrorDialogs = originalState;
+            if (--_suppressDepth == 0) SuppressErrorDialogs = _stateBeforeSuppress;
         }
     }
     
@@ -308,7 +310,7 @@ public class GlobalErrorService
     /// </summary>
     public async Task<T?> WithSuppressedErrorsAsync<T>(Func<Task<T>> operation)
     {
-        var originalState = SuppressErrorDialogs;
+        if (_suppressDepth++ == 0) _stateBeforeSuppress = SuppressErrorDialogs;
         try
         {
             SuppressErrorDialogs = true;
@@ -316,7 +318,7 @@ public class GlobalErrorService
         }
         finally
         {
-            SuppressErrorDialogs = originalState;
+            if (--_suppressDepth == 0) SuppressErrorDialogs = _stateBeforeSuppress;
         }
     }
 }
