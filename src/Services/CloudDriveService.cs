@@ -448,11 +448,11 @@ public class CloudDriveService : IDisposable
         }
     }
 
-    public async Task<FileProtos.RunInfo> GetRunningInfoAsync()
+    public async Task<FileProtos.RunInfo> GetRunningInfoAsync(CancellationToken cancellationToken = default)
     {
         try
         {
-            var options = CreateAuthorizedCallOptions();
+            var options = CreateAuthorizedCallOptions(cancellationToken);
             var result = await _client.GetRunningInfoAsync(new Empty(), options);
             
             return result;

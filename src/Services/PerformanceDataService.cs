@@ -155,7 +155,7 @@ public class PerformanceDataService : IDisposable
             
             // When the fetch fails, the catch blocks return null and the stored data and history
             // are left unchanged.
-            var result = await _cloudDriveService.GetRunningInfoAsync();
+            var result = await _cloudDriveService.GetRunningInfoAsync(linkedCts.Token);
             UpdatePerformanceData(result);
             return result;
         }
