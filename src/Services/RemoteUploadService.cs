@@ -1004,6 +1004,7 @@ namespace CloudDriveModern.Services
 
             if (jsStream != null)
             {
+                await using var jsStreamScope = jsStream;
                 var streamTick = Stopwatch.GetTimestamp();
                 // The size limit is lifted because the requested length already bounds the data.
                 await using var stream = await jsStream.OpenReadStreamAsync(maxAllowedSize: long.MaxValue, cancellationToken: ct);
@@ -1551,8 +1552,8 @@ namespace CloudDriveModern.Services
             // status message.
             lock (_lock) { if (_itemsById.TryGetValue(uploadId, out var x)) x.Status = UploadItemStatus.Paused; }
             NotifyChanged();
-            // Pausing frees a slot, so scheduling runs to fill it. A paused item that is early in
-            // the list can be resumed by that pass.
+            // Pausing frees a slot, so scheduling runs to fill it. Paused items are left paused by
+            // that pass.
             await EnforceSchedulingAsync();
             UpdateSummaryToast();
         }
@@ -1716,7 +1717,7 @@ namespace CloudDriveModern.Services
             lock (_lock) { snapshot = _itemsOrder.ToList(); }
             LogDebug($"EnforceSchedulingAsync: snapshotCount={snapshot.Count}");
             // This count is only logged. The loop below gives the slots to the first
-            // MaxConcurrentUploads non-terminal items in list order, whatever their status. Items
+            // MaxConcurrentUploads non-terminal, non-paused items in list order. Items
             // that are already running use up a slot without a resume call.
             var active = snapshot.Count(i => i.Status == UploadItemStatus.Transfer || i.Status == UploadItemStatus.Preprocessing);
             LogDebug($"EnforceSchedulingAsync: active={active}, max={MaxConcurrentUploads}");
@@ -1725,8 +1726,8 @@ namespace CloudDriveModern.Services
             {
                 // Once the slots are used up, the loop still visits the remaining items but
                 // changes nothing. Queued or paused items beyond the limit stay as they are.
-                if (item.IsTerminal || allowed <= 0) continue;
-                if (item.Status == UploadItemStatus.Queued || item.Status == UploadItemStatus.Paused)
+                if (item.IsTerminal || item.Status == UploadItemStatus.Paused || allowed <= 0) continue;
+                if (item.Status == UploadItemStatus.Queued)
                 {
                     LogDebug($"EnforceSchedulingAsync: requesting resume for {item.UploadId} (was {item.Status})");
                     try
@@ -1742,7 +1743,7 @@ namespace CloudDriveModern.Services
                             // The status is checked again under the lock because a server status
                             // update may have moved the item while the resume call was in
                             // progress.
-                            if (it.Status == UploadItemStatus.Queued || it.Status == UploadItemStatus.Paused)
+                            if (it.Status == UploadItemStatus.Queued)
                                 it.Status = UploadItemStatus.Preprocessing;
                         }
                     }
