@@ -340,11 +340,11 @@ public class BreadcrumbNavigation : ComponentBase, IDisposable, IAsyncDisposable
             
             // Calculate final total width after expansion
             double finalWidth = 0;
-            // This sum uses the minimum width for every part, truncated or not. An untruncated
-            // part narrower than 146.6px can therefore make the layout look too wide.
+            // This sum uses the allocated width for truncated parts and the full width for the
+            // others.
             for (int i = 0; i < allPathParts.Count; i++)
             {
-                finalWidth += minWidths[i];
+                finalWidth += isTruncated[i] ? minWidths[i] : initialWidths[i];
                 if (i > 0) finalWidth += 16;
             }
             
