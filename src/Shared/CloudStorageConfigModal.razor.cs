@@ -857,7 +857,7 @@ public class CloudStorageConfigModal : ComponentBase
             builder.OpenElement(607, "button");
             builder.AddAttribute(608, "type", "button");
             builder.AddAttribute(609, "class", "btn btn-outline");
-            builder.AddAttribute(610, "disabled");
+            builder.AddAttribute(610, "disabled", false);
             builder.AddAttribute(611, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ResetToDefaults));
             builder.AddAttribute(612, ScopeId);
             builder.AddContent(613, Localizer["ResetToDefaults"]);

@@ -132,6 +132,8 @@ public class CloudStoragesTests(AppFixture app)
         await Card(page, folder).GetByText("Manage").ClickAsync();
         await Expect(page.Locator("#maxDownloadThreads")).ToHaveValueAsync("7");
         await Expect(page.Locator("#maxBufferPoolSizeMB")).ToHaveValueAsync("512");
+        await page.ClickAsync(".modal-footer button.btn-outline");
+        await Expect(page.Locator("#maxDownloadThreads")).ToHaveValueAsync("4");
         await page.ClickAsync(".modal-footer button.btn-secondary");
 
         await Card(page, folder).GetByText("Delete").ClickAsync();
