@@ -21,6 +21,7 @@ namespace CloudDriveModern.Shared
         
         private MoveFileRequest.Types.ConflictPolicy? selectedPolicy = null;
         private bool applyRecursively = true; // 用于"应用于所有子文件夹"选项的状态
+        private bool wasVisible = false;
 
         /// <summary>
         /// 用户选择了冲突解决方案时触发
@@ -160,12 +161,14 @@ namespace CloudDriveModern.Shared
         /// </summary>
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (IsVisible)
+            var justShown = IsVisible && !wasVisible;
+            wasVisible = IsVisible;
+            if (justShown)
             {
                 try
                 {
-                    // This runs after every render while visible, not only the first, so focus
-                    // returns to the dialog content each time it re-renders.
+                    // This runs only on the render that shows the modal, so later re-renders
+                    // leave focus on the selected card.
                     await JSRuntime.InvokeVoidAsync("setTimeout", "document.querySelector('.modal-content')?.focus()", 100);
                 }
                 catch
