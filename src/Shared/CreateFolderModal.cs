@@ -245,6 +245,7 @@ namespace CloudDriveModern.Shared
             catch (Exception ex)
             {
                 System.Console.WriteLine($"[ERROR] Unexpected error in CreateFolder: {ex.Message}");
+                errorMessage = Localizer["FailedToCreateFolder"];
             }
             finally
             {
