@@ -78,6 +78,7 @@ public class FolderSelectorModal : ComponentBase
     /// commit its results or clear the loading flag.
     /// </summary>
     private int _loadSeq;
+    private int _validateSeq;
 
     private string Text(string key) => Localizer[key];
 
@@ -1143,23 +1144,35 @@ public class FolderSelectorModal : ComponentBase
         // The cached result is reset before awaiting, so a previous folder's denial does not show
         // during the check. The isValidatingPath flag keeps the button disabled in the meantime.
         asyncValidationResult = (true, null); // optimistic: treat as selectable while validating
+        var mySeq = ++_validateSeq;
+        var requestedPath = currentPath;
         StateHasChanged();
         try
         {
-            // Results are not tied to a sequence, so a slower check for an earlier path can finish
-            // last and overwrite the result for the current path.
-            asyncValidationResult = await CanSelectAsync(currentPath);
+            // Results are tied to a sequence, so only the latest check may commit its result or
+            // clear the validating flag.
+            var result = await CanSelectAsync(requestedPath);
+            if (mySeq == _validateSeq)
+            {
+                asyncValidationResult = result;
+            }
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[ERROR] Failed to validate path: {ex.Message}");
             // A throwing validator makes the path unselectable. The reason is a localizer key.
-            asyncValidationResult = (false, "PathValidationError");
+            if (mySeq == _validateSeq)
+            {
+                asyncValidationResult = (false, "PathValidationError");
+            }
         }
         finally
         {
-            isValidatingPath = false;
-            StateHasChanged();
+            if (mySeq == _validateSeq)
+            {
+                isValidatingPath = false;
+                StateHasChanged();
+            }
         }
     }
 
