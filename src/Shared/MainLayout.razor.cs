@@ -713,7 +713,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         // Set document title using localizer
-        await JSRuntime.InvokeVoidAsync("eval", $"document.title = '{Localizer["AppTitle"]}'");
+        await JSRuntime.InvokeVoidAsync("eval", $"document.title = {System.Text.Json.JsonSerializer.Serialize(Localizer["AppTitle"].Value)}");
         
         // Get web version
         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
@@ -1719,12 +1719,17 @@ public class MainLayout : LayoutComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Browser history is preferred when its length is above 1. That length includes pages from
-    /// before the app, so history.back() can leave the app. ViewService.GoBack is used only when
-    /// the JS check fails or reports no history.
+    /// App-level back is preferred while ViewService has a previous view. Otherwise browser history
+    /// is used when its length is above 1, and ViewService.GoBack when the JS check fails or
+    /// reports no history.
     /// </summary>
     private async Task GoBack()
     {
+        if (ViewService.CanGoBack)
+        {
+            ViewService.GoBack();
+            return;
+        }
         try
         {
             // Prefer browser history when available
