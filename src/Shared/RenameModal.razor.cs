@@ -121,9 +121,13 @@ public partial class RenameModal : ComponentBase
                 var renamedFile = CurrentFile;
                 var oldName = renamedFile.Name;
                 renamedFile.Name = NewFileName;
-                // Replaces every occurrence of the old name in the path, not only the last
-                // segment.
-                renamedFile.FullPath = CurrentFile.FullPath.Replace(oldName, NewFileName);
+                // Replaces only the last occurrence of the old name in the path, i.e. the item's
+                // own segment.
+                var oldPath = CurrentFile.FullPath;
+                var nameIndex = oldPath.LastIndexOf(oldName, StringComparison.Ordinal);
+                renamedFile.FullPath = nameIndex >= 0
+                    ? oldPath.Substring(0, nameIndex) + NewFileName + oldPath.Substring(nameIndex + oldName.Length)
+                    : oldPath;
                 await FileRenamed.InvokeAsync(renamedFile);
                 
                 await CloseModal();
