@@ -276,7 +276,8 @@ namespace CloudDriveModern.Shared
         private string GetTreeFolderImageSrc()
         {
             // Return the image source for cloud root items only
-            if (Node.Path?.Split('/').Length <= 2 && Node.IsCloudRoot)
+            if (Node.Path?.Split('/').Length <= 2 && Node.IsCloudRoot
+                && CloudApiImageMapping.HasImage(Node.CloudAPI?.Name ?? ""))
             {
                 // "fa-cloud" is handed to the mapping as a fallback value for providers that have
                 // no image.
