@@ -258,7 +258,7 @@ namespace CloudDriveModern.Pages
         private void WizardNextStep()
         {
             // The step count stops at 4. Only step 1 has a requirement, a non-blank source path.
-            if (wizardCurrentStep < 4 && IsCurrentWizardStepValid())
+            if (wizardCurrentStep < WIZARD_TOTAL_STEPS && IsCurrentWizardStepValid())
             {
                 wizardCurrentStep++;
                 StateHasChanged();

@@ -36,13 +36,13 @@ namespace CloudDriveModern.Pages
             __builder.AddAttribute(9, "b-goh01nakzb");
 // The localizer indexer returns a LocalizedString, and the string cast uses its implicit
 // conversion. When a key has no translation, the key itself is shown.
-__builder.AddContent(10, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupTasks"]);
+__builder.AddContent(10, Localizer["BackupTasks"]);
             __builder.CloseElement();
             __builder.AddMarkupContent(11, "\n            ");
             __builder.OpenElement(12, "p");
             __builder.AddAttribute(13, "class", "content-description");
             __builder.AddAttribute(14, "b-goh01nakzb");
-__builder.AddContent(15, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ManageBackupTasks"]);
+__builder.AddContent(15, Localizer["ManageBackupTasks"]);
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.AddMarkupContent(16, "\n        ");
@@ -55,7 +55,7 @@ __builder.AddContent(15, (string)((Microsoft.Extensions.Localization.IStringLoca
             // The refresh button is disabled during a load, so a second click cannot start an
             // overlapping load. The spinning icon below uses the same flag.
             __builder.AddAttribute(23, "disabled", isLoading);
-            __builder.AddAttribute(24, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Refresh"]);
+            __builder.AddAttribute(24, "title", (string)Localizer["Refresh"]);
             __builder.AddAttribute(25, "b-goh01nakzb");
             __builder.OpenElement(26, "i");
             __builder.AddAttribute(27, "class", "fas fa-sync-alt " + (isLoading ? "fa-spin" : ""));
@@ -64,7 +64,7 @@ __builder.AddContent(15, (string)((Microsoft.Extensions.Localization.IStringLoca
             __builder.AddMarkupContent(29, "\n                ");
             __builder.OpenElement(30, "span");
             __builder.AddAttribute(31, "b-goh01nakzb");
-__builder.AddContent(32, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Refresh"]);
+__builder.AddContent(32, Localizer["Refresh"]);
             __builder.CloseElement();
             __builder.CloseElement();
             // Uses null-conditional checks, so the show-all toggle is hidden while the list is
@@ -74,7 +74,7 @@ __builder.AddContent(32, (string)((Microsoft.Extensions.Localization.IStringLoca
                 __builder.OpenElement(33, "button");
                 __builder.AddAttribute(34, "class", "btn btn-outline me-2");
                 __builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ToggleAllBackupStatusPanels));
-                __builder.AddAttribute(36, "title", showAllStatusPanels ? (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["HideAllStatus"] : (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ShowAllStatus"]);
+                __builder.AddAttribute(36, "title", showAllStatusPanels ? (string)Localizer["HideAllStatus"] : (string)Localizer["ShowAllStatus"]);
                 __builder.AddAttribute(37, "b-goh01nakzb");
                 __builder.OpenElement(38, "i");
                 __builder.AddAttribute(39, "class", "fas " + (showAllStatusPanels ? "fa-eye-slash" : "fa-chart-line"));
@@ -83,7 +83,7 @@ __builder.AddContent(32, (string)((Microsoft.Extensions.Localization.IStringLoca
                 __builder.AddMarkupContent(41, "\n                    ");
                 __builder.OpenElement(42, "span");
                 __builder.AddAttribute(43, "b-goh01nakzb");
-__builder.AddContent(44, (string)(showAllStatusPanels ? ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["HideAllStatus"] : ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ShowAllStatus"]));
+__builder.AddContent(44, (string)(showAllStatusPanels ? Localizer["HideAllStatus"] : Localizer["ShowAllStatus"]));
                 __builder.CloseElement();
                 __builder.CloseElement();
             }
@@ -94,7 +94,7 @@ __builder.AddContent(44, (string)(showAllStatusPanels ? ((Microsoft.Extensions.L
             __builder.AddMarkupContent(49, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                ");
             __builder.OpenElement(50, "span");
             __builder.AddAttribute(51, "b-goh01nakzb");
-__builder.AddContent(52, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Add"]);
+__builder.AddContent(52, Localizer["Add"]);
             __builder.CloseElement();
             __builder.CloseElement();
             __builder.CloseElement();
@@ -114,7 +114,7 @@ __builder.AddContent(52, (string)((Microsoft.Extensions.Localization.IStringLoca
                 __builder.AddMarkupContent(60, "<div class=\"loading-spinner\" b-goh01nakzb><i class=\"fas fa-spinner fa-spin\" b-goh01nakzb></i></div>\n            ");
                 __builder.OpenElement(61, "p");
                 __builder.AddAttribute(62, "b-goh01nakzb");
-__builder.AddContent(63, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["LoadingBackups"]);
+__builder.AddContent(63, Localizer["LoadingBackups"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
             }
@@ -126,12 +126,12 @@ __builder.AddContent(63, (string)((Microsoft.Extensions.Localization.IStringLoca
                 __builder.AddMarkupContent(67, "<div class=\"empty-icon\" b-goh01nakzb><i class=\"fas fa-shield-alt\" b-goh01nakzb></i></div>\n            ");
                 __builder.OpenElement(68, "h3");
                 __builder.AddAttribute(69, "b-goh01nakzb");
-__builder.AddContent(70, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["NoBackupsConfigured"]);
+__builder.AddContent(70, Localizer["NoBackupsConfigured"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(71, "\n            ");
                 __builder.OpenElement(72, "p");
                 __builder.AddAttribute(73, "b-goh01nakzb");
-__builder.AddContent(74, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfigureBackupsToProtectYourData"]);
+__builder.AddContent(74, Localizer["ConfigureBackupsToProtectYourData"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(75, "\n            ");
                 __builder.OpenElement(76, "button");
@@ -139,7 +139,7 @@ __builder.AddContent(74, (string)((Microsoft.Extensions.Localization.IStringLoca
                 __builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ShowAddBackupWizard));
                 __builder.AddAttribute(79, "b-goh01nakzb");
                 __builder.AddMarkupContent(80, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                ");
-__builder.AddContent(81, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CreateYourFirstBackup"]);
+__builder.AddContent(81, Localizer["CreateYourFirstBackup"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
             }
@@ -186,7 +186,7 @@ string sp = backupStatus.Backup?.SourcePath ?? string.Empty;
                     __builder.OpenElement(110, "span");
                     __builder.AddAttribute(111, "class", "backup-source-label");
                     __builder.AddAttribute(112, "b-goh01nakzb");
-__builder.AddContent(113, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupSource"]);
+__builder.AddContent(113, Localizer["BackupSource"]);
                     __builder.AddContent(114, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(115, "\n                                    ");
@@ -203,7 +203,7 @@ __builder.AddContent(113, (string)((Microsoft.Extensions.Localization.IStringLoc
                     // The lambda captures this card's sp, not a shared variable, so each copy
                     // button copies its own task's path.
                     __builder.AddAttribute(124, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => CopySourcePathToClipboard(sp)));
-                    __builder.AddAttribute(125, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CopySourcePath"]);
+                    __builder.AddAttribute(125, "title", (string)Localizer["CopySourcePath"]);
                     __builder.AddAttribute(126, "b-goh01nakzb");
                     __builder.AddMarkupContent(127, "<i class=\"fas fa-copy\" b-goh01nakzb></i>");
                     __builder.CloseElement();
@@ -222,7 +222,7 @@ __builder.AddContent(113, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(136, "class", "destinations-title-text");
                     __builder.AddAttribute(137, "b-goh01nakzb");
                     __builder.AddMarkupContent(138, "<i class=\"fas fa-hdd\" b-goh01nakzb></i>\n                            ");
-__builder.AddContent(139, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupDestinations"]);
+__builder.AddContent(139, Localizer["BackupDestinations"]);
                     __builder.AddContent(140, " (");
                     // A task without Backup or Destinations shows a count of 0 instead of failing.
                     __builder.AddContent(141, backupStatus.Backup?.Destinations?.Count ?? 0);
@@ -234,7 +234,7 @@ __builder.AddContent(139, (string)((Microsoft.Extensions.Localization.IStringLoc
                     // The whole status object is passed, not just the path, because saving an
                     // inline destination needs the task it belongs to.
                     __builder.AddAttribute(146, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => AddInlineDestination(backupStatus)));
-                    __builder.AddAttribute(147, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddDestination"]);
+                    __builder.AddAttribute(147, "title", (string)Localizer["AddDestination"]);
                     __builder.AddAttribute(148, "b-goh01nakzb");
                     __builder.AddMarkupContent(149, "<i class=\"fas fa-plus\" b-goh01nakzb></i>");
                     __builder.CloseElement();
@@ -281,7 +281,7 @@ __builder.AddContent(139, (string)((Microsoft.Extensions.Localization.IStringLoc
                             __builder.OpenElement(178, "span");
                             __builder.AddAttribute(179, "class", "destination-status-text " + (destination.IsEnabled ? "enabled" : "disabled"));
                             __builder.AddAttribute(180, "b-goh01nakzb");
-__builder.AddContent(181, (string)(destination.IsEnabled ? ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Enabled"] : ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Disabled"]));
+__builder.AddContent(181, (string)(destination.IsEnabled ? Localizer["Enabled"] : Localizer["Disabled"]));
                             __builder.CloseElement();
                             __builder.CloseElement();
                             __builder.AddMarkupContent(182, "\n                                            ");
@@ -290,7 +290,7 @@ __builder.AddContent(181, (string)(destination.IsEnabled ? ((Microsoft.Extension
                             // Removal goes through the source path plus destination object, the
                             // same pair used by the enable toggle.
                             __builder.AddAttribute(185, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RemoveDestination(sp, destination)));
-                            __builder.AddAttribute(186, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RemoveDestination"]);
+                            __builder.AddAttribute(186, "title", (string)Localizer["RemoveDestination"]);
                             __builder.AddAttribute(187, "b-goh01nakzb");
                             __builder.AddMarkupContent(188, "<i class=\"fas fa-trash\" b-goh01nakzb></i>");
                             __builder.CloseElement();
@@ -314,7 +314,7 @@ __builder.AddContent(181, (string)(destination.IsEnabled ? ((Microsoft.Extension
                         __builder.AddAttribute(197, "class", "form-control");
                         __builder.AddAttribute(198, "value", GetDestinationPath(sp));
                         __builder.AddAttribute(199, "oninput", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (e) => SetDestinationPath(sp, e.Value?.ToString() ?? "")));
-                        __builder.AddAttribute(200, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterDestinationPath"]);
+                        __builder.AddAttribute(200, "placeholder", (string)Localizer["EnterDestinationPath"]);
                         // The field is read-only, so the path is set only by the cloud folder
                         // picker opened by the button next to it. The value shown comes from
                         // GetDestinationPath for this source.
@@ -355,7 +355,7 @@ __builder.AddContent(181, (string)(destination.IsEnabled ? ((Microsoft.Extension
                         __builder.AddAttribute(229, "b-goh01nakzb");
                         __builder.CloseElement();
                         __builder.AddMarkupContent(230, "\n                                        ");
-__builder.AddContent(231, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AutoCreate"]);
+__builder.AddContent(231, Localizer["AutoCreate"]);
                         __builder.AddContent(232, " ");
                         __builder.OpenElement(233, "strong");
                         __builder.AddAttribute(234, "b-goh01nakzb");
@@ -372,7 +372,7 @@ __builder.AddContent(231, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(240, "disabled", string.IsNullOrWhiteSpace(GetDestinationPath(sp)));
                         __builder.AddAttribute(241, "b-goh01nakzb");
                         __builder.AddMarkupContent(242, "<i class=\"fas fa-check\" b-goh01nakzb></i>\n                                        ");
-__builder.AddContent(243, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Add"]);
+__builder.AddContent(243, Localizer["Add"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         __builder.CloseElement();
@@ -403,7 +403,7 @@ __builder.AddContent(243, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(259, "span");
                     __builder.AddAttribute(260, "class", "info-label");
                     __builder.AddAttribute(261, "b-goh01nakzb");
-__builder.AddContent(262, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileWatcher"]);
+__builder.AddContent(262, Localizer["FileWatcher"]);
                     __builder.AddContent(263, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(264, "\n                            ");
@@ -421,7 +421,7 @@ __builder.AddContent(262, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(274, "span");
                     __builder.AddAttribute(275, "class", "info-label");
                     __builder.AddAttribute(276, "b-goh01nakzb");
-__builder.AddContent(277, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRule"]);
+__builder.AddContent(277, Localizer["CompletionRule"]);
                     __builder.AddContent(278, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(279, "\n                            ");
@@ -442,7 +442,7 @@ __builder.AddContent(277, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(289, "span");
                     __builder.AddAttribute(290, "class", "info-label");
                     __builder.AddAttribute(291, "b-goh01nakzb");
-__builder.AddContent(292, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRule"]);
+__builder.AddContent(292, Localizer["DeleteRule"]);
                     __builder.AddContent(293, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(294, "\n                            ");
@@ -460,7 +460,7 @@ __builder.AddContent(292, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(304, "span");
                     __builder.AddAttribute(305, "class", "info-label");
                     __builder.AddAttribute(306, "b-goh01nakzb");
-__builder.AddContent(307, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRule"]);
+__builder.AddContent(307, Localizer["ReplaceRule"]);
                     __builder.AddContent(308, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(309, "\n                            ");
@@ -478,7 +478,7 @@ __builder.AddContent(307, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(319, "span");
                     __builder.AddAttribute(320, "class", "info-label");
                     __builder.AddAttribute(321, "b-goh01nakzb");
-__builder.AddContent(322, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupRules"]);
+__builder.AddContent(322, Localizer["BackupRules"]);
                     __builder.AddContent(323, ":");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(324, "\n                            ");
@@ -488,7 +488,7 @@ __builder.AddContent(322, (string)((Microsoft.Extensions.Localization.IStringLoc
                     // Shows the number of filter rules, or 0 when Backup or the rule list is null.
                     __builder.AddContent(328, backupStatus.Backup?.FileBackupRules?.Count ?? 0);
                     __builder.AddContent(329, " ");
-                    __builder.AddContent(330, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Rules"]);
+                    __builder.AddContent(330, Localizer["Rules"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -511,7 +511,7 @@ __builder.AddContent(322, (string)((Microsoft.Extensions.Localization.IStringLoc
                             __builder.AddMarkupContent(334, "<i class=\"fas fa-history\" b-goh01nakzb></i>\n                                ");
                             __builder.OpenElement(335, "span");
                             __builder.AddAttribute(336, "b-goh01nakzb");
-__builder.AddContent(337, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["LastBackup"]);
+__builder.AddContent(337, Localizer["LastBackup"]);
                             __builder.AddContent(338, ": ");
                             // Converts the protobuf Timestamp to DateTime before formatting.
                             __builder.AddContent(339, FormatDateTime(lastRun.LastFinishTime.ToDateTime()));
@@ -533,7 +533,7 @@ __builder.AddContent(337, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(346, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => EnableBackup(backupStatus)));
                         __builder.AddAttribute(347, "b-goh01nakzb");
                         __builder.AddMarkupContent(348, "<i class=\"fas fa-play\" b-goh01nakzb></i>\n                            ");
-__builder.AddContent(349, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Enable"]);
+__builder.AddContent(349, Localizer["Enable"]);
                         __builder.CloseElement();
                     }
                     else
@@ -543,7 +543,7 @@ __builder.AddContent(349, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(352, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => DisableBackup(backupStatus)));
                         __builder.AddAttribute(353, "b-goh01nakzb");
                         __builder.AddMarkupContent(354, "<i class=\"fas fa-pause\" b-goh01nakzb></i>\n                            ");
-__builder.AddContent(355, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Disable"]);
+__builder.AddContent(355, Localizer["Disable"]);
                         __builder.CloseElement();
                     }
                     __builder.OpenElement(356, "button");
@@ -551,7 +551,7 @@ __builder.AddContent(355, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(358, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => RestartBackup(backupStatus)));
                     __builder.AddAttribute(359, "b-goh01nakzb");
                     __builder.AddMarkupContent(360, "<i class=\"fas fa-redo\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(361, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RestartScan"]);
+__builder.AddContent(361, Localizer["RestartScan"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(362, "\n\n                    ");
                     __builder.OpenElement(363, "button");
@@ -559,7 +559,7 @@ __builder.AddContent(361, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(365, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ShowBackupSettings(backupStatus)));
                     __builder.AddAttribute(366, "b-goh01nakzb");
                     __builder.AddMarkupContent(367, "<i class=\"fas fa-cog\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(368, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Settings"]);
+__builder.AddContent(368, Localizer["Settings"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(369, "\n\n                    ");
                     __builder.OpenElement(370, "button");
@@ -567,7 +567,7 @@ __builder.AddContent(368, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(372, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ShowRemoveBackupConfirmation(backupStatus)));
                     __builder.AddAttribute(373, "b-goh01nakzb");
                     __builder.AddMarkupContent(374, "<i class=\"fas fa-trash\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(375, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Remove"]);
+__builder.AddContent(375, Localizer["Remove"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(376, "\n\n        ");
                     __builder.OpenElement(377, "button");
@@ -578,14 +578,14 @@ __builder.AddContent(375, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(380, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ToggleBackupStatusPanel(sp)));
                     // Title, icon and panel visibility all read the same per-path expanded flag,
                     // so they stay in step.
-                    __builder.AddAttribute(381, "title", (string)(IsBackupStatusExpanded(sp) ? ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["HideStatus"] : ((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ShowStatus"]));
+                    __builder.AddAttribute(381, "title", (string)(IsBackupStatusExpanded(sp) ? Localizer["HideStatus"] : Localizer["ShowStatus"]));
                     __builder.AddAttribute(382, "b-goh01nakzb");
                     __builder.OpenElement(383, "i");
                     __builder.AddAttribute(384, "class", "fas " + (IsBackupStatusExpanded(sp) ? "fa-chevron-up" : "fa-chart-line"));
                     __builder.AddAttribute(385, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(386, "\n                        ");
-__builder.AddContent(387, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Status"]);
+__builder.AddContent(387, Localizer["Status"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     if (IsBackupStatusExpanded(sp))
@@ -599,7 +599,7 @@ __builder.AddContent(387, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.OpenElement(394, "h4");
                         __builder.AddAttribute(395, "b-goh01nakzb");
                         __builder.AddMarkupContent(396, "<i class=\"fas fa-chart-line\" b-goh01nakzb></i>\n                                ");
-__builder.AddContent(397, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupStatusDetails"]);
+__builder.AddContent(397, Localizer["BackupStatusDetails"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(398, "\n                            ");
                         __builder.OpenElement(399, "div");
@@ -616,7 +616,7 @@ __builder.AddContent(397, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(408, "b-goh01nakzb");
                         __builder.CloseElement();
                         __builder.AddMarkupContent(409, "\n                                    ");
-__builder.AddContent(410, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Refresh"]);
+__builder.AddContent(410, Localizer["Refresh"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(411, "\n                                ");
                         __builder.OpenElement(412, "button");
@@ -655,7 +655,7 @@ __builder.AddContent(410, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.OpenElement(437, "span");
                         __builder.AddAttribute(438, "class", "status-label");
                         __builder.AddAttribute(439, "b-goh01nakzb");
-__builder.AddContent(440, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CurrentStatus"]);
+__builder.AddContent(440, Localizer["CurrentStatus"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(441, "\n                                        ");
                         __builder.OpenElement(442, "span");
@@ -684,7 +684,7 @@ __builder.AddContent(440, (string)((Microsoft.Extensions.Localization.IStringLoc
                             __builder.OpenElement(453, "h5");
                             __builder.AddAttribute(454, "b-goh01nakzb");
                             __builder.AddMarkupContent(455, "<i class=\"fas fa-exclamation-triangle text-danger\" b-goh01nakzb></i>\n                                        ");
-__builder.AddContent(456, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RecentErrors"]);
+__builder.AddContent(456, Localizer["RecentErrors"]);
                             __builder.AddContent(457, " (");
                             // The heading counts all errors, while the list below shows at most
                             // five.
@@ -750,7 +750,7 @@ __builder.AddContent(456, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.AddAttribute(490, "b-goh01nakzb");
                 __builder.OpenElement(491, "h3");
                 __builder.AddAttribute(492, "b-goh01nakzb");
-__builder.AddContent(493, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddNewBackup"]);
+__builder.AddContent(493, Localizer["AddNewBackup"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(494, "\n                ");
                 __builder.OpenElement(495, "button");
@@ -769,13 +769,13 @@ __builder.AddContent(493, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.AddAttribute(506, "b-goh01nakzb");
                 __builder.OpenElement(507, "label");
                 __builder.AddAttribute(508, "b-goh01nakzb");
-__builder.AddContent(509, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SourcePath"]);
+__builder.AddContent(509, Localizer["SourcePath"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(510, "\n                    ");
                 __builder.OpenElement(511, "input");
                 __builder.AddAttribute(512, "type", "text");
                 __builder.AddAttribute(513, "class", "form-control");
-                __builder.AddAttribute(514, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterSourcePath"]);
+                __builder.AddAttribute(514, "placeholder", (string)Localizer["EnterSourcePath"]);
                 __builder.AddAttribute(515, "value", BindConverter.FormatValue(newBackupSourcePath));
                 // The binder runs on change, which fires when the field loses focus, not on each
                 // keystroke. The Add button's disabled state updates only after that.
@@ -790,13 +790,13 @@ __builder.AddContent(509, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.AddAttribute(521, "b-goh01nakzb");
                 __builder.OpenElement(522, "label");
                 __builder.AddAttribute(523, "b-goh01nakzb");
-__builder.AddContent(524, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DestinationPath"]);
+__builder.AddContent(524, Localizer["DestinationPath"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(525, "\n                    ");
                 __builder.OpenElement(526, "input");
                 __builder.AddAttribute(527, "type", "text");
                 __builder.AddAttribute(528, "class", "form-control");
-                __builder.AddAttribute(529, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterDestinationPath"]);
+                __builder.AddAttribute(529, "placeholder", (string)Localizer["EnterDestinationPath"]);
                 __builder.AddAttribute(530, "value", BindConverter.FormatValue(newBackupDestinationPath));
                 __builder.AddAttribute(531, "onchange", EventCallback.Factory.CreateBinder<string>(this, __value => newBackupDestinationPath = __value, newBackupDestinationPath));
                 __builder.SetUpdatesAttributeName("value");
@@ -812,7 +812,7 @@ __builder.AddContent(524, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.AddAttribute(538, "class", "btn btn-secondary");
                 __builder.AddAttribute(539, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseModals));
                 __builder.AddAttribute(540, "b-goh01nakzb");
-__builder.AddContent(541, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Cancel"]);
+__builder.AddContent(541, Localizer["Cancel"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(542, "\n                ");
                 __builder.OpenElement(543, "button");
@@ -821,7 +821,7 @@ __builder.AddContent(541, (string)((Microsoft.Extensions.Localization.IStringLoc
                 // A blank or whitespace source path keeps Add disabled.
                 __builder.AddAttribute(546, "disabled", string.IsNullOrWhiteSpace(newBackupSourcePath));
                 __builder.AddAttribute(547, "b-goh01nakzb");
-__builder.AddContent(548, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Add"]);
+__builder.AddContent(548, Localizer["Add"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -844,15 +844,15 @@ __builder.AddContent(548, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.AddAttribute(559, "b-goh01nakzb");
                 __builder.OpenElement(560, "h3");
                 __builder.AddAttribute(561, "b-goh01nakzb");
-__builder.AddContent(562, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddNewBackup"]);
+__builder.AddContent(562, Localizer["AddNewBackup"]);
                 __builder.AddContent(563, " - ");
-__builder.AddContent(564, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Step"]);
+__builder.AddContent(564, Localizer["Step"]);
                 __builder.AddContent(565, " ");
                 __builder.AddContent(566, wizardCurrentStep);
                 __builder.AddContent(567, " ");
-__builder.AddContent(568, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Of"]);
+__builder.AddContent(568, Localizer["Of"]);
                 __builder.AddContent(569, " ");
-                __builder.AddContent(570, 4);
+                __builder.AddContent(570, WIZARD_TOTAL_STEPS);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(571, "\n                ");
                 __builder.OpenElement(572, "button");
@@ -878,7 +878,7 @@ __builder.AddContent(568, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.OpenElement(588, "div");
                 __builder.AddAttribute(589, "class", "step-label");
                 __builder.AddAttribute(590, "b-goh01nakzb");
-__builder.AddContent(591, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BasicSettings"]);
+__builder.AddContent(591, Localizer["BasicSettings"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(592, "\n                    ");
@@ -889,7 +889,7 @@ __builder.AddContent(591, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.OpenElement(597, "div");
                 __builder.AddAttribute(598, "class", "step-label");
                 __builder.AddAttribute(599, "b-goh01nakzb");
-__builder.AddContent(600, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupRules"]);
+__builder.AddContent(600, Localizer["BackupRules"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(601, "\n                    ");
@@ -900,7 +900,7 @@ __builder.AddContent(600, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.OpenElement(606, "div");
                 __builder.AddAttribute(607, "class", "step-label");
                 __builder.AddAttribute(608, "b-goh01nakzb");
-__builder.AddContent(609, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FullScanRules"]);
+__builder.AddContent(609, Localizer["FullScanRules"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(610, "\n                    ");
@@ -913,7 +913,7 @@ __builder.AddContent(609, (string)((Microsoft.Extensions.Localization.IStringLoc
                 __builder.OpenElement(615, "div");
                 __builder.AddAttribute(616, "class", "step-label");
                 __builder.AddAttribute(617, "b-goh01nakzb");
-__builder.AddContent(618, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRules"]);
+__builder.AddContent(618, Localizer["FileFilterRules"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -955,7 +955,7 @@ __builder.AddContent(618, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(634, "b-goh01nakzb");
                     __builder.OpenElement(635, "h4");
                     __builder.AddAttribute(636, "b-goh01nakzb");
-__builder.AddContent(637, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BasicSettings"]);
+__builder.AddContent(637, Localizer["BasicSettings"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(638, "\n                        ");
                     __builder.OpenElement(639, "div");
@@ -963,7 +963,7 @@ __builder.AddContent(637, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(641, "b-goh01nakzb");
                     __builder.OpenElement(642, "label");
                     __builder.AddAttribute(643, "b-goh01nakzb");
-__builder.AddContent(644, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SourcePath"]);
+__builder.AddContent(644, Localizer["SourcePath"]);
                     __builder.AddContent(645, " *");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(646, "\n                            ");
@@ -973,7 +973,7 @@ __builder.AddContent(644, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(650, "input");
                     __builder.AddAttribute(651, "type", "text");
                     __builder.AddAttribute(652, "class", "form-control");
-                    __builder.AddAttribute(653, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterSourcePath"]);
+                    __builder.AddAttribute(653, "placeholder", (string)Localizer["EnterSourcePath"]);
                     __builder.AddAttribute(654, "readonly");
                     // Read-only again: the source path is set only through the folder picker, and
                     // the binder below never fires from typing.
@@ -995,7 +995,7 @@ __builder.AddContent(644, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(666, "p");
                     __builder.AddAttribute(667, "class", "form-text");
                     __builder.AddAttribute(668, "b-goh01nakzb");
-__builder.AddContent(669, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SelectFolderToBackup"]);
+__builder.AddContent(669, Localizer["SelectFolderToBackup"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     // The destinations section stays hidden until a source path is chosen.
@@ -1013,7 +1013,7 @@ __builder.AddContent(669, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(678, "b-goh01nakzb");
                         __builder.OpenElement(679, "label");
                         __builder.AddAttribute(680, "b-goh01nakzb");
-__builder.AddContent(681, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DestinationPaths"]);
+__builder.AddContent(681, Localizer["DestinationPaths"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(682, "\n                                        ");
                         __builder.OpenElement(683, "button");
@@ -1022,7 +1022,7 @@ __builder.AddContent(681, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(686, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddWizardDestination));
                         __builder.AddAttribute(687, "b-goh01nakzb");
                         __builder.AddMarkupContent(688, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                                            ");
-__builder.AddContent(689, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddDestination"]);
+__builder.AddContent(689, Localizer["AddDestination"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         __builder.AddMarkupContent(690, "\n                                    \n                                    ");
@@ -1049,7 +1049,7 @@ __builder.AddContent(689, (string)((Microsoft.Extensions.Localization.IStringLoc
                                 __builder.OpenElement(700, "input");
                                 __builder.AddAttribute(701, "type", "text");
                                 __builder.AddAttribute(702, "class", "form-control");
-                                __builder.AddAttribute(703, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterDestinationPath"]);
+                                __builder.AddAttribute(703, "placeholder", (string)Localizer["EnterDestinationPath"]);
                                 __builder.AddAttribute(704, "readonly");
                                 __builder.AddAttribute(705, "value", BindConverter.FormatValue(destination.Path));
                                 // The binder writes into the WizardDestination object itself, so
@@ -1092,7 +1092,7 @@ __builder.AddContent(689, (string)((Microsoft.Extensions.Localization.IStringLoc
                                 __builder.AddAttribute(734, "b-goh01nakzb");
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(735, "\n                                                            ");
-__builder.AddContent(736, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AutoCreate"]);
+__builder.AddContent(736, Localizer["AutoCreate"]);
                                 __builder.AddContent(737, " ");
                                 __builder.OpenElement(738, "strong");
                                 __builder.AddAttribute(739, "b-goh01nakzb");
@@ -1113,7 +1113,7 @@ __builder.AddContent(736, (string)((Microsoft.Extensions.Localization.IStringLoc
                             __builder.AddMarkupContent(744, "<i class=\"fas fa-info-circle\" b-goh01nakzb></i>\n                                                ");
                             __builder.OpenElement(745, "span");
                             __builder.AddAttribute(746, "b-goh01nakzb");
-__builder.AddContent(747, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DestinationCanBeAddedLater"]);
+__builder.AddContent(747, Localizer["DestinationCanBeAddedLater"]);
                             __builder.CloseElement();
                             __builder.CloseElement();
                         }
@@ -1130,7 +1130,7 @@ __builder.AddContent(747, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(750, "b-goh01nakzb");
                     __builder.OpenElement(751, "h4");
                     __builder.AddAttribute(752, "b-goh01nakzb");
-__builder.AddContent(753, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfigureBackupRules"]);
+__builder.AddContent(753, Localizer["ConfigureBackupRules"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(754, "\n                        ");
                     __builder.OpenElement(755, "div");
@@ -1148,13 +1148,13 @@ __builder.AddContent(753, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(766, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(767, "\n                                ");
-__builder.AddContent(768, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileWatcher"]);
+__builder.AddContent(768, Localizer["FileWatcher"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(769, "\n                            ");
                     __builder.OpenElement(770, "p");
                     __builder.AddAttribute(771, "class", "form-text");
                     __builder.AddAttribute(772, "b-goh01nakzb");
-__builder.AddContent(773, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnableFileSystemWatcher"]);
+__builder.AddContent(773, Localizer["EnableFileSystemWatcher"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(774, "\n\n                        ");
@@ -1163,7 +1163,7 @@ __builder.AddContent(773, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(777, "b-goh01nakzb");
                     __builder.OpenElement(778, "label");
                     __builder.AddAttribute(779, "b-goh01nakzb");
-__builder.AddContent(780, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRule"]);
+__builder.AddContent(780, Localizer["CompletionRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(781, "\n                            ");
                     __builder.OpenElement(782, "select");
@@ -1177,26 +1177,26 @@ __builder.AddContent(780, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(787, "option");
                     __builder.AddAttribute(788, "value", FileCompletionRule.None);
                     __builder.AddAttribute(789, "b-goh01nakzb");
-__builder.AddContent(790, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleNone"]);
+__builder.AddContent(790, Localizer["CompletionRuleNone"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(791, "\n                                ");
                     __builder.OpenElement(792, "option");
                     __builder.AddAttribute(793, "value", FileCompletionRule.DeleteSource);
                     __builder.AddAttribute(794, "b-goh01nakzb");
-__builder.AddContent(795, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDeleteSource"]);
+__builder.AddContent(795, Localizer["CompletionRuleDeleteSource"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(796, "\n                                ");
                     __builder.OpenElement(797, "option");
                     __builder.AddAttribute(798, "value", FileCompletionRule.DeleteSourceAndEmptyFolder);
                     __builder.AddAttribute(799, "b-goh01nakzb");
-__builder.AddContent(800, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDeleteSourceAndEmptyFolder"]);
+__builder.AddContent(800, Localizer["CompletionRuleDeleteSourceAndEmptyFolder"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(801, "\n                            ");
                     __builder.OpenElement(802, "p");
                     __builder.AddAttribute(803, "class", "form-text text-muted");
                     __builder.AddAttribute(804, "b-goh01nakzb");
-__builder.AddContent(805, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDescription"]);
+__builder.AddContent(805, Localizer["CompletionRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(806, "\n\n                        ");
@@ -1205,7 +1205,7 @@ __builder.AddContent(805, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(809, "b-goh01nakzb");
                     __builder.OpenElement(810, "label");
                     __builder.AddAttribute(811, "b-goh01nakzb");
-__builder.AddContent(812, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRule"]);
+__builder.AddContent(812, Localizer["DeleteRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(813, "\n                            ");
                     __builder.OpenElement(814, "select");
@@ -1220,32 +1220,32 @@ __builder.AddContent(812, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(820, "option");
                     __builder.AddAttribute(821, "value", FileDeleteRule.Keep);
                     __builder.AddAttribute(822, "b-goh01nakzb");
-__builder.AddContent(823, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleKeep"]);
+__builder.AddContent(823, Localizer["DeleteRuleKeep"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(824, "\n                                ");
                     __builder.OpenElement(825, "option");
                     __builder.AddAttribute(826, "value", FileDeleteRule.Delete);
                     __builder.AddAttribute(827, "b-goh01nakzb");
-__builder.AddContent(828, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleDelete"]);
+__builder.AddContent(828, Localizer["DeleteRuleDelete"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(829, "\n                                ");
                     __builder.OpenElement(830, "option");
                     __builder.AddAttribute(831, "value", FileDeleteRule.Recycle);
                     __builder.AddAttribute(832, "b-goh01nakzb");
-__builder.AddContent(833, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleRecycle"]);
+__builder.AddContent(833, Localizer["DeleteRuleRecycle"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(834, "\n                                ");
                     __builder.OpenElement(835, "option");
                     __builder.AddAttribute(836, "value", FileDeleteRule.MoveToVersionHistory);
                     __builder.AddAttribute(837, "b-goh01nakzb");
-__builder.AddContent(838, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleMoveToHistoryFolder"]);
+__builder.AddContent(838, Localizer["DeleteRuleMoveToHistoryFolder"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(839, "\n                            ");
                     __builder.OpenElement(840, "p");
                     __builder.AddAttribute(841, "class", "form-text text-muted");
                     __builder.AddAttribute(842, "b-goh01nakzb");
-__builder.AddContent(843, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleDescription"]);
+__builder.AddContent(843, Localizer["DeleteRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(844, "\n\n                        ");
@@ -1254,7 +1254,7 @@ __builder.AddContent(843, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(847, "b-goh01nakzb");
                     __builder.OpenElement(848, "label");
                     __builder.AddAttribute(849, "b-goh01nakzb");
-__builder.AddContent(850, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRule"]);
+__builder.AddContent(850, Localizer["ReplaceRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(851, "\n                            ");
                     __builder.OpenElement(852, "select");
@@ -1266,26 +1266,26 @@ __builder.AddContent(850, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(857, "option");
                     __builder.AddAttribute(858, "value", FileReplaceRule.Skip);
                     __builder.AddAttribute(859, "b-goh01nakzb");
-__builder.AddContent(860, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleSkip"]);
+__builder.AddContent(860, Localizer["ReplaceRuleSkip"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(861, "\n                                ");
                     __builder.OpenElement(862, "option");
                     __builder.AddAttribute(863, "value", FileReplaceRule.Overwrite);
                     __builder.AddAttribute(864, "b-goh01nakzb");
-__builder.AddContent(865, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleOverwrite"]);
+__builder.AddContent(865, Localizer["ReplaceRuleOverwrite"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(866, "\n                                ");
                     __builder.OpenElement(867, "option");
                     __builder.AddAttribute(868, "value", FileReplaceRule.KeepHistoryVersion);
                     __builder.AddAttribute(869, "b-goh01nakzb");
-__builder.AddContent(870, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleKeepHistoryVersion"]);
+__builder.AddContent(870, Localizer["ReplaceRuleKeepHistoryVersion"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(871, "\n                            ");
                     __builder.OpenElement(872, "p");
                     __builder.AddAttribute(873, "class", "form-text text-muted");
                     __builder.AddAttribute(874, "b-goh01nakzb");
-__builder.AddContent(875, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleDescription"]);
+__builder.AddContent(875, Localizer["ReplaceRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -1297,7 +1297,7 @@ __builder.AddContent(875, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(878, "b-goh01nakzb");
                     __builder.OpenElement(879, "h4");
                     __builder.AddAttribute(880, "b-goh01nakzb");
-__builder.AddContent(881, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfigureFullScanRules"]);
+__builder.AddContent(881, Localizer["ConfigureFullScanRules"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(882, "\n                        ");
                     __builder.OpenElement(883, "div");
@@ -1315,13 +1315,13 @@ __builder.AddContent(881, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(894, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(895, "\n                                ");
-__builder.AddContent(896, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDest"]);
+__builder.AddContent(896, Localizer["SyncDeleteFromDest"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(897, "\n                            ");
                     __builder.OpenElement(898, "p");
                     __builder.AddAttribute(899, "class", "form-text");
                     __builder.AddAttribute(900, "b-goh01nakzb");
-__builder.AddContent(901, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDestDescription"]);
+__builder.AddContent(901, Localizer["SyncDeleteFromDestDescription"]);
                     __builder.CloseElement();
                     // The warning appears only while destination deletes are turned on, and it
                     // disappears the moment they are turned off.
@@ -1333,7 +1333,7 @@ __builder.AddContent(901, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(905, "style", "font-size: 0.875rem;");
                         __builder.AddAttribute(906, "b-goh01nakzb");
                         __builder.AddMarkupContent(907, "<i class=\"fas fa-exclamation-triangle\" b-goh01nakzb></i>\n                                    ");
-__builder.AddContent(908, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDestWarning"]);
+__builder.AddContent(908, Localizer["SyncDeleteFromDestWarning"]);
                         __builder.CloseElement();
                     }
                     __builder.CloseElement();
@@ -1353,13 +1353,13 @@ __builder.AddContent(908, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(921, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(922, "\n                                ");
-__builder.AddContent(923, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ForceScanOnStart"]);
+__builder.AddContent(923, Localizer["ForceScanOnStart"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(924, "\n                            ");
                     __builder.OpenElement(925, "p");
                     __builder.AddAttribute(926, "class", "form-text");
                     __builder.AddAttribute(927, "b-goh01nakzb");
-__builder.AddContent(928, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["PerformFullScanWhenBackupStarts"]);
+__builder.AddContent(928, Localizer["PerformFullScanWhenBackupStarts"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(929, "\n\n                        ");
@@ -1368,9 +1368,9 @@ __builder.AddContent(928, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(932, "b-goh01nakzb");
                     __builder.OpenElement(933, "label");
                     __builder.AddAttribute(934, "b-goh01nakzb");
-__builder.AddContent(935, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AutoScanInterval"]);
+__builder.AddContent(935, Localizer["AutoScanInterval"]);
                     __builder.AddContent(936, " (");
-__builder.AddContent(937, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Seconds"]);
+__builder.AddContent(937, Localizer["Seconds"]);
                     __builder.AddContent(938, ")");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(939, "\n                            ");
@@ -1390,7 +1390,7 @@ __builder.AddContent(937, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.OpenElement(948, "p");
                     __builder.AddAttribute(949, "class", "form-text");
                     __builder.AddAttribute(950, "b-goh01nakzb");
-__builder.AddContent(951, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ZeroMeansNeverAutoScan"]);
+__builder.AddContent(951, Localizer["ZeroMeansNeverAutoScan"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(952, "\n\n                        ");
@@ -1409,7 +1409,7 @@ __builder.AddContent(951, (string)((Microsoft.Extensions.Localization.IStringLoc
                     __builder.AddAttribute(964, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(965, "\n                                ");
-__builder.AddContent(966, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnableScheduledScans"]);
+__builder.AddContent(966, Localizer["EnableScheduledScans"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     // Turning schedules off hides the list but does not clear wizardTimeSchedules.
@@ -1424,7 +1424,7 @@ __builder.AddContent(966, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(972, "b-goh01nakzb");
                         __builder.OpenElement(973, "h5");
                         __builder.AddAttribute(974, "b-goh01nakzb");
-__builder.AddContent(975, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ScanSchedules"]);
+__builder.AddContent(975, Localizer["ScanSchedules"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(976, "\n                                    ");
                         __builder.OpenElement(977, "button");
@@ -1433,7 +1433,7 @@ __builder.AddContent(975, (string)((Microsoft.Extensions.Localization.IStringLoc
                         __builder.AddAttribute(980, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddWizardSchedule));
                         __builder.AddAttribute(981, "b-goh01nakzb");
                         __builder.AddMarkupContent(982, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                                        ");
-__builder.AddContent(983, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddSchedule"]);
+__builder.AddContent(983, Localizer["AddSchedule"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         if (wizardTimeSchedules.Any())
@@ -1462,7 +1462,7 @@ __builder.AddContent(983, (string)((Microsoft.Extensions.Localization.IStringLoc
                                 __builder.AddAttribute(998, "b-goh01nakzb");
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(999, "\n                                                    ");
-__builder.AddContent(1000, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Enabled"]);
+__builder.AddContent(1000, Localizer["Enabled"]);
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(1001, "\n                                                \n                                                ");
                                 __builder.OpenElement(1002, "div");
@@ -1476,7 +1476,7 @@ __builder.AddContent(1000, (string)((Microsoft.Extensions.Localization.IStringLo
                                 // control. The uint binder accepts any non-negative whole number
                                 // the field submits.
                                 __builder.AddAttribute(1009, "max", "23");
-                                __builder.AddAttribute(1010, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Hour"]);
+                                __builder.AddAttribute(1010, "placeholder", (string)Localizer["Hour"]);
                                 __builder.AddAttribute(1011, "value", BindConverter.FormatValue(schedule.Hour, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1012, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Hour = __value, schedule.Hour, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -1489,7 +1489,7 @@ __builder.AddContent(1000, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1018, "class", "form-control");
                                 __builder.AddAttribute(1019, "min", "0");
                                 __builder.AddAttribute(1020, "max", "59");
-                                __builder.AddAttribute(1021, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Minute"]);
+                                __builder.AddAttribute(1021, "placeholder", (string)Localizer["Minute"]);
                                 __builder.AddAttribute(1022, "value", BindConverter.FormatValue(schedule.Minute, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1023, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Minute = __value, schedule.Minute, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -1502,7 +1502,7 @@ __builder.AddContent(1000, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1029, "class", "form-control");
                                 __builder.AddAttribute(1030, "min", "0");
                                 __builder.AddAttribute(1031, "max", "59");
-                                __builder.AddAttribute(1032, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Second"]);
+                                __builder.AddAttribute(1032, "placeholder", (string)Localizer["Second"]);
                                 __builder.AddAttribute(1033, "value", BindConverter.FormatValue(schedule.Second, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1034, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Second = __value, schedule.Second, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -1536,7 +1536,7 @@ __builder.AddContent(1000, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1055, "b-goh01nakzb");
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(1056, "\n                                                    ");
-__builder.AddContent(1057, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SpecificDays"]);
+__builder.AddContent(1057, Localizer["SpecificDays"]);
                                 __builder.CloseElement();
                                 // Without specific days the schedule is labelled as running every
                                 // day.
@@ -1569,7 +1569,7 @@ __builder.AddContent(1057, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.OpenElement(1071, "p");
                                     __builder.AddAttribute(1072, "class", "form-text");
                                     __builder.AddAttribute(1073, "b-goh01nakzb");
-__builder.AddContent(1074, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RunsEveryDay"]);
+__builder.AddContent(1074, Localizer["RunsEveryDay"]);
                                     __builder.CloseElement();
                                 }
                                 __builder.CloseElement();
@@ -1587,13 +1587,13 @@ __builder.AddContent(1074, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1077, "b-goh01nakzb");
                     __builder.OpenElement(1078, "h4");
                     __builder.AddAttribute(1079, "b-goh01nakzb");
-__builder.AddContent(1080, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfigureFileFilterRules"]);
+__builder.AddContent(1080, Localizer["ConfigureFileFilterRules"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1081, "\n                        ");
                     __builder.OpenElement(1082, "p");
                     __builder.AddAttribute(1083, "class", "form-text text-muted mb-3");
                     __builder.AddAttribute(1084, "b-goh01nakzb");
-__builder.AddContent(1085, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRulesDescription"]);
+__builder.AddContent(1085, Localizer["FileFilterRulesDescription"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1086, "\n                        ");
                     __builder.OpenElement(1087, "div");
@@ -1604,7 +1604,7 @@ __builder.AddContent(1085, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1092, "b-goh01nakzb");
                     __builder.OpenElement(1093, "h5");
                     __builder.AddAttribute(1094, "b-goh01nakzb");
-__builder.AddContent(1095, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRules"]);
+__builder.AddContent(1095, Localizer["FileFilterRules"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1096, "\n                                ");
                     __builder.OpenElement(1097, "div");
@@ -1619,7 +1619,7 @@ __builder.AddContent(1095, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1104, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ShowRuleTypeDropdown));
                     __builder.AddAttribute(1105, "b-goh01nakzb");
                     __builder.AddMarkupContent(1106, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                                        ");
-__builder.AddContent(1107, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddRule"]);
+__builder.AddContent(1107, Localizer["AddRule"]);
                     __builder.CloseElement();
                     if (showRuleTypeDropdown)
                     {
@@ -1632,37 +1632,37 @@ __builder.AddContent(1107, (string)((Microsoft.Extensions.Localization.IStringLo
                         // must return the same keys for the switch below to render an editor for
                         // the rule.
                         __builder.AddAttribute(1113, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnWizardRuleTypeSelected("extensions")));
-                        __builder.AddAttribute(1114, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ExtensionsFilterDescription"]);
+                        __builder.AddAttribute(1114, "title", (string)Localizer["ExtensionsFilterDescription"]);
                         __builder.AddAttribute(1115, "b-goh01nakzb");
                         __builder.AddMarkupContent(1116, "<i class=\"fas fa-file-alt\" b-goh01nakzb></i>\n                                                ");
-__builder.AddContent(1117, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Extensions"]);
+__builder.AddContent(1117, Localizer["Extensions"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1118, "\n                                            ");
                         __builder.OpenElement(1119, "div");
                         __builder.AddAttribute(1120, "class", "dropdown-item");
                         __builder.AddAttribute(1121, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnWizardRuleTypeSelected("filenames")));
-                        __builder.AddAttribute(1122, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNamesFilterDescription"]);
+                        __builder.AddAttribute(1122, "title", (string)Localizer["FileNamesFilterDescription"]);
                         __builder.AddAttribute(1123, "b-goh01nakzb");
                         __builder.AddMarkupContent(1124, "<i class=\"fas fa-file\" b-goh01nakzb></i>\n                                                ");
-__builder.AddContent(1125, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNames"]);
+__builder.AddContent(1125, Localizer["FileNames"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1126, "\n                                            ");
                         __builder.OpenElement(1127, "div");
                         __builder.AddAttribute(1128, "class", "dropdown-item");
                         __builder.AddAttribute(1129, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnWizardRuleTypeSelected("regex")));
-                        __builder.AddAttribute(1130, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegexFilterDescription"]);
+                        __builder.AddAttribute(1130, "title", (string)Localizer["RegexFilterDescription"]);
                         __builder.AddAttribute(1131, "b-goh01nakzb");
                         __builder.AddMarkupContent(1132, "<i class=\"fas fa-code\" b-goh01nakzb></i>\n                                                ");
-__builder.AddContent(1133, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Regex"]);
+__builder.AddContent(1133, Localizer["Regex"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1134, "\n                                            ");
                         __builder.OpenElement(1135, "div");
                         __builder.AddAttribute(1136, "class", "dropdown-item");
                         __builder.AddAttribute(1137, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnWizardRuleTypeSelected("minsize")));
-                        __builder.AddAttribute(1138, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinSizeFilterDescription"]);
+                        __builder.AddAttribute(1138, "title", (string)Localizer["MinSizeFilterDescription"]);
                         __builder.AddAttribute(1139, "b-goh01nakzb");
                         __builder.AddMarkupContent(1140, "<i class=\"fas fa-weight-hanging\" b-goh01nakzb></i>\n                                                ");
-__builder.AddContent(1141, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinSize"]);
+__builder.AddContent(1141, Localizer["MinSize"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
@@ -1725,7 +1725,7 @@ __builder.AddContent(1141, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1178, "for", $"wizard-whitelist-{index}");
                             __builder.AddAttribute(1179, "class", "toggle-label");
                             __builder.AddAttribute(1180, "b-goh01nakzb");
-__builder.AddContent(1181, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["WhiteList"]);
+__builder.AddContent(1181, Localizer["WhiteList"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1182, "\n                                                    \n                                                    ");
                             __builder.OpenElement(1183, "input");
@@ -1741,7 +1741,7 @@ __builder.AddContent(1181, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1192, "for", $"wizard-blacklist-{index}");
                             __builder.AddAttribute(1193, "class", "toggle-label");
                             __builder.AddAttribute(1194, "b-goh01nakzb");
-__builder.AddContent(1195, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BlackList"]);
+__builder.AddContent(1195, Localizer["BlackList"]);
                             __builder.CloseElement();
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1196, "\n                                                \n                                                ");
@@ -1757,12 +1757,12 @@ __builder.AddContent(1195, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1205, "b-goh01nakzb");
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1206, "\n                                                    ");
-__builder.AddContent(1207, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFolder"]);
+__builder.AddContent(1207, Localizer["ApplyToFolder"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1208, "\n                                                ");
                             __builder.OpenElement(1209, "label");
                             __builder.AddAttribute(1210, "class", "form-check-label apply-folder-check");
-                            __builder.AddAttribute(1211, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFileDescription"]);
+                            __builder.AddAttribute(1211, "title", (string)Localizer["ApplyToFileDescription"]);
                             __builder.AddAttribute(1212, "b-goh01nakzb");
                             __builder.OpenElement(1213, "input");
                             __builder.AddAttribute(1214, "type", "checkbox");
@@ -1773,7 +1773,7 @@ __builder.AddContent(1207, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1218, "b-goh01nakzb");
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1219, "\n                                                    ");
-__builder.AddContent(1220, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFile"]);
+__builder.AddContent(1220, Localizer["ApplyToFile"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1221, "\n                                                \n                                                ");
                             __builder.OpenElement(1222, "button");
@@ -1799,12 +1799,12 @@ __builder.AddContent(1220, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1234, "b-goh01nakzb");
                                     __builder.OpenElement(1235, "label");
                                     __builder.AddAttribute(1236, "b-goh01nakzb");
-__builder.AddContent(1237, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Extensions"]);
+__builder.AddContent(1237, Localizer["Extensions"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1238, "\n                                                    ");
                                     __builder.OpenComponent<StringListEditor>(1239);
-                                    __builder.AddAttribute(1240, "Placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterFileExtensions"]);
-                                    __builder.AddAttribute(1241, "HelpText", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ExtensionsHelp"]);
+                                    __builder.AddAttribute(1240, "Placeholder", (string)Localizer["EnterFileExtensions"]);
+                                    __builder.AddAttribute(1241, "HelpText", (string)Localizer["ExtensionsHelp"]);
                                     // Tells the list editor to strip leading dots from entries,
                                     // because extensions are kept without them.
                                     __builder.AddAttribute(1242, "StripStartDots", true);
@@ -1819,12 +1819,12 @@ __builder.AddContent(1237, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1247, "b-goh01nakzb");
                                     __builder.OpenElement(1248, "label");
                                     __builder.AddAttribute(1249, "b-goh01nakzb");
-__builder.AddContent(1250, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNames"]);
+__builder.AddContent(1250, Localizer["FileNames"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1251, "\n                                                    ");
                                     __builder.OpenComponent<StringListEditor>(1252);
-                                    __builder.AddAttribute(1253, "Placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterFileNames"]);
-                                    __builder.AddAttribute(1254, "HelpText", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNamesHelp"]);
+                                    __builder.AddAttribute(1253, "Placeholder", (string)Localizer["EnterFileNames"]);
+                                    __builder.AddAttribute(1254, "HelpText", (string)Localizer["FileNamesHelp"]);
                                     __builder.AddAttribute(1255, "Value", rule.FileNames);
                                     __builder.AddAttribute(1256, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => rule.FileNames = __value));
                                     __builder.CloseComponent();
@@ -1836,7 +1836,7 @@ __builder.AddContent(1250, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1259, "b-goh01nakzb");
                                     __builder.OpenElement(1260, "label");
                                     __builder.AddAttribute(1261, "b-goh01nakzb");
-__builder.AddContent(1262, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegularExpression"]);
+__builder.AddContent(1262, Localizer["RegularExpression"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1263, "\n                                                    ");
                                     __builder.OpenElement(1264, "input");
@@ -1844,7 +1844,7 @@ __builder.AddContent(1262, (string)((Microsoft.Extensions.Localization.IStringLo
                                     // No validation style while the pattern is empty. Otherwise
                                     // the field is styled from IsValidRegex on each render.
                                     __builder.AddAttribute(1266, "class", "form-control " + (string.IsNullOrEmpty(rule.Regex) ? "" : (IsValidRegex(rule.Regex) ? "is-valid" : "is-invalid")));
-                                    __builder.AddAttribute(1267, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterRegexPattern"]);
+                                    __builder.AddAttribute(1267, "placeholder", (string)Localizer["EnterRegexPattern"]);
                                     __builder.AddAttribute(1268, "value", BindConverter.FormatValue(rule.Regex));
                                     __builder.AddAttribute(1269, "onchange", EventCallback.Factory.CreateBinder<string>(this, __value => rule.Regex = __value, rule.Regex));
                                     __builder.SetUpdatesAttributeName("value");
@@ -1858,19 +1858,19 @@ __builder.AddContent(1262, (string)((Microsoft.Extensions.Localization.IStringLo
                                         if (IsValidRegex(rule.Regex))
                                         {
                                             __builder.AddMarkupContent(1274, "<i class=\"fas fa-check\" b-goh01nakzb></i>");
-__builder.AddContent(1275, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ValidRegex"]);
+__builder.AddContent(1275, Localizer["ValidRegex"]);
                                         }
                                         else
                                         {
                                             __builder.AddMarkupContent(1276, "<i class=\"fas fa-times\" b-goh01nakzb></i>");
-__builder.AddContent(1277, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["InvalidRegex"]);
+__builder.AddContent(1277, Localizer["InvalidRegex"]);
                                         }
                                         __builder.CloseElement();
                                     }
                                     __builder.OpenElement(1278, "p");
                                     __builder.AddAttribute(1279, "class", "form-text");
                                     __builder.AddAttribute(1280, "b-goh01nakzb");
-__builder.AddContent(1281, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegexHelp"]);
+__builder.AddContent(1281, Localizer["RegexHelp"]);
                                     __builder.CloseElement();
                                     __builder.CloseElement();
                                     break;
@@ -1880,7 +1880,7 @@ __builder.AddContent(1281, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1284, "b-goh01nakzb");
                                     __builder.OpenElement(1285, "label");
                                     __builder.AddAttribute(1286, "b-goh01nakzb");
-__builder.AddContent(1287, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinimumFileSize"]);
+__builder.AddContent(1287, Localizer["MinimumFileSize"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1288, "\n                                                    ");
                                     __builder.OpenElement(1289, "div");
@@ -1915,7 +1915,7 @@ __builder.AddContent(1287, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.OpenElement(1307, "option");
                                     __builder.AddAttribute(1308, "value", "1");
                                     __builder.AddAttribute(1309, "b-goh01nakzb");
-__builder.AddContent(1310, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Bytes"]);
+__builder.AddContent(1310, Localizer["Bytes"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1311, "\n                                                            ");
                                     __builder.OpenElement(1312, "option");
@@ -1948,7 +1948,7 @@ __builder.AddContent(1310, (string)((Microsoft.Extensions.Localization.IStringLo
                                         __builder.OpenElement(1326, "p");
                                         __builder.AddAttribute(1327, "class", "form-text");
                                         __builder.AddAttribute(1328, "b-goh01nakzb");
-__builder.AddContent(1329, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CurrentSize"]);
+__builder.AddContent(1329, Localizer["CurrentSize"]);
                                         __builder.AddContent(1330, ": ");
                                         __builder.AddContent(1331, FormatFileSize(rule.MinSize));
                                         __builder.CloseElement();
@@ -1968,12 +1968,12 @@ __builder.AddContent(1329, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.AddMarkupContent(1335, "<i class=\"fas fa-filter\" b-goh01nakzb></i>\n                                    ");
                         __builder.OpenElement(1336, "p");
                         __builder.AddAttribute(1337, "b-goh01nakzb");
-__builder.AddContent(1338, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["NoFilterRulesConfigured"]);
+__builder.AddContent(1338, Localizer["NoFilterRulesConfigured"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1339, "\n                                    ");
                         __builder.OpenElement(1340, "small");
                         __builder.AddAttribute(1341, "b-goh01nakzb");
-__builder.AddContent(1342, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddFilterRulesToControlBackup"]);
+__builder.AddContent(1342, Localizer["AddFilterRulesToControlBackup"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
@@ -1993,18 +1993,18 @@ __builder.AddContent(1342, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1349, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, WizardPreviousStep));
                     __builder.AddAttribute(1350, "b-goh01nakzb");
                     __builder.AddMarkupContent(1351, "<i class=\"fas fa-arrow-left\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(1352, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Previous"]);
+__builder.AddContent(1352, Localizer["Previous"]);
                     __builder.CloseElement();
                 }
                 __builder.OpenElement(1353, "button");
                 __builder.AddAttribute(1354, "class", "btn btn-secondary");
                 __builder.AddAttribute(1355, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseModals));
                 __builder.AddAttribute(1356, "b-goh01nakzb");
-__builder.AddContent(1357, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Cancel"]);
+__builder.AddContent(1357, Localizer["Cancel"]);
                 __builder.CloseElement();
                 // Steps 1-3 show Next, and step 4 shows Finish. Both are gated by the same
                 // validation.
-                if (wizardCurrentStep < 4)
+                if (wizardCurrentStep < WIZARD_TOTAL_STEPS)
                 {
                     __builder.OpenElement(1358, "button");
                     __builder.AddAttribute(1359, "class", "btn btn-primary");
@@ -2013,7 +2013,7 @@ __builder.AddContent(1357, (string)((Microsoft.Extensions.Localization.IStringLo
                     // the wizard keeps a step from being skipped.
                     __builder.AddAttribute(1361, "disabled", !IsCurrentWizardStepValid());
                     __builder.AddAttribute(1362, "b-goh01nakzb");
-__builder.AddContent(1363, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Next"]);
+__builder.AddContent(1363, Localizer["Next"]);
                     __builder.AddMarkupContent(1364, "\n                        <i class=\"fas fa-arrow-right\" b-goh01nakzb></i>");
                     __builder.CloseElement();
                 }
@@ -2025,7 +2025,7 @@ __builder.AddContent(1363, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1368, "disabled", !IsCurrentWizardStepValid());
                     __builder.AddAttribute(1369, "b-goh01nakzb");
                     __builder.AddMarkupContent(1370, "<i class=\"fas fa-check\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(1371, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Finish"]);
+__builder.AddContent(1371, Localizer["Finish"]);
                     __builder.CloseElement();
                 }
                 __builder.CloseElement();
@@ -2077,7 +2077,7 @@ __builder.AddContent(1371, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(1399, "b-goh01nakzb");
                 __builder.OpenElement(1400, "h3");
                 __builder.AddAttribute(1401, "b-goh01nakzb");
-__builder.AddContent(1402, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EditRules"]);
+__builder.AddContent(1402, Localizer["EditRules"]);
                 __builder.AddContent(1403, " - ");
                 // Shows a display name derived from the source path, which may be null when the
                 // task has no Backup.
@@ -2113,7 +2113,7 @@ __builder.AddContent(1402, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(1424, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => HandleTabClick("backup")));
                 __builder.AddAttribute(1425, "b-goh01nakzb");
                 __builder.AddMarkupContent(1426, "<i class=\"fas fa-shield-alt\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(1427, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupRules"]);
+__builder.AddContent(1427, Localizer["BackupRules"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(1428, "\n                    ");
                 __builder.OpenElement(1429, "button");
@@ -2121,7 +2121,7 @@ __builder.AddContent(1427, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(1431, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => HandleTabClick("fullscan")));
                 __builder.AddAttribute(1432, "b-goh01nakzb");
                 __builder.AddMarkupContent(1433, "<i class=\"fas fa-search\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(1434, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FullScanRules"]);
+__builder.AddContent(1434, Localizer["FullScanRules"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(1435, "\n                    ");
                 __builder.OpenElement(1436, "button");
@@ -2129,7 +2129,7 @@ __builder.AddContent(1434, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(1438, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => HandleTabClick("filefilter")));
                 __builder.AddAttribute(1439, "b-goh01nakzb");
                 __builder.AddMarkupContent(1440, "<i class=\"fas fa-filter\" b-goh01nakzb></i>\n                        ");
-__builder.AddContent(1441, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRules"]);
+__builder.AddContent(1441, Localizer["FileFilterRules"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(1442, "\n\n                \n                ");
@@ -2158,13 +2158,13 @@ __builder.AddContent(1441, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1460, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1461, "\n                                    ");
-__builder.AddContent(1462, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileWatcher"]);
+__builder.AddContent(1462, Localizer["FileWatcher"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1463, "\n                                ");
                     __builder.OpenElement(1464, "p");
                     __builder.AddAttribute(1465, "class", "form-text");
                     __builder.AddAttribute(1466, "b-goh01nakzb");
-__builder.AddContent(1467, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnableFileSystemWatcher"]);
+__builder.AddContent(1467, Localizer["EnableFileSystemWatcher"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1468, "\n\n                            ");
@@ -2173,7 +2173,7 @@ __builder.AddContent(1467, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1471, "b-goh01nakzb");
                     __builder.OpenElement(1472, "label");
                     __builder.AddAttribute(1473, "b-goh01nakzb");
-__builder.AddContent(1474, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRule"]);
+__builder.AddContent(1474, Localizer["CompletionRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1475, "\n                                ");
                     __builder.OpenElement(1476, "select");
@@ -2185,26 +2185,26 @@ __builder.AddContent(1474, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.OpenElement(1481, "option");
                     __builder.AddAttribute(1482, "value", FileCompletionRule.None);
                     __builder.AddAttribute(1483, "b-goh01nakzb");
-__builder.AddContent(1484, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleNone"]);
+__builder.AddContent(1484, Localizer["CompletionRuleNone"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1485, "\n                                    ");
                     __builder.OpenElement(1486, "option");
                     __builder.AddAttribute(1487, "value", FileCompletionRule.DeleteSource);
                     __builder.AddAttribute(1488, "b-goh01nakzb");
-__builder.AddContent(1489, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDeleteSource"]);
+__builder.AddContent(1489, Localizer["CompletionRuleDeleteSource"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1490, "\n                                    ");
                     __builder.OpenElement(1491, "option");
                     __builder.AddAttribute(1492, "value", FileCompletionRule.DeleteSourceAndEmptyFolder);
                     __builder.AddAttribute(1493, "b-goh01nakzb");
-__builder.AddContent(1494, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDeleteSourceAndEmptyFolder"]);
+__builder.AddContent(1494, Localizer["CompletionRuleDeleteSourceAndEmptyFolder"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1495, "\n                                ");
                     __builder.OpenElement(1496, "p");
                     __builder.AddAttribute(1497, "class", "form-text text-muted");
                     __builder.AddAttribute(1498, "b-goh01nakzb");
-__builder.AddContent(1499, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CompletionRuleDescription"]);
+__builder.AddContent(1499, Localizer["CompletionRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1500, "\n\n                            ");
@@ -2213,7 +2213,7 @@ __builder.AddContent(1499, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1503, "b-goh01nakzb");
                     __builder.OpenElement(1504, "label");
                     __builder.AddAttribute(1505, "b-goh01nakzb");
-__builder.AddContent(1506, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRule"]);
+__builder.AddContent(1506, Localizer["DeleteRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1507, "\n                                ");
                     __builder.OpenElement(1508, "select");
@@ -2228,32 +2228,32 @@ __builder.AddContent(1506, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.OpenElement(1514, "option");
                     __builder.AddAttribute(1515, "value", FileDeleteRule.Keep);
                     __builder.AddAttribute(1516, "b-goh01nakzb");
-__builder.AddContent(1517, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleKeep"]);
+__builder.AddContent(1517, Localizer["DeleteRuleKeep"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1518, "\n                                    ");
                     __builder.OpenElement(1519, "option");
                     __builder.AddAttribute(1520, "value", FileDeleteRule.Delete);
                     __builder.AddAttribute(1521, "b-goh01nakzb");
-__builder.AddContent(1522, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleDelete"]);
+__builder.AddContent(1522, Localizer["DeleteRuleDelete"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1523, "\n                                    ");
                     __builder.OpenElement(1524, "option");
                     __builder.AddAttribute(1525, "value", FileDeleteRule.Recycle);
                     __builder.AddAttribute(1526, "b-goh01nakzb");
-__builder.AddContent(1527, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleRecycle"]);
+__builder.AddContent(1527, Localizer["DeleteRuleRecycle"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1528, "\n                                    ");
                     __builder.OpenElement(1529, "option");
                     __builder.AddAttribute(1530, "value", FileDeleteRule.MoveToVersionHistory);
                     __builder.AddAttribute(1531, "b-goh01nakzb");
-__builder.AddContent(1532, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleMoveToHistoryFolder"]);
+__builder.AddContent(1532, Localizer["DeleteRuleMoveToHistoryFolder"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1533, "\n                                ");
                     __builder.OpenElement(1534, "p");
                     __builder.AddAttribute(1535, "class", "form-text text-muted");
                     __builder.AddAttribute(1536, "b-goh01nakzb");
-__builder.AddContent(1537, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["DeleteRuleDescription"]);
+__builder.AddContent(1537, Localizer["DeleteRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1538, "\n\n                            ");
@@ -2262,7 +2262,7 @@ __builder.AddContent(1537, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1541, "b-goh01nakzb");
                     __builder.OpenElement(1542, "label");
                     __builder.AddAttribute(1543, "b-goh01nakzb");
-__builder.AddContent(1544, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRule"]);
+__builder.AddContent(1544, Localizer["ReplaceRule"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1545, "\n                                ");
                     __builder.OpenElement(1546, "select");
@@ -2274,26 +2274,26 @@ __builder.AddContent(1544, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.OpenElement(1551, "option");
                     __builder.AddAttribute(1552, "value", FileReplaceRule.Skip);
                     __builder.AddAttribute(1553, "b-goh01nakzb");
-__builder.AddContent(1554, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleSkip"]);
+__builder.AddContent(1554, Localizer["ReplaceRuleSkip"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1555, "\n                                    ");
                     __builder.OpenElement(1556, "option");
                     __builder.AddAttribute(1557, "value", FileReplaceRule.Overwrite);
                     __builder.AddAttribute(1558, "b-goh01nakzb");
-__builder.AddContent(1559, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleOverwrite"]);
+__builder.AddContent(1559, Localizer["ReplaceRuleOverwrite"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1560, "\n                                    ");
                     __builder.OpenElement(1561, "option");
                     __builder.AddAttribute(1562, "value", FileReplaceRule.KeepHistoryVersion);
                     __builder.AddAttribute(1563, "b-goh01nakzb");
-__builder.AddContent(1564, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleKeepHistoryVersion"]);
+__builder.AddContent(1564, Localizer["ReplaceRuleKeepHistoryVersion"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1565, "\n                                ");
                     __builder.OpenElement(1566, "p");
                     __builder.AddAttribute(1567, "class", "form-text text-muted");
                     __builder.AddAttribute(1568, "b-goh01nakzb");
-__builder.AddContent(1569, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ReplaceRuleDescription"]);
+__builder.AddContent(1569, Localizer["ReplaceRuleDescription"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -2318,13 +2318,13 @@ __builder.AddContent(1569, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1584, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1585, "\n                                    ");
-__builder.AddContent(1586, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDest"]);
+__builder.AddContent(1586, Localizer["SyncDeleteFromDest"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1587, "\n                                ");
                     __builder.OpenElement(1588, "p");
                     __builder.AddAttribute(1589, "class", "form-text");
                     __builder.AddAttribute(1590, "b-goh01nakzb");
-__builder.AddContent(1591, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDestDescription"]);
+__builder.AddContent(1591, Localizer["SyncDeleteFromDestDescription"]);
                     __builder.CloseElement();
                     if (syncDeleteFromDest)
                     {
@@ -2334,7 +2334,7 @@ __builder.AddContent(1591, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.AddAttribute(1595, "style", "font-size: 0.875rem;");
                         __builder.AddAttribute(1596, "b-goh01nakzb");
                         __builder.AddMarkupContent(1597, "<i class=\"fas fa-exclamation-triangle\" b-goh01nakzb></i>\n                                        ");
-__builder.AddContent(1598, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["SyncDeleteFromDestWarning"]);
+__builder.AddContent(1598, Localizer["SyncDeleteFromDestWarning"]);
                         __builder.CloseElement();
                     }
                     __builder.CloseElement();
@@ -2354,13 +2354,13 @@ __builder.AddContent(1598, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1611, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1612, "\n                                    ");
-__builder.AddContent(1613, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ForceScanOnStart"]);
+__builder.AddContent(1613, Localizer["ForceScanOnStart"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1614, "\n                                ");
                     __builder.OpenElement(1615, "p");
                     __builder.AddAttribute(1616, "class", "form-text");
                     __builder.AddAttribute(1617, "b-goh01nakzb");
-__builder.AddContent(1618, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["PerformFullScanWhenBackupStarts"]);
+__builder.AddContent(1618, Localizer["PerformFullScanWhenBackupStarts"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1619, "\n\n                            ");
@@ -2369,9 +2369,9 @@ __builder.AddContent(1618, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1622, "b-goh01nakzb");
                     __builder.OpenElement(1623, "label");
                     __builder.AddAttribute(1624, "b-goh01nakzb");
-__builder.AddContent(1625, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AutoScanInterval"]);
+__builder.AddContent(1625, Localizer["AutoScanInterval"]);
                     __builder.AddContent(1626, " (");
-__builder.AddContent(1627, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Seconds"]);
+__builder.AddContent(1627, Localizer["Seconds"]);
                     __builder.AddContent(1628, ")");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1629, "\n                                ");
@@ -2390,7 +2390,7 @@ __builder.AddContent(1627, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.OpenElement(1638, "p");
                     __builder.AddAttribute(1639, "class", "form-text");
                     __builder.AddAttribute(1640, "b-goh01nakzb");
-__builder.AddContent(1641, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ZeroMeansNeverAutoScan"]);
+__builder.AddContent(1641, Localizer["ZeroMeansNeverAutoScan"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1642, "\n\n                            ");
@@ -2409,7 +2409,7 @@ __builder.AddContent(1641, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1654, "b-goh01nakzb");
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1655, "\n                                    ");
-__builder.AddContent(1656, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnableScheduledScans"]);
+__builder.AddContent(1656, Localizer["EnableScheduledScans"]);
                     __builder.CloseElement();
                     __builder.CloseElement();
                     // Disabling schedules hides timeSchedules without clearing them.
@@ -2423,7 +2423,7 @@ __builder.AddContent(1656, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.AddAttribute(1662, "b-goh01nakzb");
                         __builder.OpenElement(1663, "h4");
                         __builder.AddAttribute(1664, "b-goh01nakzb");
-__builder.AddContent(1665, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ScanSchedules"]);
+__builder.AddContent(1665, Localizer["ScanSchedules"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1666, "\n                                        ");
                         __builder.OpenElement(1667, "button");
@@ -2432,7 +2432,7 @@ __builder.AddContent(1665, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.AddAttribute(1670, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AddSchedule));
                         __builder.AddAttribute(1671, "b-goh01nakzb");
                         __builder.AddMarkupContent(1672, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                                            ");
-__builder.AddContent(1673, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddSchedule"]);
+__builder.AddContent(1673, Localizer["AddSchedule"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                         if (timeSchedules.Any())
@@ -2461,7 +2461,7 @@ __builder.AddContent(1673, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1688, "b-goh01nakzb");
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(1689, "\n                                                        ");
-__builder.AddContent(1690, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Enabled"]);
+__builder.AddContent(1690, Localizer["Enabled"]);
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(1691, "\n                                                    \n                                                    ");
                                 __builder.OpenElement(1692, "div");
@@ -2472,7 +2472,7 @@ __builder.AddContent(1690, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1697, "class", "form-control time-input");
                                 __builder.AddAttribute(1698, "min", "0");
                                 __builder.AddAttribute(1699, "max", "23");
-                                __builder.AddAttribute(1700, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Hour"]);
+                                __builder.AddAttribute(1700, "placeholder", (string)Localizer["Hour"]);
                                 __builder.AddAttribute(1701, "value", BindConverter.FormatValue(schedule.Hour, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1702, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Hour = __value, schedule.Hour, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -2485,7 +2485,7 @@ __builder.AddContent(1690, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1708, "class", "form-control time-input");
                                 __builder.AddAttribute(1709, "min", "0");
                                 __builder.AddAttribute(1710, "max", "59");
-                                __builder.AddAttribute(1711, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Minute"]);
+                                __builder.AddAttribute(1711, "placeholder", (string)Localizer["Minute"]);
                                 __builder.AddAttribute(1712, "value", BindConverter.FormatValue(schedule.Minute, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1713, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Minute = __value, schedule.Minute, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -2498,7 +2498,7 @@ __builder.AddContent(1690, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1719, "class", "form-control time-input");
                                 __builder.AddAttribute(1720, "min", "0");
                                 __builder.AddAttribute(1721, "max", "59");
-                                __builder.AddAttribute(1722, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Second"]);
+                                __builder.AddAttribute(1722, "placeholder", (string)Localizer["Second"]);
                                 __builder.AddAttribute(1723, "value", BindConverter.FormatValue(schedule.Second, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.AddAttribute(1724, "onchange", EventCallback.Factory.CreateBinder<uint>(this, __value => schedule.Second = __value, schedule.Second, System.Globalization.CultureInfo.InvariantCulture));
                                 __builder.SetUpdatesAttributeName("value");
@@ -2529,7 +2529,7 @@ __builder.AddContent(1690, (string)((Microsoft.Extensions.Localization.IStringLo
                                 __builder.AddAttribute(1745, "b-goh01nakzb");
                                 __builder.CloseElement();
                                 __builder.AddMarkupContent(1746, "\n                                                        ");
-__builder.AddContent(1747, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnableDaysOfWeek"]);
+__builder.AddContent(1747, Localizer["EnableDaysOfWeek"]);
                                 __builder.CloseElement();
                                 if (HasDaysOfWeekEnabled(schedule))
                                 {
@@ -2558,7 +2558,7 @@ __builder.AddContent(1747, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.OpenElement(1761, "p");
                                     __builder.AddAttribute(1762, "class", "form-text");
                                     __builder.AddAttribute(1763, "b-goh01nakzb");
-__builder.AddContent(1764, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RunsEveryDay"]);
+__builder.AddContent(1764, Localizer["RunsEveryDay"]);
                                     __builder.CloseElement();
                                 }
                                 __builder.CloseElement();
@@ -2577,7 +2577,7 @@ __builder.AddContent(1764, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.OpenElement(1768, "p");
                     __builder.AddAttribute(1769, "class", "form-text text-muted mb-3");
                     __builder.AddAttribute(1770, "b-goh01nakzb");
-__builder.AddContent(1771, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRulesDescription"]);
+__builder.AddContent(1771, Localizer["FileFilterRulesDescription"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1772, "\n                            ");
                     __builder.OpenElement(1773, "div");
@@ -2588,7 +2588,7 @@ __builder.AddContent(1771, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1778, "b-goh01nakzb");
                     __builder.OpenElement(1779, "h4");
                     __builder.AddAttribute(1780, "b-goh01nakzb");
-__builder.AddContent(1781, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileFilterRules"]);
+__builder.AddContent(1781, Localizer["FileFilterRules"]);
                     __builder.CloseElement();
                     __builder.AddMarkupContent(1782, "\n                                    ");
                     __builder.OpenElement(1783, "div");
@@ -2601,7 +2601,7 @@ __builder.AddContent(1781, (string)((Microsoft.Extensions.Localization.IStringLo
                     __builder.AddAttribute(1790, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ShowRuleTypeDropdown));
                     __builder.AddAttribute(1791, "b-goh01nakzb");
                     __builder.AddMarkupContent(1792, "<i class=\"fas fa-plus\" b-goh01nakzb></i>\n                                            ");
-__builder.AddContent(1793, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddRule"]);
+__builder.AddContent(1793, Localizer["AddRule"]);
                     __builder.CloseElement();
                     if (showRuleTypeDropdown)
                     {
@@ -2611,37 +2611,37 @@ __builder.AddContent(1793, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.OpenElement(1797, "div");
                         __builder.AddAttribute(1798, "class", "dropdown-item");
                         __builder.AddAttribute(1799, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnRuleTypeSelected("extensions")));
-                        __builder.AddAttribute(1800, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ExtensionsFilterDescription"]);
+                        __builder.AddAttribute(1800, "title", (string)Localizer["ExtensionsFilterDescription"]);
                         __builder.AddAttribute(1801, "b-goh01nakzb");
                         __builder.AddMarkupContent(1802, "<i class=\"fas fa-file-alt\" b-goh01nakzb></i>\n                                                    ");
-__builder.AddContent(1803, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Extensions"]);
+__builder.AddContent(1803, Localizer["Extensions"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1804, "\n                                                ");
                         __builder.OpenElement(1805, "div");
                         __builder.AddAttribute(1806, "class", "dropdown-item");
                         __builder.AddAttribute(1807, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnRuleTypeSelected("filenames")));
-                        __builder.AddAttribute(1808, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNamesFilterDescription"]);
+                        __builder.AddAttribute(1808, "title", (string)Localizer["FileNamesFilterDescription"]);
                         __builder.AddAttribute(1809, "b-goh01nakzb");
                         __builder.AddMarkupContent(1810, "<i class=\"fas fa-file\" b-goh01nakzb></i>\n                                                    ");
-__builder.AddContent(1811, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNames"]);
+__builder.AddContent(1811, Localizer["FileNames"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1812, "\n                                                ");
                         __builder.OpenElement(1813, "div");
                         __builder.AddAttribute(1814, "class", "dropdown-item");
                         __builder.AddAttribute(1815, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnRuleTypeSelected("regex")));
-                        __builder.AddAttribute(1816, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegexFilterDescription"]);
+                        __builder.AddAttribute(1816, "title", (string)Localizer["RegexFilterDescription"]);
                         __builder.AddAttribute(1817, "b-goh01nakzb");
                         __builder.AddMarkupContent(1818, "<i class=\"fas fa-code\" b-goh01nakzb></i>\n                                                    ");
-__builder.AddContent(1819, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Regex"]);
+__builder.AddContent(1819, Localizer["Regex"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(1820, "\n                                                ");
                         __builder.OpenElement(1821, "div");
                         __builder.AddAttribute(1822, "class", "dropdown-item");
                         __builder.AddAttribute(1823, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnRuleTypeSelected("minsize")));
-                        __builder.AddAttribute(1824, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinSizeFilterDescription"]);
+                        __builder.AddAttribute(1824, "title", (string)Localizer["MinSizeFilterDescription"]);
                         __builder.AddAttribute(1825, "b-goh01nakzb");
                         __builder.AddMarkupContent(1826, "<i class=\"fas fa-weight-hanging\" b-goh01nakzb></i>\n                                                    ");
-__builder.AddContent(1827, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinSize"]);
+__builder.AddContent(1827, Localizer["MinSize"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
@@ -2701,7 +2701,7 @@ __builder.AddContent(1827, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1864, "for", $"whitelist-{index}");
                             __builder.AddAttribute(1865, "class", "toggle-label");
                             __builder.AddAttribute(1866, "b-goh01nakzb");
-__builder.AddContent(1867, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["WhiteList"]);
+__builder.AddContent(1867, Localizer["WhiteList"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1868, "\n                                                        \n                                                        ");
                             __builder.OpenElement(1869, "input");
@@ -2717,7 +2717,7 @@ __builder.AddContent(1867, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1878, "for", $"blacklist-{index}");
                             __builder.AddAttribute(1879, "class", "toggle-label");
                             __builder.AddAttribute(1880, "b-goh01nakzb");
-__builder.AddContent(1881, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BlackList"]);
+__builder.AddContent(1881, Localizer["BlackList"]);
                             __builder.CloseElement();
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1882, "\n                                                    \n                                                    ");
@@ -2733,12 +2733,12 @@ __builder.AddContent(1881, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1891, "b-goh01nakzb");
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1892, "\n                                                        ");
-__builder.AddContent(1893, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFolder"]);
+__builder.AddContent(1893, Localizer["ApplyToFolder"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1894, "\n                                                    ");
                             __builder.OpenElement(1895, "label");
                             __builder.AddAttribute(1896, "class", "form-check-label apply-folder-check");
-                            __builder.AddAttribute(1897, "title", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFileDescription"]);
+                            __builder.AddAttribute(1897, "title", (string)Localizer["ApplyToFileDescription"]);
                             __builder.AddAttribute(1898, "b-goh01nakzb");
                             __builder.OpenElement(1899, "input");
                             __builder.AddAttribute(1900, "type", "checkbox");
@@ -2749,7 +2749,7 @@ __builder.AddContent(1893, (string)((Microsoft.Extensions.Localization.IStringLo
                             __builder.AddAttribute(1904, "b-goh01nakzb");
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1905, "\n                                                        ");
-__builder.AddContent(1906, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ApplyToFile"]);
+__builder.AddContent(1906, Localizer["ApplyToFile"]);
                             __builder.CloseElement();
                             __builder.AddMarkupContent(1907, "\n                                                    \n                                                    ");
                             __builder.OpenElement(1908, "button");
@@ -2775,12 +2775,12 @@ __builder.AddContent(1906, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1920, "b-goh01nakzb");
                                     __builder.OpenElement(1921, "label");
                                     __builder.AddAttribute(1922, "b-goh01nakzb");
-__builder.AddContent(1923, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Extensions"]);
+__builder.AddContent(1923, Localizer["Extensions"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1924, "\n                                                        ");
                                     __builder.OpenComponent<StringListEditor>(1925);
-                                    __builder.AddAttribute(1926, "Placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterFileExtensions"]);
-                                    __builder.AddAttribute(1927, "HelpText", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ExtensionsHelp"]);
+                                    __builder.AddAttribute(1926, "Placeholder", (string)Localizer["EnterFileExtensions"]);
+                                    __builder.AddAttribute(1927, "HelpText", (string)Localizer["ExtensionsHelp"]);
                                     __builder.AddAttribute(1928, "StripStartDots", true);
                                     __builder.AddAttribute(1929, "Value", rule.Extensions);
                                     __builder.AddAttribute(1930, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => rule.Extensions = __value));
@@ -2793,12 +2793,12 @@ __builder.AddContent(1923, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1933, "b-goh01nakzb");
                                     __builder.OpenElement(1934, "label");
                                     __builder.AddAttribute(1935, "b-goh01nakzb");
-__builder.AddContent(1936, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNames"]);
+__builder.AddContent(1936, Localizer["FileNames"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1937, "\n                                                        ");
                                     __builder.OpenComponent<StringListEditor>(1938);
-                                    __builder.AddAttribute(1939, "Placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterFileNames"]);
-                                    __builder.AddAttribute(1940, "HelpText", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["FileNamesHelp"]);
+                                    __builder.AddAttribute(1939, "Placeholder", (string)Localizer["EnterFileNames"]);
+                                    __builder.AddAttribute(1940, "HelpText", (string)Localizer["FileNamesHelp"]);
                                     __builder.AddAttribute(1941, "Value", rule.FileNames);
                                     __builder.AddAttribute(1942, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => rule.FileNames = __value));
                                     __builder.CloseComponent();
@@ -2810,13 +2810,13 @@ __builder.AddContent(1936, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1945, "b-goh01nakzb");
                                     __builder.OpenElement(1946, "label");
                                     __builder.AddAttribute(1947, "b-goh01nakzb");
-__builder.AddContent(1948, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegularExpression"]);
+__builder.AddContent(1948, Localizer["RegularExpression"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1949, "\n                                                        ");
                                     __builder.OpenElement(1950, "input");
                                     __builder.AddAttribute(1951, "type", "text");
                                     __builder.AddAttribute(1952, "class", "form-control " + (string.IsNullOrEmpty(rule.Regex) ? "" : (IsValidRegex(rule.Regex) ? "is-valid" : "is-invalid")));
-                                    __builder.AddAttribute(1953, "placeholder", (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["EnterRegexPattern"]);
+                                    __builder.AddAttribute(1953, "placeholder", (string)Localizer["EnterRegexPattern"]);
                                     __builder.AddAttribute(1954, "value", BindConverter.FormatValue(rule.Regex));
                                     __builder.AddAttribute(1955, "onchange", EventCallback.Factory.CreateBinder<string>(this, __value => rule.Regex = __value, rule.Regex));
                                     __builder.SetUpdatesAttributeName("value");
@@ -2832,13 +2832,13 @@ __builder.AddContent(1948, (string)((Microsoft.Extensions.Localization.IStringLo
                                         __builder.AddAttribute(1962, "b-goh01nakzb");
                                         __builder.CloseElement();
                                         __builder.AddMarkupContent(1963, "\n                                                                ");
-                                        __builder.AddContent(1964, IsValidRegex(rule.Regex) ? (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ValidRegex"] : (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["InvalidRegex"]);
+                                        __builder.AddContent(1964, IsValidRegex(rule.Regex) ? (string)Localizer["ValidRegex"] : (string)Localizer["InvalidRegex"]);
                                         __builder.CloseElement();
                                     }
                                     __builder.OpenElement(1965, "p");
                                     __builder.AddAttribute(1966, "class", "form-text");
                                     __builder.AddAttribute(1967, "b-goh01nakzb");
-__builder.AddContent(1968, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["RegexHelp"]);
+__builder.AddContent(1968, Localizer["RegexHelp"]);
                                     __builder.CloseElement();
                                     __builder.CloseElement();
                                     break;
@@ -2848,7 +2848,7 @@ __builder.AddContent(1968, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.AddAttribute(1971, "b-goh01nakzb");
                                     __builder.OpenElement(1972, "label");
                                     __builder.AddAttribute(1973, "b-goh01nakzb");
-__builder.AddContent(1974, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["MinimumFileSize"]);
+__builder.AddContent(1974, Localizer["MinimumFileSize"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1975, "\n                                                        ");
                                     __builder.OpenElement(1976, "div");
@@ -2878,7 +2878,7 @@ __builder.AddContent(1974, (string)((Microsoft.Extensions.Localization.IStringLo
                                     __builder.OpenElement(1994, "option");
                                     __builder.AddAttribute(1995, "value", "1");
                                     __builder.AddAttribute(1996, "b-goh01nakzb");
-                                    __builder.AddContent(1997, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Bytes"]);
+                                    __builder.AddContent(1997, Localizer["Bytes"]);
                                     __builder.CloseElement();
                                     __builder.AddMarkupContent(1998, "\n                                                                ");
                                     __builder.OpenElement(1999, "option");
@@ -2906,7 +2906,7 @@ __builder.AddContent(1974, (string)((Microsoft.Extensions.Localization.IStringLo
                                         __builder.OpenElement(2013, "p");
                                         __builder.AddAttribute(2014, "class", "form-text");
                                         __builder.AddAttribute(2015, "b-goh01nakzb");
-__builder.AddContent(2016, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["CurrentSize"]);
+__builder.AddContent(2016, Localizer["CurrentSize"]);
                                         __builder.AddContent(2017, ": ");
                                         __builder.AddContent(2018, FormatFileSize(rule.MinSize));
                                         __builder.CloseElement();
@@ -2926,12 +2926,12 @@ __builder.AddContent(2016, (string)((Microsoft.Extensions.Localization.IStringLo
                         __builder.AddMarkupContent(2022, "<i class=\"fas fa-filter\" b-goh01nakzb></i>\n                                        ");
                         __builder.OpenElement(2023, "p");
                         __builder.AddAttribute(2024, "b-goh01nakzb");
-__builder.AddContent(2025, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["NoFilterRulesConfigured"]);
+__builder.AddContent(2025, Localizer["NoFilterRulesConfigured"]);
                         __builder.CloseElement();
                         __builder.AddMarkupContent(2026, "\n                                        ");
                         __builder.OpenElement(2027, "small");
                         __builder.AddAttribute(2028, "b-goh01nakzb");
-__builder.AddContent(2029, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["AddFilterRulesToControlBackup"]);
+__builder.AddContent(2029, Localizer["AddFilterRulesToControlBackup"]);
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
@@ -2948,7 +2948,7 @@ __builder.AddContent(2029, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2035, "class", "btn btn-secondary");
                 __builder.AddAttribute(2036, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseModals));
                 __builder.AddAttribute(2037, "b-goh01nakzb");
-__builder.AddContent(2038, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Cancel"]);
+__builder.AddContent(2038, Localizer["Cancel"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(2039, "\n                ");
                 __builder.OpenElement(2040, "button");
@@ -2958,7 +2958,7 @@ __builder.AddContent(2038, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2042, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveBackupSettings));
                 __builder.AddAttribute(2043, "b-goh01nakzb");
                 __builder.AddMarkupContent(2044, "<i class=\"fas fa-save\" b-goh01nakzb></i>\n                    ");
-__builder.AddContent(2045, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Apply"]);
+__builder.AddContent(2045, Localizer["Apply"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -2982,7 +2982,7 @@ __builder.AddContent(2045, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2056, "b-goh01nakzb");
                 __builder.OpenElement(2057, "h3");
                 __builder.AddAttribute(2058, "b-goh01nakzb");
-__builder.AddContent(2059, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfirmRemoveBackup"]);
+__builder.AddContent(2059, Localizer["ConfirmRemoveBackup"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(2060, "\n                ");
                 __builder.OpenElement(2061, "button");
@@ -3002,7 +3002,7 @@ __builder.AddContent(2059, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddMarkupContent(2073, "<i class=\"fas fa-exclamation-triangle text-warning\" b-goh01nakzb></i>\n                    ");
                 __builder.OpenElement(2074, "p");
                 __builder.AddAttribute(2075, "b-goh01nakzb");
-__builder.AddContent(2076, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfirmRemoveBackupMessage"]);
+__builder.AddContent(2076, Localizer["ConfirmRemoveBackupMessage"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(2077, "\n                ");
@@ -3011,7 +3011,7 @@ __builder.AddContent(2076, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2080, "b-goh01nakzb");
                 __builder.OpenElement(2081, "label");
                 __builder.AddAttribute(2082, "b-goh01nakzb");
-__builder.AddContent(2083, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["BackupSource"]);
+__builder.AddContent(2083, Localizer["BackupSource"]);
                 __builder.AddContent(2084, ":");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(2085, "\n                    ");
@@ -3032,7 +3032,7 @@ __builder.AddContent(2083, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2096, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, CloseRemoveBackupConfirmation));
                 __builder.AddAttribute(2097, "b-goh01nakzb");
                 __builder.AddMarkupContent(2098, "<i class=\"fas fa-times\" b-goh01nakzb></i>\n                    ");
-__builder.AddContent(2099, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["Cancel"]);
+__builder.AddContent(2099, Localizer["Cancel"]);
                 __builder.CloseElement();
                 __builder.AddMarkupContent(2100, "\n                ");
                 __builder.OpenElement(2101, "button");
@@ -3042,7 +3042,7 @@ __builder.AddContent(2099, (string)((Microsoft.Extensions.Localization.IStringLo
                 __builder.AddAttribute(2103, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ExecuteRemoveBackup));
                 __builder.AddAttribute(2104, "b-goh01nakzb");
                 __builder.AddMarkupContent(2105, "<i class=\"fas fa-trash\" b-goh01nakzb></i>\n                    ");
-__builder.AddContent(2106, (string)((Microsoft.Extensions.Localization.IStringLocalizer)Localizer)["ConfirmRemove"]);
+__builder.AddContent(2106, Localizer["ConfirmRemove"]);
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
