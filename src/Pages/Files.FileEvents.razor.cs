@@ -545,7 +545,7 @@ namespace CloudDriveModern.Pages
                 }
                 
                 // For first load, give video elements time to render before viewport detection
-                await Task.Delay(INITIAL_LOAD_SIZE);
+                await Task.Delay(200);
                 
                 // Determine which videos are currently visible vs hidden
                 var (visibleVideoFiles, hiddenVideoFiles) = await GetVisibleAndHiddenVideoFiles(videoFiles);

@@ -1156,9 +1156,7 @@ namespace CloudDriveModern.Pages
                 {
                     currentFocusedFile = ancestor;
                     _suppressScrollToFocusedOnce = false;
-                    // INITIAL_LOAD_SIZE is used here as a delay in milliseconds for the waterfall
-                    // view.
-                    var scrollDelay = viewMode == ViewMode.Waterfall ? INITIAL_LOAD_SIZE : 50;
+                    var scrollDelay = viewMode == ViewMode.Waterfall ? 200 : 50;
                     _ = InvokeAsync(async () =>
                     {
                         await Task.Delay(scrollDelay);
@@ -1198,14 +1196,13 @@ namespace CloudDriveModern.Pages
             if (pageSize >= 1000 || IsUnlimited)
             {
                 // Large or unlimited pages keep the overscan small to limit rendered rows.
-                // LONG_PRESS_MS and INITIAL_LOAD_SIZE below are used as page-size thresholds.
                 return Math.Min(baseOverscan, 5);
             }
-            else if (pageSize >= LONG_PRESS_MS)
+            else if (pageSize >= 500)
             {
                 return Math.Min(baseOverscan, 10);
             }
-            else if (pageSize >= INITIAL_LOAD_SIZE)
+            else if (pageSize >= 200)
             {
                 return Math.Min(baseOverscan, 15);
             }
