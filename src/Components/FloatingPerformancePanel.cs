@@ -133,11 +133,11 @@ public class FloatingPerformancePanel : ComponentBase, IDisposable
             __builder.CloseElement();
             // Memory percentage is guarded against a zero total. For example, 4,194,304 KB used of
             // 16,777,216 KB total gives 25.0, which is graded "low". A zero total shows 0.0%.
-            double num = ((performanceData.TotalMemoryKB > 0) ? ((double)performanceData.MemUsageKB / (double)performanceData.TotalMemoryKB * 100.0) : 0.0);
+            double memoryPercent = ((performanceData.TotalMemoryKB > 0) ? ((double)performanceData.MemUsageKB / (double)performanceData.TotalMemoryKB * 100.0) : 0.0);
             __builder.OpenElement(67, "span");
-            __builder.AddAttribute(68, "class", "metric-value " + GetValueClass(num));
+            __builder.AddAttribute(68, "class", "metric-value " + GetValueClass(memoryPercent));
             __builder.AddAttribute(69, "b-f05d9f7vyc");
-            __builder.AddContent(70, num.ToString("F1"));
+            __builder.AddContent(70, memoryPercent.ToString("F1"));
             __builder.AddContent(71, "%");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -150,7 +150,7 @@ public class FloatingPerformancePanel : ComponentBase, IDisposable
             __builder.AddAttribute(78, "b-f05d9f7vyc");
             __builder.OpenElement(79, "div");
             __builder.AddAttribute(80, "class", "chart-fill memory-fill");
-            __builder.AddAttribute(81, "style", "width: " + num.ToString() + "%");
+            __builder.AddAttribute(81, "style", "width: " + memoryPercent.ToString() + "%");
             __builder.AddAttribute(82, "b-f05d9f7vyc");
             __builder.CloseElement();
             __builder.CloseElement();

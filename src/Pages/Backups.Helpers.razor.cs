@@ -567,7 +567,6 @@ namespace CloudDriveModern.Pages
             if (!string.IsNullOrEmpty(destination.DestinationPath))
             {
                 // Update existing destination
-                var updatedDestinations = new Dictionary<string, bool> { [destination.DestinationPath] = isEnabled };
                 await ToggleDestinationStatus(sourcePath, destination, isEnabled);
             }
             else

@@ -146,7 +146,7 @@ namespace CloudDriveModern.Pages
                     initialized = await JSRuntime.InvokeAsync<bool>("waterfallHelper.initializeLayout", ".files-waterfall", new
                     {
                         width = sizeWidth,
-                        minWidth = Math.Max(INITIAL_LOAD_SIZE, sizeWidth - 60),
+                        minWidth = Math.Max(200, sizeWidth - 60),
                         maxWidth = sizeWidth + 60,
                         align = "center",
                         fixHeight = 160,
@@ -380,9 +380,9 @@ namespace CloudDriveModern.Pages
         /// </summary>
         private string GetInfusePlayListUrl()
         {
-            var uriordinf = new UriBuilder(GetPlayListUrl());
-            uriordinf.Scheme = "infuse";
-            return uriordinf.ToString();
+            var infuseUri = new UriBuilder(GetPlayListUrl());
+            infuseUri.Scheme = "infuse";
+            return infuseUri.ToString();
         }
 
         private string GetMpvplayPlayListUrl()
@@ -960,7 +960,7 @@ namespace CloudDriveModern.Pages
                 {
                     var surfaceVariant = GetCurrentFolderSurfaceVariant();
                     var dropZoneId = GetFolderSurfaceId(folder, surfaceVariant);
-                    var fileCount = await ProcessSurfaceDropAsync(dropZoneId, folder.FullPath, preparingToastId);
+                    await ProcessSurfaceDropAsync(dropZoneId, folder.FullPath, preparingToastId);
                 }
                 catch
                 {
@@ -1034,7 +1034,7 @@ namespace CloudDriveModern.Pages
             try
             {
                 // An upload dropped on the content area goes to the current folder.
-                var overallFileCount = await ProcessSurfaceDropAsync("files-content", currentPath, preparingToastId);
+                await ProcessSurfaceDropAsync("files-content", currentPath, preparingToastId);
             }
             catch
             {

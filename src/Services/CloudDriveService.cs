@@ -353,10 +353,10 @@ public class CloudDriveService : IDisposable
         try
         {
             // Use a short timeout for connection test to fail fast
-            using var tcs = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             
             // Make a minimal gRPC call to test connectivity
-            var options = new CallOptions(deadline: DateTime.UtcNow.AddSeconds(5), cancellationToken: tcs.Token);
+            var options = new CallOptions(deadline: DateTime.UtcNow.AddSeconds(5), cancellationToken: cts.Token);
             var request = new Empty();
             
             // GetSystemInfo is a good endpoint for connectivity test
@@ -2550,32 +2550,25 @@ public class CloudDriveService : IDisposable
             switch (cloudType.ToLower())
             {
                 case "onedrive":
-                    var res1 = await APILoginOneDriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res1;
+                    return await APILoginOneDriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "googledrive":
-                    var res2 = await ApiLoginGoogleDriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res2;
+                    return await ApiLoginGoogleDriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "aliyundriveopen":
-                    var res3 = await APILoginAliyundriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res3;
+                    return await APILoginAliyundriveOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "baidupan":
-                    var res4 = await APILoginBaiduPanOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res4;
+                    return await APILoginBaiduPanOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "xunlei":
-                    var res5 = await ApiLoginXunleiOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res5;
+                    return await ApiLoginXunleiOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "123pan":
-                    var res6 = await ApiLogin123panOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res6;
+                    return await ApiLogin123panOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 case "cloud115open":
-                    var res7 = await APILogin115OpenOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
-                    return res7;
+                    return await APILogin115OpenOAuthAsync(refreshToken, accessToken, (ulong)expiresIn);
                     
                 default:
                     return new FileProtos.APILoginResult

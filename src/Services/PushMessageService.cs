@@ -454,14 +454,6 @@ namespace CloudDriveModern.Services
                     {
                         progressOperationText = _localizer["Move"];
                     }
-                    // Conflict policy (scalar)
-                    var policy = mergeTask.ConflictPolicy;
-                    string conflictText = policy switch {
-                        CloudDriveSrv.Protos.MoveFileRequest.Types.ConflictPolicy.Overwrite => _localizer["Overwrite"],
-                        CloudDriveSrv.Protos.MoveFileRequest.Types.ConflictPolicy.Rename => _localizer["Rename"],
-                        CloudDriveSrv.Protos.MoveFileRequest.Types.ConflictPolicy.Skip => _localizer["Skip"],
-                        _ => _localizer["Policy"]
-                    };
                     var progressText = progressOperationText + ": " + string.Format(_localizer["MergingProgressWithName"], leafName, mergeTask.MergedFolders, mergeTask.MergedFiles);
 
                     var progress = mergeTask.Status switch

@@ -150,7 +150,7 @@ public class StringComparisonService
     /// </summary>
     public IComparer<string> CreateComparer(bool ascending = true)
     {
-        return new StringComparer(this, ascending);
+        return new NaturalStringComparer(this, ascending);
     }
     
     /// <summary>
@@ -173,12 +173,12 @@ public class StringComparisonService
     /// <summary>
     /// 自定义字符串比较器
     /// </summary>
-    private class StringComparer : IComparer<string>
+    private class NaturalStringComparer : IComparer<string>
     {
         private readonly StringComparisonService _service;
         private readonly bool _ascending;
         
-        public StringComparer(StringComparisonService service, bool ascending)
+        public NaturalStringComparer(StringComparisonService service, bool ascending)
         {
             _service = service;
             _ascending = ascending;

@@ -153,7 +153,6 @@ public class BreadcrumbNavigation : ComponentBase, IDisposable, IAsyncDisposable
         
         // More aggressive truncation - show more of the beginning, less of the end
         string ellipsis = "...";
-        double ellipsisWidth = EstimateTextWidth(ellipsis);
         
         // Start with more characters at the beginning (60/40 split)
         int minChars = 6; // Minimum meaningful chunk

@@ -1592,7 +1592,6 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// </summary>
     private async void OnAuthenticationStateChanged(bool isAuthenticated)
     {
-        var wasAuthenticated = this.isAuthenticated;
         this.isAuthenticated = isAuthenticated;
         
         
