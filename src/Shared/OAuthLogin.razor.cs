@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Web;
 
 namespace CloudDriveModern.Shared
 {
@@ -166,6 +168,13 @@ namespace CloudDriveModern.Shared
                         Console.WriteLine($"[ERROR] OAuthLogin: Failed to get JWT token from oauth_temp_token: {ex.Message}");
                     }
 
+                    // A callback whose state lacks this browser's check value was started
+                    // elsewhere; the catch below shows it as an error and adds nothing.
+                    if (!await IsStartedHereAsync(JSRuntime, NavigationManager.Uri))
+                    {
+                        throw new InvalidOperationException("This authorization was not started in this browser");
+                    }
+
                     // Now that we have the JWT token, read the OAuth callback data
                     var refreshToken = await JSRuntime.InvokeAsync<string>("eval", "window.oauthCallbackData.refresh_token");
                     var accessToken = await JSRuntime.InvokeAsync<string>("eval", "window.oauthCallbackData.access_token");
@@ -253,7 +262,7 @@ namespace CloudDriveModern.Shared
                 }
 
                 // Get OAuth URL
-                var oauthUrl = GetOAuthUrl();
+                var oauthUrl = GetOAuthUrl(await NewStateCheckAsync(JSRuntime));
 
                 if (string.IsNullOrEmpty(oauthUrl))
                 {
@@ -282,11 +291,34 @@ namespace CloudDriveModern.Shared
             }
         }
 
-        private string GetOAuthUrl()
+        private string GetOAuthUrl(string stateCheck)
         {
             // The current page address goes into the OAuth state parameter. The provider hands
-            // state back unchanged, so the callback can return to the page that started the flow.
-            return GetOAuthUrl(CloudType, ClientId, RedirectUri, NavigationManager.Uri);
+            // state back unchanged, so the callback can return to the page that started the flow;
+            // the check value added to it shows that the flow was started in this browser.
+            var baseUrl = NavigationManager.Uri;
+            return GetOAuthUrl(CloudType, ClientId, RedirectUri, $"{baseUrl}{(baseUrl.Contains('?') ? '&' : '?')}oauth_state={stateCheck}");
+        }
+
+        /// <summary>
+        /// A new random value for the state address, kept in this browser as oauth_state until the
+        /// callback tab compares it (IsStartedHereAsync). ThirdPartyOAuthLogin uses both too.
+        /// </summary>
+        internal static async Task<string> NewStateCheckAsync(IJSRuntime jsRuntime)
+        {
+            var stateCheck = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            await jsRuntime.InvokeVoidAsync("localStorage.setItem", "oauth_state", stateCheck);
+            return stateCheck;
+        }
+
+        /// <summary>
+        /// True only when the callback address carries the oauth_state value that this browser
+        /// kept when it started the flow; a callback made anywhere else is refused.
+        /// </summary>
+        internal static async Task<bool> IsStartedHereAsync(IJSRuntime jsRuntime, string callbackUri)
+        {
+            var stateCheck = await jsRuntime.InvokeAsync<string?>("localStorage.getItem", "oauth_state");
+            return !string.IsNullOrEmpty(stateCheck) && HttpUtility.ParseQueryString(new Uri(callbackUri).Query)["oauth_state"] == stateCheck;
         }
 
         /// <summary>
@@ -382,9 +414,11 @@ namespace CloudDriveModern.Shared
                     }
                 }
 
-                // All four keys must be present. A missing one stops the flow before any backend
-                // call, with a generic parameter error.
-                if (!queryParams.TryGetValue("oauth_type", out var oauthType) ||
+                // All four keys must be present, and the state check of a flow started in this
+                // browser. A missing one stops the flow before any backend call, with a generic
+                // parameter error.
+                if (!await IsStartedHereAsync(JSRuntime, NavigationManager.Uri) ||
+                    !queryParams.TryGetValue("oauth_type", out var oauthType) ||
                     !queryParams.TryGetValue("refresh_token", out var refreshToken) ||
                     !queryParams.TryGetValue("access_token", out var accessToken) ||
                     !queryParams.TryGetValue("expires_in", out var expiresInStr))

@@ -81,6 +81,12 @@ public partial class ThirdPartyOAuthLogin : ComponentBase, IDisposable
                 syncDataToCloud = syncFromState;
             }
 
+            if (!await OAuthLogin.IsStartedHereAsync(JSRuntime, NavigationManager.Uri))
+            {
+                await ReportError("This authorization was not started in this browser");
+                return;
+            }
+
             var result = await CloudDriveService.LoginWithThirdPartyAccountAsync(CloudType, refreshToken, accessToken, expiresIn, syncDataToCloud);
 
             if (result != null && result.Success && !string.IsNullOrEmpty(result.Token))
@@ -130,7 +136,7 @@ public partial class ThirdPartyOAuthLogin : ComponentBase, IDisposable
                 return;
             }
 
-            var oauthUrl = GetOAuthUrl();
+            var oauthUrl = GetOAuthUrl(await OAuthLogin.NewStateCheckAsync(JSRuntime));
             if (string.IsNullOrEmpty(oauthUrl))
             {
                 await ReportError($"OAuth not supported for {CloudType}");
@@ -153,10 +159,10 @@ public partial class ThirdPartyOAuthLogin : ComponentBase, IDisposable
 
     /// <summary>
     /// The provider hands state back unchanged; the callback returns to the app's root with the
-    /// third-party flag and the sync choice, plus the tokens the redirect adds.
+    /// third-party flag, the sync choice and the state check, plus the tokens the redirect adds.
     /// </summary>
-    private string GetOAuthUrl() => OAuthLogin.GetOAuthUrl(CloudType, ClientId, RedirectUri,
-        $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}");
+    private string GetOAuthUrl(string stateCheck) => OAuthLogin.GetOAuthUrl(CloudType, ClientId, RedirectUri,
+        $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}&oauth_state={stateCheck}");
 
     private async Task ReportError(string message)
     {

@@ -106,12 +106,21 @@ public class CloudStoragesTests(AppFixture app)
     {
         var before = Folders("baidupan-");
         var page = await OpenCloudStoragesAsync();
-        await page.Context.RouteAsync(url => !url.StartsWith(app.BaseUrl), route => route.AbortAsync());
+        var authorize = new TaskCompletionSource<string>();
+        await page.Context.RouteAsync(url => !url.StartsWith(app.BaseUrl), route => { authorize.TrySetResult(route.Request.Url); return route.AbortAsync(); });
         await ChooseKindAsync(page, "baidupan");
         await page.ClickAsync(".oauth-button");
+        var state = System.Web.HttpUtility.ParseQueryString(new Uri(await authorize.Task).Query)["state"]!;
+        var tokens = $"&oauth_type=baidupan&refresh_token=r{Unique()}&access_token=a{Unique()}&expires_in=3600";
+
+        // A callback address made outside this browser, without the state it keeps, adds nothing.
+        var forged = await page.Context.NewPageAsync();
+        await forged.GotoAsync("/?page=cloudstorages" + tokens);
+        await Expect(forged.Locator("body")).ToContainTextAsync("This authorization was not started in this browser");
+        Assert.Equal(before, Folders("baidupan-"));
 
         var callback = await page.Context.NewPageAsync();
-        await callback.GotoAsync($"/?oauth_type=baidupan&refresh_token=r{Unique()}&access_token=a{Unique()}&expires_in=3600");
+        await callback.GotoAsync(state + tokens);
         await Expect(page.Locator(".add-cloud-storage-modal")).ToHaveCountAsync(0);
         await Expect(page.Locator(".cloudstorage-card .provider-name", new() { HasTextString = "/baidupan-" })).ToHaveCountAsync(before + 1);
         Assert.Equal(before + 1, Folders("baidupan-"));
