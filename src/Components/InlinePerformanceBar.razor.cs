@@ -165,8 +165,9 @@ public class InlinePerformanceBar : ComponentBase, IDisposable
         // 先加载初始数据
         await LoadInitialData();
 
-        // 然后启动定时器
-        StartPerformanceMonitoring();
+        // 然后启动定时器, unless the bar was disposed while the first load ran
+        if (!_monitoringCts.IsCancellationRequested)
+            StartPerformanceMonitoring();
     }
     
     private async Task LoadInitialData()

@@ -39,6 +39,19 @@ public class MonitoringTests(AppFixture app)
     public async Task Header_bar_and_floating_panel_show_the_servers_live_values()
     {
         var page = await app.SignInAsync();
+        // Hidden while its first load is held, the bar starts no timer: nothing polls it afterwards.
+        var released = new TaskCompletionSource();
+        await page.RouteAsync("**/GetAllTasksCount", async route => { await released.Task; await route.ContinueAsync(); });
+        await page.ClickAsync(".performance-toggle");
+        await page.ClickAsync(".inline-performance-bar .close-btn");
+        await Expect(page.Locator(".inline-performance-bar")).ToHaveCountAsync(0);
+        var polls = 0;
+        page.Console += (_, message) => { if (message.Text.Contains("Error loading")) polls++; };
+        released.SetResult();
+        await page.UnrouteAsync("**/GetAllTasksCount");
+        await page.WaitForTimeoutAsync(3000);
+        Assert.Equal(0, polls);
+
         await page.ClickAsync(".performance-toggle");
         var bar = page.Locator(".inline-performance-bar");
         await Expect(bar.Locator(".inline-metric.cpu")).ToHaveTextAsync(new Regex(@"^\s*\d+%$"));
