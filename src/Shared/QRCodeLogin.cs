@@ -299,6 +299,9 @@ using CloudDriveModern.Resources;
 
     protected override async Task OnParametersSetAsync()
     {
+        // Copied before the login starts: StartQRCodeLogin awaits the whole scan stream, and the
+        // instructions are shown while it runs.
+        instructions = Instructions;
         // Starts the login only while the dialog is visible, nothing is loading yet, and
         // statusMessage is empty. CloseModal clears statusMessage, so reopening the dialog after a
         // close starts a new session. While a session is live, statusMessage stays non-empty, so a
@@ -307,9 +310,6 @@ using CloudDriveModern.Resources;
         {
             await StartQRCodeLogin();
         }
-        // Runs after the login call finishes. StartQRCodeLogin awaits the whole stream, so in
-        // practice the copy of Instructions can be delayed until that stream ends or is cancelled.
-        instructions = Instructions;
     }
 
     private async Task StartQRCodeLogin()
