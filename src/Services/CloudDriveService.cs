@@ -2476,7 +2476,8 @@ public class CloudDriveService : IDisposable
     /// <returns>Async enumerable of QR code scan messages</returns>
     public IAsyncEnumerable<FileProtos.QRCodeScanMessage> APILoginAliyunDriveQRCodeAsync(FileProtos.LoginAliyundriveQRCodeRequest request, CancellationToken cancellationToken = default)
     {
-        var options = CreateAuthorizedCallOptions(cancellationToken);
+        // No deadline: the stream stays open while the user scans the code.
+        var options = CreateAuthorizedCallOptionsForStreaming(cancellationToken);
         var streamingCall = _client.APILoginAliyunDriveQRCode(request, options);
         return streamingCall.ResponseStream.ReadAllAsync(cancellationToken);
     }
@@ -2488,7 +2489,8 @@ public class CloudDriveService : IDisposable
     /// <returns>Async enumerable of QR code scan messages</returns>
     public IAsyncEnumerable<FileProtos.QRCodeScanMessage> APILogin115OpenQRCodeAsync(CancellationToken cancellationToken = default)
     {
-        var options = CreateAuthorizedCallOptions(cancellationToken);
+        // No deadline: the stream stays open while the user scans the code.
+        var options = CreateAuthorizedCallOptionsForStreaming(cancellationToken);
         var streamingCall = _client.APILogin115OpenQRCode(new Empty(), options);
         return streamingCall.ResponseStream.ReadAllAsync(cancellationToken);
     }
@@ -2500,7 +2502,8 @@ public class CloudDriveService : IDisposable
     /// <returns>Async enumerable of QR code scan messages</returns>
     public IAsyncEnumerable<FileProtos.QRCodeScanMessage> APILogin189QRCodeAsync(CancellationToken cancellationToken = default)
     {
-        var options = CreateAuthorizedCallOptions(cancellationToken);
+        // No deadline: the stream stays open while the user scans the code.
+        var options = CreateAuthorizedCallOptionsForStreaming(cancellationToken);
         var streamingCall = _client.APILogin189QRCode(new Empty(), options);
         return streamingCall.ResponseStream.ReadAllAsync(cancellationToken);
     }
