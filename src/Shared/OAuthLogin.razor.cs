@@ -294,10 +294,8 @@ namespace CloudDriveModern.Shared
         private string GetOAuthUrl(string stateCheck)
         {
             // The current page address goes into the OAuth state parameter. The provider hands
-            // state back unchanged, so the callback can return to the page that started the flow;
-            // the check value added to it shows that the flow was started in this browser.
-            var baseUrl = NavigationManager.Uri;
-            return GetOAuthUrl(CloudType, ClientId, RedirectUri, $"{baseUrl}{(baseUrl.Contains('?') ? '&' : '?')}oauth_state={stateCheck}");
+            // state back unchanged, so the callback can return to the page that started the flow.
+            return GetOAuthUrl(CloudType, ClientId, RedirectUri, NavigationManager.Uri, stateCheck);
         }
 
         /// <summary>
@@ -323,10 +321,13 @@ namespace CloudDriveModern.Shared
 
         /// <summary>
         /// The provider's authorize address for a cloud type, with baseUrl as the state that the
-        /// callback returns to. ThirdPartyOAuthLogin builds its address here too.
+        /// callback returns to. The state also carries stateCheck as oauth_state, which shows the
+        /// callback that the flow was started in this browser. ThirdPartyOAuthLogin builds its
+        /// address here too.
         /// </summary>
-        internal static string GetOAuthUrl(string cloudType, string clientId, string redirectAddress, string baseUrl)
+        internal static string GetOAuthUrl(string cloudType, string clientId, string redirectAddress, string baseUrl, string stateCheck)
         {
+            baseUrl += $"{(baseUrl.Contains('?') ? '&' : '?')}oauth_state={stateCheck}";
             if (cloudType == "xunlei")
             {
                 // For xunlei only, "localhost" in the state URL is replaced with the literal host

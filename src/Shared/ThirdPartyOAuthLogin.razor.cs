@@ -162,7 +162,7 @@ public partial class ThirdPartyOAuthLogin : ComponentBase, IDisposable
     /// third-party flag, the sync choice and the state check, plus the tokens the redirect adds.
     /// </summary>
     private string GetOAuthUrl(string stateCheck) => OAuthLogin.GetOAuthUrl(CloudType, ClientId, RedirectUri,
-        $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}&oauth_state={stateCheck}");
+        $"{NavigationManager.BaseUri}?third_party_login=true&sync_data_to_cloud={(SyncDataToCloud ? "true" : "false")}", stateCheck);
 
     private async Task ReportError(string message)
     {
